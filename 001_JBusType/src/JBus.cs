@@ -306,6 +306,21 @@ namespace JBusType
             return (byte)m_value;
         }
 
+        public static explicit operator bool(JSON a_json)
+        {
+            return a_json.asBool();
+        }
+
+        public static explicit operator string(JSON a_json)
+        {
+            return a_json.asString();
+        }
+
+        public static implicit operator JSON(string a_val)
+        {
+            return new JSON(a_val);
+        }
+
         public static string Escape(string s)
         {
             if (string.IsNullOrEmpty(s))
