@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using JBusType;
 
 namespace AlviZo.LoggerWrapper.Net45
 {
@@ -38,6 +39,29 @@ namespace AlviZo.LoggerWrapper.Net45
                 this.m_fwlogger = null;
             }
         }
+
+        /// <summary>
+        /// Hands the whole configuration to the native logger, which throws when it cannot open
+        /// an output.
+        /// </summary>
+        unsafe public void SetConfig(json a_config)
+        {
+            Module1.logger_setConfig(this.m_fwlogger, a_config.stringify(false));
+        }
+
+        // Each entry already carries its level; the native logger writes it as it is.
+        unsafe private void Log(json a_message)
+        {
+            Module1.logger_log(this.m_fwlogger, a_message.stringify(false));
+        }
+
+        public void TraceLog(json a_message) { Log(a_message); }
+        public void Debug(json a_message) { Log(a_message); }
+        public void Info(json a_message) { Log(a_message); }
+        public void Performance(json a_message) { Log(a_message); }
+        public void Warning(json a_message) { Log(a_message); }
+        public void Error(json a_message) { Log(a_message); }
+        public void Test(json a_message) { Log(a_message); }
 
         public int getElapsedTime()
         {

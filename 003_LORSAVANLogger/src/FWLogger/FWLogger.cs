@@ -1,4 +1,4 @@
-using LORSAVANLogger;
+using JBusType;
 using System;
 using System.Linq;
 using System.Threading;
@@ -113,7 +113,7 @@ namespace FWLogger
         {
             json config = json.parse(sconfig);
 
-            json nl = new json(JBusType.json_t.json_t_object);
+            json nl = new json(JBusType.json_t.Object);
             // Logger level
             if (config.ContainsKey("loglevel"))
                 nl["loglevel"] = config["loglevel"];
@@ -156,10 +156,10 @@ namespace FWLogger
                 // "<AppData>\FW5_cam_{xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}.log"; without AppId
                 // the name is "FW5_{...}.log". A new GUID is made each call, so each such
                 // SetConfig writes to a new file.
-                json ndef = new json(JBusType.json_t.json_t_array);
-                json odef = new json(JBusType.json_t.json_t_object);
+                json ndef = new json(JBusType.json_t.Array);
+                json odef = new json(JBusType.json_t.Object);
                 odef["type"] = "file";
-                odef["params"] = new json(JBusType.json_t.json_t_object);
+                odef["params"] = new json(JBusType.json_t.Object);
                 json pdef = odef["params"];
                 Guid g = Guid.NewGuid();
                 string guidString = g.ToString("B");
@@ -179,8 +179,8 @@ namespace FWLogger
             else
             {
                 // The default filter chain is a single "pipe" entry.
-                json ndef = new json(JBusType.json_t.json_t_array);
-                json odef = new json(JBusType.json_t.json_t_object);
+                json ndef = new json(JBusType.json_t.Array);
+                json odef = new json(JBusType.json_t.Object);
                 odef["type"] = "pipe";
                 ndef.push(odef);
                 nl["logfilter"] = ndef;
@@ -265,7 +265,7 @@ namespace FWLogger
             }
             // Caller values are forwarded explicitly; otherwise the attributes would record this
             // method instead of the original caller.
-            TraceLog(new json(JBusType.json_t.json_t_object), module, memberName, fileName, sourceLineNumber);
+            TraceLog(new json(JBusType.json_t.Object), module, memberName, fileName, sourceLineNumber);
         }
 
         public static void Info(json message,
@@ -278,7 +278,7 @@ namespace FWLogger
             {
                 LoggerInstance.Info(GetLogMessage(LogLevel.Info, message, module));
             }
-            TraceLog(new json(JBusType.json_t.json_t_object), module, memberName, fileName, sourceLineNumber);
+            TraceLog(new json(JBusType.json_t.Object), module, memberName, fileName, sourceLineNumber);
         }
 
         public static void Performance(json message,
@@ -291,7 +291,7 @@ namespace FWLogger
             {
                 LoggerInstance.Performance(GetLogMessage(LogLevel.Performance, message, module));
             }
-            TraceLog(  new json(JBusType.json_t.json_t_object), module, memberName, fileName, sourceLineNumber);
+            TraceLog(  new json(JBusType.json_t.Object), module, memberName, fileName, sourceLineNumber);
         }
 
         public static void Warning(json message, 
@@ -304,7 +304,7 @@ namespace FWLogger
             {
                 LoggerInstance.Warning(GetLogMessage(LogLevel.Warning, message, module));
             }
-            TraceLog(new json(JBusType.json_t.json_t_object), module,  memberName, fileName, sourceLineNumber);
+            TraceLog(new json(JBusType.json_t.Object), module,  memberName, fileName, sourceLineNumber);
         }
 
         public static void Error(json message, 
@@ -317,7 +317,7 @@ namespace FWLogger
             {
                 LoggerInstance.Error(GetLogMessage(LogLevel.Error, message, module));
             }
-            TraceLog(new json(JBusType.json_t.json_t_object), module,  memberName, fileName, sourceLineNumber);
+            TraceLog(new json(JBusType.json_t.Object), module,  memberName, fileName, sourceLineNumber);
         }
         public static void Test(json message,
            String module = "",
@@ -329,7 +329,7 @@ namespace FWLogger
             {
                 LoggerInstance.Test(GetLogMessage(LogLevel.Test, message, module));
             }
-            TraceLog(new json(JBusType.json_t.json_t_object), module, memberName, fileName, sourceLineNumber);
+            TraceLog(new json(JBusType.json_t.Object), module, memberName, fileName, sourceLineNumber);
         }
 
 
@@ -340,16 +340,16 @@ namespace FWLogger
         /// </summary>
         private static json GetLogMessage(LogLevel severity, json message, String module = "")
         {
-            json cmessage = new json(JBusType.json_t.json_t_object);
+            json cmessage = new json(JBusType.json_t.Object);
 
             switch (message.getType())
             {
-                case JBusType.json_t.json_t_string:
+                case JBusType.json_t.String:
                     {
                         cmessage["message"] = message ;
                         break;
                     }
-                case JBusType.json_t.json_t_object:
+                case JBusType.json_t.Object:
                     {
                         cmessage = message;
                         break;

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Net.Sockets;
+using LORSAVAN;
 
 namespace LORSAVANLogger
 {

@@ -7,6 +7,8 @@ using System.Threading;
 using System.IO;
 using System.Threading.Tasks;
 using FWLogger;
+using JBusType;
+using LORSAVAN;
 
 
 namespace LORSAVANLogger
@@ -296,7 +298,7 @@ namespace LORSAVANLogger
         {
             try
             {
-                FWLogger.Logger.Debug(new json(JBusType.json_t.json_t_string, "OnData_Internal()" ));
+                FWLogger.Logger.Debug(new json("OnData_Internal()" ));
                 int size = m_socket.EndReceive(ar);
                 // The handler also sees size 0, just before the close. m_data is reused by the
                 // next receive, so data must be copied.
@@ -308,18 +310,18 @@ namespace LORSAVANLogger
                 else
                 {
                     // A size of 0 means the peer closed its side.
-                    FWLogger.Logger.Error(new json(JBusType.json_t.json_t_string, "TCP:OnData_Internal() closing"));
+                    FWLogger.Logger.Error(new json("TCP:OnData_Internal() closing"));
                     Close();
                 }
             }
             catch (System.Net.Sockets.SocketException e)
             {
-                FWLogger.Logger.Error(new json(JBusType.json_t.json_t_string, "TCP:OnData_Internal() SocketException: " + e.ErrorCode.ToString()));
+                FWLogger.Logger.Error(new json("TCP:OnData_Internal() SocketException: " + e.ErrorCode.ToString()));
                 Close();
             }
             catch (Exception e)
             {
-                FWLogger.Logger.Error(new json(JBusType.json_t.json_t_string, "TCP:OnData_Internal() exception: " + e.Message));
+                FWLogger.Logger.Error(new json("TCP:OnData_Internal() exception: " + e.Message));
                 Close();
             }
         }
@@ -392,7 +394,7 @@ namespace LORSAVANLogger
                 }
                 catch (Exception e)
                 {
-                    FWLogger.Logger.Error(new json(JBusType.json_t.json_t_string, "OnSend_Internal() exception: " + e.Message), "", "OnSend_Internal");
+                    FWLogger.Logger.Error(new json("OnSend_Internal() exception: " + e.Message), "", "OnSend_Internal");
                 }
             }
             finally
@@ -418,7 +420,7 @@ namespace LORSAVANLogger
             catch (Exception e)
             {
                 String errstr = e.Message;
-                FWLogger.Logger.Error(new json(JBusType.json_t.json_t_string, "socket error: " + errstr), "", "Write");
+                FWLogger.Logger.Error(new json("socket error: " + errstr), "", "Write");
                 Close();
                 // Released here because OnSend_Internal never runs when BeginSend throws.
                 m_sendSem.Release();
