@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using RenneRa;
 using JBusType;
+using LORSAVANLogger;
 
 namespace LORSAVAN
 {
@@ -67,8 +68,8 @@ namespace LORSAVAN
             // A status update is sent only when both an address and a name were found, so partial
             // replies are silently ignored.
             if (!String.IsNullOrWhiteSpace(l_ip) && !String.IsNullOrWhiteSpace(l_host)) {
-                json l_devStatus = new json(json_t.JSON_OBJECT);
-                json l_data = new json(json_t.JSON_OBJECT);
+                json l_devStatus = new json(json_t.Object);
+                json l_data = new json(json_t.Object);
                 l_data[kJBusType.NetTypeAttribute.EntityName] = l_host;
                 l_data[kJBusType.NetTypeAttribute.EntityIp] = l_ip;
                 l_devStatus[kJBusType.NetTypeAttribute.DeviceStatus] = l_data;

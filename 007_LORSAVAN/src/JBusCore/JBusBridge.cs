@@ -12,6 +12,14 @@ namespace JBusCore
             m_native = new JBusBridgeCPP(a_session);
         }
 
+        /// <summary>
+        /// A bridge to the native module a_target for the session.
+        /// </summary>
+        public JBusBridge(string a_target, string a_session)
+        {
+            m_native = new JBusBridgeCPP(a_target, a_session);
+        }
+
         public bool initProxies(string a_nativeSession, string a_managedSession)
         {
             return m_native.initProxies(a_nativeSession, a_managedSession);

@@ -27,7 +27,7 @@ namespace JsonRpcEvents
         public JsonRpcEventManager(string a_jsonrpcSessionId="", string a_ns="EVENT")
             : base(a_jsonrpcSessionId, a_ns)
         {
-            m_timeoutEventData = new json(json_t.Json_t_Dict);
+            m_timeoutEventData = new json(json_t.Object);
             m_tLock1 = new object();
             m_tLock2 = new object();
             m_eventour = new Dictionary<string, List<EventListener>>();
@@ -102,14 +102,14 @@ namespace JsonRpcEvents
         public bool Emit(string a_event, json a_param)
         {   // event를 날려줌. stop되지않은 모든 Watcher에 노티를 보냄.
             json data;
-            if (a_param.getType() == json_t.Json_t_Dict && a_param.ContainsKey("data"))
+            if (a_param.getType() == json_t.Object && a_param.ContainsKey("data"))
             {   // emit option 키워드를 찾아 파라미터를 결정.
                 data = new json((JSON)a_param["data"]);
             }
             else
             {
                 data = a_param;
-                a_param = new json(json_t.Json_t_Dict);
+                a_param = new json(json_t.Object);
             }
             // Runs before delivery, so a listener that subscribes during this Emit can already see
             // the stored data.
@@ -133,7 +133,7 @@ namespace JsonRpcEvents
                 }
                 else if (setTimeoutResult && m_eventour.ContainsKey("*"))
                 {   //event タイム設定済み && "*" event Watcher存在
-                    json emitData = new json(json_t.Json_t_Dict);
+                    json emitData = new json(json_t.Object);
                     emitData["param"] = data;
                     emitData["event"] = a_event;
                     foreach (EventListener oitem in m_eventour["*"])
@@ -160,7 +160,7 @@ namespace JsonRpcEvents
             // other json type is ignored and the call still returns true.
             lock (m_tLock1)
             {
-                if (a_event.getType() == json_t.Json_t_String)
+                if (a_event.getType() == json_t.String)
                 {
                     string c_event = (string)a_event;
                     if (m_timeoutEventData.ContainsKey(c_event))
@@ -168,7 +168,7 @@ namespace JsonRpcEvents
                         m_timeoutEventData.Remove(c_event);
                     }
                 }
-                else if (a_event.getType() == json_t.Json_t_Array)
+                else if (a_event.getType() == json_t.Array)
                 {
                     for (int i = 0; i < a_event.Count(); i++)
                     {
@@ -202,14 +202,14 @@ namespace JsonRpcEvents
         {
             // Runs without either lock and replaces the retention dict rather than clearing it.
             m_eventour.Clear();
-            m_timeoutEventData = new json(json_t.Json_t_Dict);
+            m_timeoutEventData = new json(json_t.Object);
             return true;
         }
 
         // 시간안에 emit했다면 timeout 이내 emit여부와, 남은시간, 파라미터를 
         public json GetEventData(string a_event)
         {
-            json rtv = new json(json_t.Json_t_Dict);
+            json rtv = new json(json_t.Object);
             FWLogger.Logger.Debug("enter a_event=" + a_event, "", "GetEventData()", "JsonRpcEventManager.cs", 246);
             if (m_timeoutEventData.ContainsKey(a_event))
             {   // timeout 셋팅이 되어있는
@@ -239,19 +239,19 @@ namespace JsonRpcEvents
             // returns true only when something was stored.
             if (a_option.ContainsKey("timeout"))
             {
-                json _timeoutEventData = new json(json_t.Json_t_Dict);
+                json _timeoutEventData = new json(json_t.Object);
                 bool option_valid = false;
                 string timeoutStr = "";
                 switch(a_option["timeout"].getType())
                 { // timeout이 string으로 올수도 있고 int로 올수도 있음.
-                    case json_t.Json_t_Int:
-                    case json_t.Json_t_Real:
+                    case json_t.Number:
+                    case json_t.NumberFloat:
                         // A Real timeout is truncated to int before parsing, so 2500.9 becomes
                         // 2500.
                         timeoutStr = ((int)(a_option["timeout"])).ToString();
                         option_valid = true;
                         break;
-                    case json_t.Json_t_String:
+                    case json_t.String:
                         timeoutStr = (string)(a_option["timeout"]);
                         option_valid = true;
                         break;

@@ -20,7 +20,7 @@ namespace LORSAVAN
         /// This maps each session id to true once its bridge object has been registered. It is
         /// shared by all sessions and is not locked.
         /// </summary>
-        static JBusType.json sessionInitJson = new JBusType.json(JBusType.json_t.json_object);
+        static JBusType.json sessionInitJson = new JBusType.json(JBusType.json_t.Object);
 
         /// <summary>
         /// Application configuration initialization. (internal use only)
@@ -133,7 +133,7 @@ namespace LORSAVAN
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static JBusType.json getModeJson(string sessionid)
         {
-            JBusType.json modeObj = new JBusType.json(JBusType.json_t.json_object);
+            JBusType.json modeObj = new JBusType.json(JBusType.json_t.Object);
             string modeJsonStr = "";
             string modeFileUri = getModeFileURI(sessionid);
             JBusBridge jbridge = new JBusBridge(sessionid);

@@ -3,6 +3,7 @@ using System.Text;
 using System.Collections.Generic;
 using RenneRa;
 using System.Runtime.CompilerServices;
+using LORSAVANLogger;
 using JBusType;
 
 namespace LORSAVAN
@@ -87,7 +88,7 @@ namespace LORSAVAN
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnClientConnect(IFWSocketClient a)
 		{
-			json response = new json(json_t.@object);
+			json response = new json(json_t.Object);
 			int id = nextId++;
 			clients.Add(id, a);
 			a.onData = delegate (IFWSocketClient b_client, byte[] bytes, int size)

@@ -39,7 +39,7 @@ namespace LORSAVAN
     {
       // Windows 8 reports version 6.2; anything older lacks the Windows.Storage API, so those
       // systems open the file directly.
-      if (Environment.OSVersion.Version < new Version(6, 2))
+      if (Environment.OSVersion.Version < new System.Version(6, 2))
         return (Stream) File.OpenRead(this.m_path);
       return (Stream) await this.OpenStorageFileStreamAsync("read");
     }
@@ -51,7 +51,7 @@ namespace LORSAVAN
       // disposing releases the handle before reopening.
       if (!File.Exists(this.m_path))
         File.Create(this.m_path).Dispose();
-      if (Environment.OSVersion.Version < new Version(6, 2))
+      if (Environment.OSVersion.Version < new System.Version(6, 2))
         return (Stream) File.OpenWrite(this.m_path);
       return (Stream) await this.OpenStorageFileStreamAsync("write");
     }

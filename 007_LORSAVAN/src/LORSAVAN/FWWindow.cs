@@ -286,7 +286,7 @@ namespace LORSAVAN
             if (idx != -1 && a.Substring(0, idx).IndexOf("FWUIEvent") != -1)
             {
                 JBusType.json jsonReq = JBusType.json.parse(a);
-                JBusType.json jsonContent = new JBusType.json(JBusType.json_t.json_object);
+                JBusType.json jsonContent = new JBusType.json(JBusType.json_t.Object);
                 jsonContent["jsonrpc"] = (JBusType.json)"2.0";
                 JBusType.json content = jsonReq["@content"];
                 // "@content" holds either [method] or [level, method, params]. Any other length is
@@ -353,7 +353,7 @@ namespace LORSAVAN
                         }
                         break;
                     default:
-                        JBusType.json jsonErr = new JBusType.json(JBusType.json_t.json_object);
+                        JBusType.json jsonErr = new JBusType.json(JBusType.json_t.Object);
                         jsonErr["method"] = (JBusType.json)("FWUIEvent::Args: " + a);
                         jsonErr["jsonrpc"] = (JBusType.json)"2.0";
                         FWLogger.Logger.Info(jsonErr.asJSON(), "", LORSAVANLoggerConfig.loggerName, "FWWindow", 426);
@@ -415,7 +415,7 @@ namespace LORSAVAN
                 if (FWLogger.Logger.Enabled)
                 {
                     swExecTime.Stop();
-                    JBusType.json tjsonContent = new JBusType.json(JBusType.json_t.json_object);
+                    JBusType.json tjsonContent = new JBusType.json(JBusType.json_t.Object);
                     // When a log size limit is set, the request and the response are each cut to
                     // their first 200 characters.
                     if (FWLogger.Logger.getLogSize() > 0)
@@ -749,7 +749,7 @@ namespace LORSAVAN
             objectCollection.Add(new FWProcess(SessionId, "FWProcess"));
             MyAboutBoxInit();
 
-            JBusType.json sessionIdReq = new JBusType.json(JBusType.json_t.json_object);
+            JBusType.json sessionIdReq = new JBusType.json(JBusType.json_t.Object);
 
             sessionIdReq["name"] = (JBusType.json)"FWWindow.initRpcEssential";
             sessionIdReq["sessionID"] = (JBusType.json)m_nativeSessionID;
@@ -925,7 +925,7 @@ namespace LORSAVAN
 
             // Unless the flag file reads exactly the integer 0, a ".check" file containing 0 is
             // written next to it.
-            if (flag.getType() != JBusType.json_t.json_number_integer || (int)flag != 0)
+            if (flag.getType() != JBusType.json_t.Number || (int)flag != 0)
             {
                 try
                 {
@@ -942,7 +942,7 @@ namespace LORSAVAN
                 JBusType.json devFlag = await JSON.JCallAsync("js::readFile", devpath + executableFilename, "UTF-8");
                 // Only the integer 1 in the developer flag file switches to the restricted mode. A
                 // missing or unreadable file keeps the normal mode.
-                if (devFlag.getType() == JBusType.json_t.json_number_integer && (int)devFlag == 1)
+                if (devFlag.getType() == JBusType.json_t.Number && (int)devFlag == 1)
                 {
                     m_hidden = true;
                 }
@@ -961,7 +961,7 @@ namespace LORSAVAN
             JBusType.json brandFlag = await JSON.JCallAsync("js::readFile", brandConfig, "UTF-8");
             // The integer 3 in the brand config disables scripts. The page is then loaded by URL
             // instead of from an HTML string.
-            if (brandFlag.getType() == JBusType.json_t.json_number_integer && (int)brandFlag == 3)
+            if (brandFlag.getType() == JBusType.json_t.Number && (int)brandFlag == 3)
             {
                 jsDisabled = true;
             }
@@ -978,10 +978,10 @@ namespace LORSAVAN
             FWLogger.Logger.Performance(LORSAVANLoggerConfig.perfEnd, "", LORSAVANLoggerConfig.loggerName, "FWWindow", 1003);
 
             FWLogger.Logger.Performance(LORSAVANLoggerConfig.perfBegin, "", LORSAVANLoggerConfig.loggerName, "FWWindow", 1007);
-            JBusType.json displayProperty = new JBusType.json(JBusType.json_t.json_object);
+            JBusType.json displayProperty = new JBusType.json(JBusType.json_t.Object);
             try
             {
-                displayProperty = await JSON.JCallAsync("fw::getSystemDisplayConfig", new JBusType.json(JBusType.json_t.json_object));
+                displayProperty = await JSON.JCallAsync("fw::getSystemDisplayConfig", new JBusType.json(JBusType.json_t.Object));
 
                 string uiName = (string)displayProperty["uiName"];
                 string uiFolder = (string)displayProperty["uiFolder"];

@@ -56,7 +56,7 @@ namespace LORSAVAN
 
         public override JBusType.json Stat(Uri a_uri)
         {
-            JBusType.json self = new json(json_t.obj);
+            JBusType.json self = new json(json_t.Object);
             self["failed"] = false;
 
             try

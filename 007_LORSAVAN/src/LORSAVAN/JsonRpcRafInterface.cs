@@ -174,7 +174,7 @@ public class JsonRpcRafInterface : JsonRpcService
 	{
 		FWLogger.Logger.Performance(oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(10156), "", oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(10208), oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(10240), 119);
 		Handler JSON = Handler.GetSessionHandler(jsonrpcSessionId);
-		json json = new json(json_t.obj);
+		json json = new json(json_t.Object);
 		// Blocks until SignalReady is called; the environment queries below must not start before
 		// that.
 		readySignal.waitReady();
@@ -194,7 +194,7 @@ public class JsonRpcRafInterface : JsonRpcService
 			return JSON.JCall(oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(15858), selected.asJSON());
 		});
 		json[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(10442)] = isMetro();
-		json[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(10460)] = JSON.JCall(oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(5156), new json(json_t.obj));
+		json[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(10460)] = JSON.JCall(oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(5156), new json(json_t.Object));
 		json[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(10490)] = JSON.JCall(oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(5200));
 		json[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(10518)] = JSON.JCall(oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(10546));
 		// Wait wraps any exception from the task in an AggregateException, which propagates to the
@@ -240,10 +240,10 @@ public class JsonRpcRafInterface : JsonRpcService
 				// reach Complete while no entry exists yet and be dropped.
 				entry = responseQ.Add(num.ToString());
 			}
-			json request = new json(json_t.obj);
+			json request = new json(json_t.Object);
 			request[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(15912)] = oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(15930);
 			request[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(6472)] = a_method;
-			json parameters = new json(json_t.arr);
+			json parameters = new json(json_t.Array);
 			parameters.push_back(a_param1);
 			parameters.push_back(a_param2);
 			request[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(6328)] = parameters;
@@ -378,7 +378,7 @@ public class JsonRpcRafInterface : JsonRpcService
 	public string showMessageBox(string message, string btnType, bool autoClose)
 	{
 		Handler sessionHandler = Handler.GetSessionHandler(jsonrpcSessionId);
-		json json = new json(json_t.obj);
+		json json = new json(json_t.Object);
 		json[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(6390)] = message;
 		json[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(10884)] = btnType;
 		json[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(10902)] = autoClose;
@@ -420,7 +420,7 @@ public class JsonRpcRafInterface : JsonRpcService
 		dialogReadySignal.waitReady();
 		if (useDialogWindow)
 		{
-			sessionHandler.JCallAsync(oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(5108), oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(11030), new json(json_t.obj));
+			sessionHandler.JCallAsync(oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(5108), oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(11030), new json(json_t.Object));
 		}
 		sessionHandler.JCallAsync(oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(5108), oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(11082), id);
 		return true;
@@ -460,7 +460,7 @@ public class JsonRpcRafInterface : JsonRpcService
 		// The window is closed before the page is notified, so the page never sees a notice for a
 		// still-open dialog.
 		window.closeDialogWindow();
-		sessionHandler.JCallAsync(oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(5108), oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(11156), new json(json_t.obj));
+		sessionHandler.JCallAsync(oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(5108), oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(11156), new json(json_t.Object));
 		return true;
 	}
 

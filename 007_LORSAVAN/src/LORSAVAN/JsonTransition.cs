@@ -53,8 +53,8 @@ namespace LORSAVAN
         /// </summary>
         public json ToJson()
         {
-            json res = new json(json_t.OBJECT_T);
-            json opt = new json(json_t.OBJECT_T);
+            json res = new json(json_t.Object);
+            json opt = new json(json_t.Object);
             // Options are wrapped one feature at a time so each keeps its own nested object under
             // "options".
             foreach (var item in Options)

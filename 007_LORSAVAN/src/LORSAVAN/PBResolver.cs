@@ -124,7 +124,7 @@ namespace LORSAVAN
 								// Missing intermediate objects are created locally before the
 								// write, so a set on a new path builds the tree in the cached host
 								// value.
-								cur[p] = new JBusType.json(JBusType.json_t.jobject);
+								cur[p] = new JBusType.json(JBusType.json_t.Object);
 							}
 
 							cur = cur[p];
@@ -187,7 +187,7 @@ namespace LORSAVAN
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public PBResolver(String a_sessionId)
 		{
-			m_hostValues = new json(json_t.jnull);
+			m_hostValues = new json(json_t.Null);
 			m_sessionId = a_sessionId;
 		}
 
@@ -204,9 +204,9 @@ namespace LORSAVAN
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void hostInit( Uri a )
 		{
-			if (m_hostValues.getType() == json_t.jnull)
+			if (m_hostValues.getType() == json_t.Null)
 			{
-				m_hostValues = new json(json_t.jobject);
+				m_hostValues = new json(json_t.Object);
 			}
 
 			// One lock object is shared by every stream this resolver makes, serialising access to
@@ -220,7 +220,7 @@ namespace LORSAVAN
 			// made elsewhere on the host are not seen.
 			if( !m_hostValues.ContainsKey(a.Host) )
 			{
-				json host = new json(json_t.jobject);
+				json host = new json(json_t.Object);
 				// If the read fails, an empty object is cached for the host and is never fetched
 				// again for the life of this resolver.
 				try

@@ -22,9 +22,9 @@ namespace LORSAVAN
     private readonly Handler m_jsonrpcSessionHandler;
     private readonly ResourceCache m_resourceCache = new ResourceCache();
     private json m_globalResources;
-    private json m_data = new json(json_t.array);
+    private json m_data = new json(json_t.Array);
 
-    public json UserDataSettings = new json(json_t.array);
+    public json UserDataSettings = new json(json_t.Array);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static List<Plugin> Load(string cacheUri, string a_packageType, string a_jsonrpcSessionId)
@@ -97,7 +97,7 @@ namespace LORSAVAN
       }
       else
       {
-        Metadata = new json(json_t.map);
+        Metadata = new json(json_t.Object);
       }
 
       // A missing or malformed version string throws here, and Load then skips the whole entry.
@@ -119,7 +119,7 @@ namespace LORSAVAN
       }
       else
       {
-        m_globalResources = new json(json_t.@null);
+        m_globalResources = new json(json_t.Null);
         // With no "Resource" entry, the globals are built on the thread pool, and the constructor
         // returns without waiting.
         Task.Run(() => { updateGlobalResource(); });
@@ -221,7 +221,7 @@ namespace LORSAVAN
       private set;
     }
 
-    public json MinimumVersionPlugin = new json(json_t.map);
+    public json MinimumVersionPlugin = new json(json_t.Object);
 
     public int MinimumVersionAPI = 0;
 
@@ -472,7 +472,7 @@ namespace LORSAVAN
     [MethodImpl(MethodImplOptions.NoInlining)]
     public json getPluginNameInfo()
     {
-      json pluginNameInfo = new json(json_t.@null);
+      json pluginNameInfo = new json(json_t.Null);
 
       if(m_data["Metadata"].ContainsKey("languages"))
       {
@@ -483,7 +483,7 @@ namespace LORSAVAN
           {
             // A language lacking "key" or "description" throws and is left out, so the result
             // stays null when none qualify.
-            pluginNameInfo.push_back(new json(json_t.map)
+            pluginNameInfo.push_back(new json(json_t.Object)
             {
               ["key"] = (json)language.asObject()["key"].asString(),
               ["nativeName"] = (json)language.asObject()["description"].asString()

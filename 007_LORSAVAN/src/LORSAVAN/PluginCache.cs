@@ -59,13 +59,13 @@ namespace LORSAVAN
                            string a_ns = "PLUGINCACHE")
             : base(a_jsonrpcSessionId, a_ns, true, false)
         {
-            m_FWDTD = new JBusType.json(JBusType.json_t.object_);
+            m_FWDTD = new JBusType.json(JBusType.json_t.Object);
             m_existPluginJson = true;
             m_bHasType = true;
 
-            m_widgetList = new JBusType.json(JBusType.json_t.null_);
-            m_pluginPkgs = new JBusType.json(JBusType.json_t.object_);
-            m_WidgetLang = new JBusType.json(JBusType.json_t.object_);
+            m_widgetList = new JBusType.json(JBusType.json_t.Null);
+            m_pluginPkgs = new JBusType.json(JBusType.json_t.Object);
+            m_WidgetLang = new JBusType.json(JBusType.json_t.Object);
 
             m_fw5_tipsCacheId = "";
             m_fw5_pkgServer = "";
@@ -154,10 +154,10 @@ namespace LORSAVAN
         {
             lock (this)
             {
-                if (m_QmlLang.getType() == json_t.array)
+                if (m_QmlLang.getType() == json_t.Array)
                     return m_QmlLang;
 
-                m_QmlLang = new json(json_t.array);
+                m_QmlLang = new json(json_t.Array);
                 foreach (var plugin in Plugins)
                 {
                     json metadata = plugin.Metadata;
@@ -190,12 +190,12 @@ namespace LORSAVAN
         {
             lock (this)
             {
-                if (m_allDTDStrings.getType() == json_t.object_)
+                if (m_allDTDStrings.getType() == json_t.Object)
                     return m_allDTDStrings;
 
-                m_allDTDStrings = new json(json_t.object_);
+                m_allDTDStrings = new json(json_t.Object);
 
-                json vplugins = new json(json_t.array);
+                json vplugins = new json(json_t.Array);
                 List<Plugin> p_plugins = new List<Plugin>();
                 foreach (var plugin in Plugins)
                 {
@@ -213,7 +213,7 @@ namespace LORSAVAN
 
                 m_allDTDStrings[StringDecoder.rvipBkvhAT(2896)] = vplugins;
 
-                json pplugins = new json(json_t.array);
+                json pplugins = new json(json_t.Array);
                 foreach (var plugin in p_plugins)
                 {
                     if (plugin.Metadata.ContainsKey(StringDecoder.rvipBkvhAT(2790)))
@@ -517,7 +517,7 @@ namespace LORSAVAN
         [MethodImpl(MethodImplOptions.NoInlining)]
         public JBusType.json getPluginsState()
         {
-            var jsonInfo = new JBusType.json(JBusType.json_t.array);
+            var jsonInfo = new JBusType.json(JBusType.json_t.Array);
             foreach (var plugin in Plugins)
             {
                 json jsp = (json)plugin;
@@ -569,7 +569,7 @@ namespace LORSAVAN
                     m_FWDTD[StringDecoder.rvipBkvhAT(4048)] = (json)StringDecoder.rvipBkvhAT(4072);
                     m_handler.JCall(StringDecoder.rvipBkvhAT(4086), StringDecoder.rvipBkvhAT(4130), m_FWDTD.stringify(false), StringDecoder.rvipBkvhAT(4190));
 
-                    json dtd = new json(json_t.object_);
+                    json dtd = new json(json_t.Object);
                     dtd.Add(StringDecoder.rvipBkvhAT(1376), (json)m_fw5_tipsCacheId);
                     m_handler.JCall(StringDecoder.rvipBkvhAT(4086), StringDecoder.rvipBkvhAT(4202), dtd.stringify(false), StringDecoder.rvipBkvhAT(4190));
                 }
@@ -584,7 +584,7 @@ namespace LORSAVAN
             string tipsjsonpath = StringDecoder.rvipBkvhAT(3404) + user_dtd + StringDecoder.rvipBkvhAT(3464) + m_target_pkg_type + StringDecoder.rvipBkvhAT(3470);
             if (m_hasLicense == false || m_fw4_mustUpdate || (bool)m_handler.JCall(StringDecoder.rvipBkvhAT(3486), tipsjsonpath) == false)
             {
-                var data = new json(json_t.object_);
+                var data = new json(json_t.Object);
                 data[StringDecoder.rvipBkvhAT(3590)] = getPluginsState();
                 data[StringDecoder.rvipBkvhAT(3604)] = m_pluginPkgs;
                 m_handler.JCall(StringDecoder.rvipBkvhAT(4086), tipsjsonpath, data.stringify(false), StringDecoder.rvipBkvhAT(4190));
@@ -599,7 +599,7 @@ namespace LORSAVAN
                 }
                 if ((bool)m_handler.JCall(StringDecoder.rvipBkvhAT(3486), StringDecoder.rvipBkvhAT(4202)) == false)
                 {
-                    json cacheidObj = new json(json_t.object_);
+                    json cacheidObj = new json(json_t.Object);
                     cacheidObj.Add(StringDecoder.rvipBkvhAT(1376), (json)m_fw5_tipsCacheId);
                     m_handler.JCall(StringDecoder.rvipBkvhAT(4086), StringDecoder.rvipBkvhAT(4202), cacheidObj.stringify(false), StringDecoder.rvipBkvhAT(4190));
                 }
@@ -646,7 +646,7 @@ namespace LORSAVAN
         [JsonRpcMethod(JsonRpcMethod.ALLOW, JsonRpcMethod.ALLOW)]
         public JBusType.json getPluginList()
         {
-            JBusType.json loaded_list = new JBusType.json(JBusType.json_t.object_);
+            JBusType.json loaded_list = new JBusType.json(JBusType.json_t.Object);
             try
             {
                 loaded_list = m_handler.JCall(StringDecoder.rvipBkvhAT(3520), StringDecoder.rvipBkvhAT(4258), StringDecoder.rvipBkvhAT(3564));
@@ -655,10 +655,10 @@ namespace LORSAVAN
             {
             }
 
-            if (loaded_list.getType() != JBusType.json_t.object_)
-                loaded_list = new JBusType.json(JBusType.json_t.object_);
+            if (loaded_list.getType() != JBusType.json_t.Object)
+                loaded_list = new JBusType.json(JBusType.json_t.Object);
 
-            JBusType.json plugins = new JBusType.json(JBusType.json_t.array);
+            JBusType.json plugins = new JBusType.json(JBusType.json_t.Array);
             foreach (var plugin in Plugins)
             {
                 if (plugin.Types == this.m_target_pkg_type)
@@ -678,11 +678,11 @@ namespace LORSAVAN
                                 if (selectUi.ContainsKey(StringDecoder.rvipBkvhAT(4364)))
                                 {
                                     var value = selectUi[StringDecoder.rvipBkvhAT(4364)];
-                                    if (value.getType() == json_t.boolean)
+                                    if (value.getType() == json_t.Boolean)
                                     {
                                         selectedValue = (bool)value;
                                     }
-                                    else if (value.getType() == json_t.string_)
+                                    else if (value.getType() == json_t.String)
                                     {
                                         selectedValue = (string)value != StringDecoder.rvipBkvhAT(4402);
                                     }
@@ -722,7 +722,7 @@ namespace LORSAVAN
         [JsonRpcMethod(JsonRpcMethod.ALLOW, JsonRpcMethod.ALLOW)]
         public JBusType.json getPluginNameInfo()
         {
-            JBusType.json info = new JBusType.json(JBusType.json_t.array);
+            JBusType.json info = new JBusType.json(JBusType.json_t.Array);
             foreach (var plugin in Plugins)
             {
                 if (plugin.Types == this.m_target_pkg_type)
@@ -742,7 +742,7 @@ namespace LORSAVAN
         [JsonRpcMethod(JsonRpcMethod.ALLOW, JsonRpcMethod.ALLOW)]
         public JBusType.json listAllPlugins()
         {
-            JBusType.json plugins = new JBusType.json(JBusType.json_t.array);
+            JBusType.json plugins = new JBusType.json(JBusType.json_t.Array);
             foreach (var plugin in Plugins)
             {
                 plugins.push_back((JBusType.json)plugin);
@@ -762,7 +762,7 @@ namespace LORSAVAN
         private bool StartUpdate(string server, bool running = true, bool addNewPlugins = false)
         {
             FWLogger.Logger.Info(StringDecoder.rvipBkvhAT(4428), "", StringDecoder.rvipBkvhAT(4466), StringDecoder.rvipBkvhAT(3224), 735);
-            var opts = new JBusType.json(JBusType.json_t.object_);
+            var opts = new JBusType.json(JBusType.json_t.Object);
             opts[StringDecoder.rvipBkvhAT(4492)] = (json)0;
             opts[StringDecoder.rvipBkvhAT(2036)] = (json)false;
             lock (m_executeInstall)
@@ -794,7 +794,7 @@ namespace LORSAVAN
         [JsonRpcMethod(JsonRpcMethod.ALLOW, JsonRpcMethod.ALLOW)]
         public string checkUpdateStatus()
         {
-            JBusType.json opts = new JBusType.json(JBusType.json_t.object_);
+            JBusType.json opts = new JBusType.json(JBusType.json_t.Object);
             opts[StringDecoder.rvipBkvhAT(4492)] = (json)0;
             opts[StringDecoder.rvipBkvhAT(2036)] = (json)false;
 
@@ -848,7 +848,7 @@ namespace LORSAVAN
         [JsonRpcMethod(JsonRpcMethod.ALLOW, JsonRpcMethod.ALLOW)]
         public bool CheckUpdate()
         {
-            JBusType.json opts = new JBusType.json(JBusType.json_t.object_);
+            JBusType.json opts = new JBusType.json(JBusType.json_t.Object);
             opts[StringDecoder.rvipBkvhAT(4492)] = (json)0;
             opts[StringDecoder.rvipBkvhAT(2036)] = (json)false;
             try
@@ -910,7 +910,7 @@ namespace LORSAVAN
                     }
                     if (hasOptional)
                     {
-                        json request = new JBusType.json(JBusType.json_t.array);
+                        json request = new JBusType.json(JBusType.json_t.Array);
                         for (int j = 0; j < manifest.Count(); j++)
                         {
                             request.push_back(manifest[j]);
@@ -941,7 +941,7 @@ namespace LORSAVAN
                         {
                             request.asJSON()
                         });
-                        json candidates = new json(json_t.array);
+                        json candidates = new json(json_t.Array);
                         for (int l = 0; l < manifest.Count(); l++)
                         {
                             candidates.push_back(manifest[l]);
@@ -1021,9 +1021,9 @@ namespace LORSAVAN
         [JsonRpcMethod(JsonRpcMethod.ALLOW, JsonRpcMethod.ALLOW)]
         public JBusType.json listValidPackages(string a_server, JBusType.json a_packageType = default(JBusType.json))
         {
-            if (a_packageType.getType() == JBusType.json_t.null_)
+            if (a_packageType.getType() == JBusType.json_t.Null)
             {
-                a_packageType = new JBusType.json(JBusType.json_t.array);
+                a_packageType = new JBusType.json(JBusType.json_t.Array);
             }
             try
             {
@@ -1038,7 +1038,7 @@ namespace LORSAVAN
             {
                 FWLogger.Logger.Warning(exception.Message, "", StringDecoder.rvipBkvhAT(5540), StringDecoder.rvipBkvhAT(3224), 1040);
             }
-            return new JBusType.json(JBusType.json_t.array);
+            return new JBusType.json(JBusType.json_t.Array);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1046,7 +1046,7 @@ namespace LORSAVAN
         {
             try
             {
-                JBusType.json json = new JBusType.json(JBusType.json_t.array);
+                JBusType.json json = new JBusType.json(JBusType.json_t.Array);
                 json.push_back(string.Concat(m_packageType, StringDecoder.rvipBkvhAT(5578)));
                 if (AppConfig.exists(StringDecoder.rvipBkvhAT(5598)))
                 {
@@ -1075,7 +1075,7 @@ namespace LORSAVAN
                 Exception ex = exception;
                 FWLogger.Logger.Warning(ex.Message, "", StringDecoder.rvipBkvhAT(5692), StringDecoder.rvipBkvhAT(3224), 1077);
             }
-            return new JBusType.json(JBusType.json_t.array);
+            return new JBusType.json(JBusType.json_t.Array);
         }
 
 
@@ -1121,7 +1121,7 @@ namespace LORSAVAN
         {
             lock (m_executeInstall)
             {
-                json config = new json(json_t.object_);
+                json config = new json(json_t.Object);
                 try
                 {
                     config = m_handler.JCall(StringDecoder.rvipBkvhAT(3520), StringDecoder.rvipBkvhAT(5826), StringDecoder.rvipBkvhAT(3564));
@@ -1141,7 +1141,7 @@ namespace LORSAVAN
 
                     var repository_key = plugin.Types + StringDecoder.rvipBkvhAT(5578);
                     if (!config.ContainsKey(repository_key))
-                        config[repository_key] = new json(json_t.array);
+                        config[repository_key] = new json(json_t.Array);
                     var repository = config[plugin.Types + StringDecoder.rvipBkvhAT(5578)];
                     repository.push_back((json)(plugin.RelPath + StringDecoder.rvipBkvhAT(5898)));
                 }
@@ -1169,7 +1169,7 @@ namespace LORSAVAN
                 plugin.Status = StringDecoder.rvipBkvhAT(6334);
             }
 
-            JBusType.json widgetList = new JBusType.json(JBusType.json_t.array);
+            JBusType.json widgetList = new JBusType.json(JBusType.json_t.Array);
             foreach (Plugin serverPlugin in a_serverPlugins)
             {
                 if (serverPlugin.Status == StringDecoder.rvipBkvhAT(6334))
@@ -1249,7 +1249,7 @@ namespace LORSAVAN
             {
                 this.WriteRepositoryConfig();
             }
-            json contentInfo = new json(json_t.object_);
+            json contentInfo = new json(json_t.Object);
             contentInfo.Add(StringDecoder.rvipBkvhAT(1376), (json)this.m_fw5_tipsCacheId);
             if (a_isRunning)
             {
@@ -1301,12 +1301,12 @@ namespace LORSAVAN
         {
             var jsonBridge = new JBusCore.JBusBridge(StringDecoder.rvipBkvhAT(1676));
 
-            if (src.getType() == JBusType.json_t.string_)
+            if (src.getType() == JBusType.json_t.String)
             {
                 src = (json)jsonBridge.JCall(StringDecoder.rvipBkvhAT(5494), src.asJSON(), m_target_pkg_type + StringDecoder.rvipBkvhAT(5578));
             }
 
-            var cacheInfo = new JBusType.json(JBusType.json_t.object_);
+            var cacheInfo = new JBusType.json(JBusType.json_t.Object);
             try
             {
                 cacheInfo = m_handler.JCall(StringDecoder.rvipBkvhAT(3520), dst + StringDecoder.rvipBkvhAT(5632), StringDecoder.rvipBkvhAT(3564));
@@ -1316,7 +1316,7 @@ namespace LORSAVAN
             {
                 FWLogger.Logger.Warning(StringDecoder.rvipBkvhAT(6044) + ex.Message, "", StringDecoder.rvipBkvhAT(6100), StringDecoder.rvipBkvhAT(3224), 1297);
             }
-            cacheInfo[m_target_pkg_type + StringDecoder.rvipBkvhAT(5578)] = new json(json_t.array);
+            cacheInfo[m_target_pkg_type + StringDecoder.rvipBkvhAT(5578)] = new json(json_t.Array);
 
             FWLogger.Logger.Info(StringDecoder.rvipBkvhAT(6134) + dst, "", StringDecoder.rvipBkvhAT(6100), StringDecoder.rvipBkvhAT(3224), 1302);
 
@@ -1327,7 +1327,7 @@ namespace LORSAVAN
                 if ((bool)check[StringDecoder.rvipBkvhAT(5718)] != false && (string)check[StringDecoder.rvipBkvhAT(6244)] == StringDecoder.rvipBkvhAT(5734))
                     continue;
 
-                json tmp = new json(json_t.object_);
+                json tmp = new json(json_t.Object);
                 tmp[StringDecoder.rvipBkvhAT(6260)] = check[StringDecoder.rvipBkvhAT(6260)];
                 if (check.ContainsKey(StringDecoder.rvipBkvhAT(6272)))
                     tmp[StringDecoder.rvipBkvhAT(6272)] = check[StringDecoder.rvipBkvhAT(6272)];

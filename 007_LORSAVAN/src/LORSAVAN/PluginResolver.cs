@@ -44,7 +44,7 @@ namespace LORSAVAN
                     l_args.Add(new JSON(l_method));
                     l_reply = m_jbus.JCall("appBackend", l_args);
 
-                    if (l_reply.getType() != JBusType.json_t.json_var_uninitialized)
+                    if (l_reply.getType() != JBusType.json_t.Null)
                     {
                         if (a_uri.Scheme == "file")
                         {
@@ -203,7 +203,7 @@ namespace LORSAVAN
 
 				if (a_uri.Scheme == "fw")
 				{
-					if ((l_reply.getType() != JBusType.json_t.json_var_uninitialized) && (a_uri.Host == "plugins"))
+					if ((l_reply.getType() != JBusType.json_t.Null) && (a_uri.Host == "plugins"))
 					{
 						Stream l_stream = await l_file.OpenStreamForWriteAsync();
 						await l_stream.WriteAsync(l_reply.asBytes(), 0, l_reply.asBytes().Length);

@@ -25,8 +25,8 @@ namespace LORSAVAN
         public StateMachine(string a_jsonrpcSessionId, string a_nativeSessionID, string a_ns = "SM")
             : base(a_jsonrpcSessionId, a_ns, true, false)
         {
-            m_featureoptionsmap = new json(json_t.OBJECT_T);
-            m_featuremap = new json(json_t.OBJECT_T);
+            m_featureoptionsmap = new json(json_t.Object);
+            m_featuremap = new json(json_t.Object);
 
             m_nativeSessionID = a_nativeSessionID;
             m_jbus = new JBusBridge(m_nativeSessionID);
@@ -184,7 +184,7 @@ namespace LORSAVAN
         [JsonRpcMethod]
         public json getFeaturesByPlugin(string plugin)
         {
-            json res = new json(json_t.ARRAY_T);
+            json res = new json(json_t.Array);
             json a;
             lock (this)
             {
@@ -200,7 +200,7 @@ namespace LORSAVAN
         [JsonRpcMethod]
         public json getFeaturesByAnnotation(string annotation, string val)
         {
-            json res = new json(json_t.ARRAY_T);
+            json res = new json(json_t.Array);
             json a;
             lock (this)
             {
@@ -218,7 +218,7 @@ namespace LORSAVAN
         {
             // Returns features marked restorable for every plugin first, then those marked for
             // this plugin; a feature in both lists appears twice.
-            json a, res = new json(json_t.ARRAY_T);
+            json a, res = new json(json_t.Array);
             lock (this)
             {
                 a = (json)m_jbus.JCall("SM_getFeaturesByAnnotation", new List<JSON> 

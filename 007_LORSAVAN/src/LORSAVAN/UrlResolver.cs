@@ -340,9 +340,9 @@ namespace LORSAVAN
             // Resources maps each Uri string to its data, so a Uri that appears twice keeps the
             // last result. NotFound lists every Uri that failed for any reason, not only missing
             // ones.
-            json result = new json(json_t.MAP);
-            json fail = new json(json_t.ARRAY);
-            json res = new json(json_t.MAP);
+            json result = new json(json_t.Object);
+            json fail = new json(json_t.Array);
+            json res = new json(json_t.Object);
 
             for (int i = 0; i < uris.Count(); i++)
             {
@@ -462,7 +462,7 @@ namespace LORSAVAN
                 // A map from stat carries an "exists" flag. Any other result, such as false when
                 // there is no stat support, falls back to a full read, and a successful read
                 // counts as existing.
-                if (result.getType() == json_t.MAP)
+                if (result.getType() == json_t.Object)
                 {
                     bool e = (bool)result["exists"];
                     return e;

@@ -85,7 +85,7 @@ namespace LORSAVAN
 			}
 			catch (System.IO.IOException e)
 			{
-				LORSAVANLogger.FWLogger.Logger.Warning(
+				FWLogger.Logger.Warning(
 					e.Message,
 					"",
 					"fw5jbrowser.rvipBkvhAT(1102)",
@@ -96,7 +96,7 @@ namespace LORSAVAN
 			}
 			catch (Exception e)
 			{
-				LORSAVANLogger.FWLogger.Logger.Warning(
+				FWLogger.Logger.Warning(
 					e.Message,
 					"",
 					"fw5jbrowser.rvipBkvhAT(1102)",

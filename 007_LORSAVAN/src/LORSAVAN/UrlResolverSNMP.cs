@@ -12,6 +12,11 @@ namespace LORSAVAN
     public delegate string TemplateHandler(string[] param);
     public class AlviZoSNMPResolver : UrlResolverScheme
     {
+        // Query keys of a snmp:// or oid:// URL.
+        private const string QUERY_TYPE_KEY = "type";
+        private const string QUERY_TIMEOUT_KEY = "timeout";
+        private const string QUERY_RETRIES_KEY = "retries";
+
         /// <summary>
         /// Static, so every resolver instance shares it and the most recently constructed one sets
         /// it.
@@ -57,7 +62,7 @@ namespace LORSAVAN
                 FWLogger.Logger.Info("AlviZoSNMPResolver m_path = " + m_path);
 
                 string query = a_uri.Query;
-                Dictionary<string, string> queryParams = UrlResolverScheme.ParseQueryString(query);
+                Dictionary<string, string> queryParams = UrlResolver.ParseQueryString(query);
 
                 // Without a type key m_dataType stays null, and reads fall through to the plain
                 // string getter.
@@ -233,9 +238,9 @@ namespace LORSAVAN
             /// A read-only stream performs the read at once and holds the UTF-8 text. A writable
             /// stream starts empty, and its contents are sent when it is flushed.
             /// </summary>
-            public SNMPStream(AlviZoSNMP a_SNMP, Uri a_uri, ResolveOptions a_opt)
+            public SNMPStream(AlviZoSNMP a_SNMP, Uri a_uri, UrlResolver.ResolveOptions a_opt)
             {
-                m_readOnly = a_opt.IsSet(ResolveOptions.ReadOnly);
+                m_readOnly = a_opt.IsSet(UrlResolver.ResolveOptions.ReadOnly);
                 init(a_SNMP, a_uri);
 
                 string result = "";
@@ -295,7 +300,7 @@ namespace LORSAVAN
         /// There is no await, so the stream, including any read, is built synchronously on the
         /// caller's thread.
         /// </summary>
-        public async override Task<Stream> Resolve(Uri a_uri, ResolveOptions a_opt)
+        public async override Task<Stream> Resolve(Uri a_uri, UrlResolver.ResolveOptions a_opt)
         {
             return new SNMPStream(m_SNMP, a_uri, a_opt);
         }

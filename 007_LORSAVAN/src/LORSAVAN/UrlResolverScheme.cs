@@ -12,7 +12,7 @@ namespace LORSAVAN
 	/// Routes requests to the handler registered for a URL's host name; keys are exact,
 	/// case-sensitive strings as the dictionary compares them.
 	/// </summary>
-	public class UrlResolverScheme
+	public class UrlResolverScheme : UrlResolverHelper
 	{
 		protected Dictionary<string, UrlResolverHost> m_hosts = new Dictionary<string, UrlResolverHost>();
 

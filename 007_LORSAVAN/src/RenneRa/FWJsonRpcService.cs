@@ -16,7 +16,7 @@ namespace RenneRa
         private Handler m_handler;
         private JBusCore.JBusBridge m_busbridge;
         private string m_nativSessionID;
-        private JBusType.json ret_suspendResume = new JBusType.json(JBusType.json_t.OBJECT);
+        private JBusType.json ret_suspendResume = new JBusType.json(JBusType.json_t.Object);
         private string m_locale = "";
         private static object locker = new object();
 
@@ -45,7 +45,7 @@ namespace RenneRa
             {
                 m_mainwindow.setVisible(true);
             }
-            var ret = new JBusType.json(JBusType.json_t.OBJECT);
+            var ret = new JBusType.json(JBusType.json_t.Object);
             ret["NO_SUSPEND"] = 0;
             // Sent asynchronously so that GUIReady returns without waiting for the suspend/resume
             // handling to finish.
@@ -76,10 +76,10 @@ namespace RenneRa
                     return ret_suspendResume;
                 }
 
-                var args = new JBusType.json(JBusType.json_t.OBJECT);
+                var args = new JBusType.json(JBusType.json_t.Object);
                 // A settings value that is not a JSON object is ignored, and an empty object is
                 // forwarded in its place.
-                if (settings.getType() == JBusType.json_t.OBJECT)
+                if (settings.getType() == JBusType.json_t.Object)
                 {
                     args = settings;
                 }

@@ -4,7 +4,6 @@ using System.Management;
 using System.Windows.Forms;
 
 using RenneRa;
-using FW5Logger;
 
 namespace RenneRa
 {

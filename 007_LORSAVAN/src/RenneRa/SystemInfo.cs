@@ -6,10 +6,9 @@ using System.Linq;
 using System.Windows.Forms;
 
 using RenneRa;
-using FW5Logger;
 
-using Type = FW5_NET45.JBusType.json_t;
-using Value = FW5_NET45.JBusType.json;
+using Type = JBusType.json_t;
+using Value = JBusType.json;
 
 namespace RenneRa
 {
@@ -17,7 +16,7 @@ namespace RenneRa
   {
     public SystemInfo(string a_jsonrpcSessionId = "", string a_ns = "SYSTEM") : base(a_jsonrpcSessionId, a_ns, true,false)
     {
-      m_info = new FW5_NET45.JBusType.json(FW5_NET45.JBusType.json_t.Array);
+      m_info = new JBusType.json(JBusType.json_t.Array);
       m_handler = Handler.GetSessionHandler(a_jsonrpcSessionId);
     }
     
@@ -63,7 +62,7 @@ namespace RenneRa
       }
       else
       {
-        m_info = new FW5_NET45.JBusType.json(Type.Object);
+        m_info = new JBusType.json(Type.Object);
 
         string driveUS = "";
         string queryString0 = "SELECT Caption FROM Win32_OperatingSystem";
@@ -103,14 +102,14 @@ namespace RenneRa
           m_info["lastupdated"] = String.Format("{0}", updatesHistory[0].Date).Replace("/", "-");
         }
 
-        m_info["cpu"] = new FW5_NET45.JBusType.json(Type.Object);
+        m_info["cpu"] = new JBusType.json(Type.Object);
         // get CPU L2 cache size
         string queryString1 = "Win32_Processor";
-        FW5_NET45.JBusType.json cpu = ConvertAttrToJson(queryString1);
+        JBusType.json cpu = ConvertAttrToJson(queryString1);
         m_info["cpu"]["l2cachesize"] = cpu["L2CacheSize"];
 
         string queryString2 = "Win32_PhysicalMemory";
-        FW5_NET45.JBusType.json mem = ConvertAttrToJson(queryString2);
+        JBusType.json mem = ConvertAttrToJson(queryString2);
         double memory = double.Parse((string)mem["Capacity"]);
         string memoryGb = (memory / 1073741824.0).ToString();
         m_info["cpu"]["memory"] = memoryGb.Substring(0, Math.Min(5, memoryGb.Length)) + " Gb";
@@ -126,9 +125,9 @@ namespace RenneRa
       }
     }
 
-    private FW5_NET45.JBusType.json ConvertAttrToJson(string queryString)
+    private JBusType.json ConvertAttrToJson(string queryString)
     {
-      FW5_NET45.JBusType.json json = new FW5_NET45.JBusType.json(FW5_NET45.JBusType.json_t.Object);
+      JBusType.json json = new JBusType.json(JBusType.json_t.Object);
 
       var mgmtClass = new ManagementClass(queryString);
       var managementObjectSet = mgmtClass.GetInstances();

@@ -8,7 +8,7 @@ namespace RenneRa
     using System.Runtime.InteropServices;
     using System.Security.Principal;
     using JBusCore;
-    using static JBusType;
+    using JBusType;
     using static JsonRpcType;
     using System.Windows;
     public partial class User : JsonRpcService
