@@ -2,7 +2,7 @@
 // session it keeps what the managed side hands it and answers from that. A "set" command stores
 // its last parameter (or each entry of an object parameter) under the other parameters, and the
 // matching "get" and "exists" commands read it back ("SetPrinterData"/"GetPrinterData",
-// "SM_setValues"/"SM_getValue"). Once initProxies has linked a managed JSON-RPC session, any other
+// "SM_setValues"/"SM_getValue"), and "clear" drops what a module holds. Once initProxies has linked a managed JSON-RPC session, any other
 // command goes to that session through JBusProxy.JBusBridgeProxy; without one, it fails with an
 // error that names it. Licence and trial commands are never served.
 using System;
@@ -65,6 +65,16 @@ namespace JBusCore
                 return new JSON(true);
             }
 
+            if (a_command == "clear")
+            {
+                lock (s_stores)
+                {
+                    s_stores.Remove(m_target + "|" + m_session);
+                }
+
+                return new JSON(true);
+            }
+
             string name = a_command.Substring(Math.Max(a_command.LastIndexOf('.'), a_command.LastIndexOf(':')) + 1);
             Match verb = s_verb.Match(name);
             if (verb.Success)
@@ -81,10 +91,10 @@ namespace JBusCore
             lock (s_stores)
             {
                 Dictionary<string, JSON> store;
-                if (!s_stores.TryGetValue(m_session, out store))
+                if (!s_stores.TryGetValue(m_target + "|" + m_session, out store))
                 {
                     store = new Dictionary<string, JSON>();
-                    s_stores.Add(m_session, store);
+                    s_stores.Add(m_target + "|" + m_session, store);
                 }
 
                 if (a_verb == "set")

@@ -55,7 +55,11 @@ namespace Windows.Storage.Streams
     {
     }
 
-    internal sealed class RandomAccessStream : IRandomAccessStream
+    public interface IOutputStream
+    {
+    }
+
+    internal sealed class RandomAccessStream : IRandomAccessStream, IOutputStream
     {
         public readonly Stream Stream;
 
@@ -71,6 +75,16 @@ namespace System.IO
     public static class WindowsRuntimeStreamExtensions
     {
         public static Stream AsStream(this IRandomAccessStream a_stream)
+        {
+            return ((RandomAccessStream)a_stream).Stream;
+        }
+
+        public static IOutputStream AsOutputStream(this Stream a_stream)
+        {
+            return new RandomAccessStream(a_stream);
+        }
+
+        public static Stream AsStreamForWrite(this IOutputStream a_stream)
         {
             return ((RandomAccessStream)a_stream).Stream;
         }

@@ -1,19 +1,46 @@
 using System;
+using JBusCore;
+using JsonRpcEvents;
+using LORSAVAN;
 using RenneRa;
 
 namespace Host
 {
     /// <summary>
-    /// Does the native host's part, as far as it runs here: creates the back end the way FWWindow
-    /// does, then answers JSON-RPC requests read from standard input, one a line, printing each
-    /// reply on its own line as the page would receive it.
+    /// Does the native host's part, as far as it runs here: opens a native session on the engine,
+    /// creates the back end the way FWWindow does (the parts that need no WPF), then answers
+    /// JSON-RPC requests read from standard input, one a line, printing each reply on its own
+    /// line as the page would receive it.
     /// </summary>
     public static class Program
     {
         public static int Main(string[] args)
         {
-            // FWWindow names its session after the clock.
+            // FWWindow names its session after the clock; the host hands it the native session.
             string sessionId = DateTime.Now.ToString();
+            string nativeSessionId = "host-" + sessionId;
+
+            // FWWindow.initResolver, initJBridge
+            UrlResolver resolver = new UrlResolver(sessionId, nativeSessionId, "mgmt");
+            JBusBridge bridge = new JBusBridge(nativeSessionId);
+            bridge.initProxies(nativeSessionId, sessionId);
+
+            // FWWindow.initStateMachine, initRpcEssential, backgroundThread
+            new StateMachine(sessionId, nativeSessionId, "StateMachine");
+            new JBusAppConfig(sessionId, nativeSessionId, "JBusAppConfig");
+            new JsonRpcEventManager(sessionId, "JsonRpcEventManager");
+            new ManagedToNativeBridge(bridge, sessionId, "ManagedToNativeBridge");
+            new FWProcess(sessionId, "FWProcess");
+            new Logger(sessionId);
+            new SystemInfo(sessionId);
+            new User(sessionId);
+            new AlviZoSNMP(sessionId);
+            new mDNS(sessionId);
+            resolver.AddScheme(new PBResolver(sessionId));
+            resolver.AddJStream(new JStreamFile(sessionId));
+            resolver.AddScheme(new AlviZoNetworkResolver(sessionId));
+            resolver.AddJStream(new JStreamNetwork(sessionId));
+
             string line;
             while ((line = Console.In.ReadLine()) != null)
             {

@@ -297,6 +297,14 @@ namespace JsonRpcEvents
         private Dictionary<string, string> m_eventIdTable;
         private Handler m_JsonRpcHandler;
 
+        public JsonRpcEventClient(string a_jsonrpcSessionId, string a_ns)
+            : base(a_jsonrpcSessionId, a_ns)
+        {
+            m_eventour = new Dictionary<string, List<Func<string, json, bool>>>();
+            m_eventIdTable = new Dictionary<string, string>();
+            m_JsonRpcHandler = Handler.GetSessionHandler(a_jsonrpcSessionId);
+        }
+
         [JsonRpcMethod("")]
         public bool Dispatch(string a_event, json a_param) //tcp event
         {   // RemoteEventManager쪽일 경우 listen콜백으로 등록된 콜백호출

@@ -203,6 +203,14 @@ namespace LORSAVAN
     public class JStreamNetwork : JStream
     {
         FWNetworkStream m_network_stream;
+
+        /// <summary>
+        /// The prototype that UrlResolver.AddJStream registers; getJStream makes the instances.
+        /// </summary>
+        public JStreamNetwork(string a_jsonrpcSessionId)
+            : base(a_jsonrpcSessionId, "JStreamNetwork")
+        {
+        }
         
         [MethodImpl(MethodImplOptions.NoInlining)]
         public JStreamNetwork(string a_jsonrpcSessionId, string a_ns, System.IO.Stream a_stream)

@@ -747,6 +747,11 @@ namespace LORSAVAN
             objectCollection.Add(new JsonRpcEvents.JsonRpcEventManager(SessionId, "JsonRpcEventManager"));
             objectCollection.Add(new RenneRa.ManagedToNativeBridge(JBridge, SessionId, "ManagedToNativeBridge"));
             objectCollection.Add(new FWProcess(SessionId, "FWProcess"));
+            objectCollection.Add(new RenneRa.Logger(SessionId));
+            objectCollection.Add(new RenneRa.SystemInfo(SessionId));
+            objectCollection.Add(new RenneRa.User(SessionId));
+            objectCollection.Add(new AlviZoSNMP(SessionId));
+            objectCollection.Add(new mDNS(SessionId));
             MyAboutBoxInit();
 
             JBusType.json sessionIdReq = new JBusType.json(JBusType.json_t.Object);

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
-using LORSAVAN.GUI.Components;
 using LORSAVAN.GUI;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
@@ -16,6 +15,14 @@ namespace LORSAVAN
 {
     public class JStreamFile : JStream
     {
+        /// <summary>
+        /// The prototype that UrlResolver.AddJStream registers; getJStream makes the instances.
+        /// </summary>
+        public JStreamFile(string a_jsonrpcSessionId)
+            : base(a_jsonrpcSessionId, "JStreamFile")
+        {
+        }
+
         public JStreamFile(string a_jsonrpcSessionId, string a_ns, Stream a_stream)
             : base(a_jsonrpcSessionId, a_ns, true, false)
         {
