@@ -18,8 +18,24 @@ namespace Host
         {
             // FWWindow names its session after the clock; the host hands it the native session.
             string sessionId = DateTime.Now.ToString();
-            string nativeSessionId = "host-" + sessionId;
+            CreateBackend(sessionId, "host-" + sessionId);
+            string line;
+            while ((line = Console.In.ReadLine()) != null)
+            {
+                JsonRpcStateAsync state = new JsonRpcStateAsync(result => Console.WriteLine(((JsonRpcStateAsync)result).Result), null);
+                state.JsonRpc = line;
+                JsonRpcProcessor.Process(sessionId, state, null);
+                state.AsyncWaitHandle.WaitOne();
+            }
 
+            return 0;
+        }
+
+        /// <summary>
+        /// What FWWindow creates for a session, in its order.
+        /// </summary>
+        public static void CreateBackend(string sessionId, string nativeSessionId)
+        {
             // FWWindow.initResolver, initJBridge
             UrlResolver resolver = new UrlResolver(sessionId, nativeSessionId, "mgmt");
             JBusBridge bridge = new JBusBridge(nativeSessionId);
@@ -36,21 +52,11 @@ namespace Host
             new User(sessionId);
             new AlviZoSNMP(sessionId);
             new mDNS(sessionId);
+            resolver.AddScheme(new FileResolver());
             resolver.AddScheme(new PBResolver(sessionId));
             resolver.AddJStream(new JStreamFile(sessionId));
             resolver.AddScheme(new AlviZoNetworkResolver(sessionId));
             resolver.AddJStream(new JStreamNetwork(sessionId));
-
-            string line;
-            while ((line = Console.In.ReadLine()) != null)
-            {
-                JsonRpcStateAsync state = new JsonRpcStateAsync(result => Console.WriteLine(((JsonRpcStateAsync)result).Result), null);
-                state.JsonRpc = line;
-                JsonRpcProcessor.Process(sessionId, state, null);
-                state.AsyncWaitHandle.WaitOne();
-            }
-
-            return 0;
         }
     }
 }

@@ -769,6 +769,7 @@ namespace LORSAVAN
                 FWLogger.Logger.Debug("FWWindow::initRpcEssential() - pb5 AddScheme.", "", LORSAVANLoggerConfig.loggerName, "FWWindow", 741);
                 Resolver.AddScheme(new PBResolver(SessionId));
             }
+            Resolver.AddScheme(new FileResolver());
 
             FWLogger.Logger.Debug("FWWindow::initRpcEssential() - JsonRpcRafInterface -->", "", LORSAVANLoggerConfig.loggerName, "FWWindow", 749);
             m_jsonRpcRaf = new JsonRpcRafInterface (this, SessionId, "fw", "fw");

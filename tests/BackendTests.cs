@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using JBusCore;
+using JBusType;
+using LORSAVAN;
+using RenneRa;
+using Xunit;
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// Receives event callbacks, as a page's handler would.
+    /// </summary>
+    public class EventSink : JsonRpcService
+    {
+        public readonly List<string> Seen = new List<string>();
+
+        public readonly AutoResetEvent Called = new AutoResetEvent(false);
+
+        public EventSink(string a_sessionId)
+            : base(a_sessionId, "Sink", true, false)
+        {
+        }
+
+        [JsonRpcMethod]
+        public bool onEvent(string a_param, json a_data)
+        {
+            lock (Seen)
+            {
+                Seen.Add(a_param + "=" + a_data.stringify(false));
+            }
+
+            Called.Set();
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// The back end as the start program creates it, called as the page calls it.
+    /// </summary>
+    public class BackendTests
+    {
+        private static string Start()
+        {
+            string session = Guid.NewGuid().ToString("N");
+            Host.Program.CreateBackend(session, "native-" + session);
+            return session;
+        }
+
+        private static json Call(string a_session, string a_method, string a_params)
+        {
+            JsonRpcStateAsync state = new JsonRpcStateAsync(null, null);
+            state.JsonRpc = "{\"jsonrpc\":\"2.0\",\"method\":\"" + a_method + "\",\"params\":" + a_params + ",\"id\":1}";
+            JsonRpcProcessor.Process(a_session, state, null);
+            Assert.True(state.AsyncWaitHandle.WaitOne(10000));
+            json reply = json.parse(state.Result);
+            return reply.ContainsKey("result") ? reply["result"] : reply["error"];
+        }
+
+        [Fact]
+        public void BridgeKeepsWhatASetCommandHandsItAndRefusesTheRest()
+        {
+            JBusBridge bridge = new JBusBridge("bridge-" + Guid.NewGuid());
+
+            Assert.True(bridge.JCall("SetPrinterDataAsString", "printer", "Tray", "2").asBool());
+            Assert.Equal("2", bridge.JCall("GetPrinterDataAsString", "printer", "Tray").asString());
+            Assert.False(bridge.JCall("appconf_exists", "Tray").asBool());
+            Assert.Contains("GetPrinterDataAsString", Assert.Throws<InvalidOperationException>(() => bridge.JCall("GetPrinterDataAsString", "other", "Tray")).Message);
+            Assert.Contains("brdg::hasApp", Assert.Throws<InvalidOperationException>(() => bridge.JCall("brdg::hasApp", "mgmt")).Message);
+            Assert.Throws<InvalidOperationException>(() => bridge.JCall("SHARK.setLicenseInfo", "key", "value"));
+            Assert.Throws<InvalidOperationException>(() => bridge.JCall("SHARK.isValid"));
+        }
+
+        [Fact]
+        public void StateMachineAndAppConfigKeepValuesThroughTheEngine()
+        {
+            string session = Start();
+
+            Assert.Equal("{\"features\":{},\"options\":{}}", Call(session, "StateMachine::setValue", "[{\"Color\":\"Red\"}]").stringify(false));
+            Assert.Equal("Red", (string)Call(session, "StateMachine::getValue", "[\"Color\"]"));
+            Assert.Equal(-32601, (int)Call(session, "StateMachine::getValue", "[\"Size\"]")["code"]);
+
+            Assert.False((bool)Call(session, "JBusAppConfig::exists", "[\"key\"]"));
+            Assert.True((bool)Call(session, "JBusAppConfig::set", "[\"key\",{\"a\":[1,\"b\"]}]"));
+            Assert.True((bool)Call(session, "JBusAppConfig::exists", "[\"key\"]"));
+            Assert.Equal("{\"a\":[1,\"b\"]}", Call(session, "JBusAppConfig::get", "[\"key\"]").stringify(false));
+            Assert.Equal(json_t.Object, Call(session, "JBusAppConfig::loadAppMode", "[]").getType());
+        }
+
+        [Fact]
+        public void TransitionConvertsFeaturesAndOptionsBothWays()
+        {
+            json value = json.parse("{\"features\":{\"Color\":\"Red\"},\"options\":{\"Color\":{\"Red\":true,\"Blue\":false}}}");
+
+            JsonTransition transition = new JsonTransition(value);
+
+            Assert.Equal("Red", transition.Features["Color"]);
+            Assert.False(transition.Options["Color"]["Blue"]);
+            Assert.Equal(value.stringify(false), transition.ToJson().stringify(false));
+        }
+
+        [Fact]
+        public void EventsReachListenersAndRetainedDataIsReplayed()
+        {
+            string session = Start();
+            EventSink sink = new EventSink(session);
+
+            string id = (string)Call(session, "JsonRpcEventManager::Listen", "[\"ev\",\"Sink::onEvent\",\"p\"]");
+            Assert.True((bool)Call(session, "JsonRpcEventManager::Emit", "[\"ev\",\"hello\"]"));
+            Assert.True(sink.Called.WaitOne(5000));
+            Assert.True((bool)Call(session, "JsonRpcEventManager::StopListen", "[\"" + id + "\"]"));
+
+            Call(session, "JsonRpcEventManager::Emit", "[\"kept\",{\"data\":{\"n\":1},\"timeout\":0}]");
+            Call(session, "JsonRpcEventManager::Emit", "[\"gone\",{\"data\":2,\"timeout\":\"1\"}]");
+            Thread.Sleep(50);
+            Call(session, "JsonRpcEventManager::Listen", "[\"gone\",\"Sink::onEvent\",\"q\"]");
+            Call(session, "JsonRpcEventManager::Listen", "[\"kept\",\"Sink::onEvent\",\"r\"]");
+            Assert.True(sink.Called.WaitOne(5000));
+            Thread.Sleep(200);
+
+            Assert.Equal(new[] { "p=\"hello\"", "r={\"n\":1}" }, sink.Seen);
+        }
+
+        [Fact]
+        public void EventClientDispatchesToItsLocalCallbacks()
+        {
+            string session = Start();
+            JsonRpcEvents.JsonRpcEventClient client = new JsonRpcEvents.JsonRpcEventClient(session, "");
+            ManualResetEvent called = new ManualResetEvent(false);
+            string seen = null;
+
+            Assert.True(client.Listen("ready", (name, data) => { seen = name + ":" + data.stringify(false); called.Set(); return true; }));
+            Call(session, "JsonRpcEventManager::Emit", "[\"ready\",[\"x\"]]");
+
+            Assert.True(called.WaitOne(5000));
+            Assert.Equal("ready:[\"x\"]", seen);
+        }
+
+        [Fact]
+        public void ResolverReadsAndWritesFilesAndReportsWhatItCannotFind()
+        {
+            string session = Start();
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string uri = new Uri(Path.Combine(dir, "a.txt")).AbsoluteUri;
+
+            Assert.Equal("", (string)Call(session, "mgmt::setResource", "[\"" + uri + "\",\"hello\",\"\"]"));
+            Assert.Equal("hello", Call(session, "mgmt::getResource", "[\"" + uri + "\",\"\"]").ToUTF8());
+            Assert.True((bool)Call(session, "mgmt::exists", "[\"" + uri + "\"]"));
+            json batch = Call(session, "mgmt::getResourceBatch", "[[{\"Uri\":\"" + uri + "\",\"Filter\":\"\"},{\"Uri\":\"" + uri + ".none\",\"Filter\":\"\"}]]");
+            Assert.Equal("hello", batch["Resources"][uri].ToUTF8());
+            Assert.Equal(uri + ".none", (string)batch["NotFound"][0]);
+            Assert.Equal(-32000, (int)Call(session, "mgmt::getResource", "[\"no uri\",\"\"]")["code"]);
+            Assert.Equal(-32000, (int)Call(session, "mgmt::getJStream", "[\"nostream://x/y\"]")["code"]);
+        }
+
+        [Fact]
+        public void UserSystemAndLogServicesAnswer()
+        {
+            string session = Start();
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("W5_REGISTRYDATA_PATH", folder);
+            new RenneRa.Logger(session, "LOGFILE", true);
+
+            Assert.Equal(Environment.UserName, (string)Call(session, "USER::getUserName", "[]"));
+            Assert.Equal(Environment.OSVersion.ToString(), (string)Call(session, "SYSTEM::getOSVersion", "[]"));
+            Assert.True((bool)Call(session, "LOGFILE::message", "[\"line one\"]"));
+            Assert.True((bool)Call(session, "LOGFILE::message", "[\"line two\"]"));
+
+            Assert.Equal(new[] { "line one", "line two" }, File.ReadAllLines(Directory.GetFiles(folder)[0]));
+        }
+
+        [Fact]
+        public void HelpersMatchWildcardsAndCompareVersions()
+        {
+            WildcardToRegexBuilder builder = new WildcardToRegexBuilder("res/*.json");
+            string key;
+
+            Assert.True(builder.isMatch("res/a.json"));
+            Assert.False(builder.isMatch("res/a.xml"));
+            Assert.True(builder.buildKey("res/a.json", out key));
+            Assert.True(new LORSAVAN.Version("1.2.3.4") < new LORSAVAN.Version("1.2.4.0"));
+            Assert.Equal("1.2.3.4", new LORSAVAN.Version("1.2.3.4").ToString());
+            Assert.Throws<ArgumentException>(() => new LORSAVAN.Version("1.2"));
+        }
+    }
+}
