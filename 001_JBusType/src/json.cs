@@ -316,7 +316,7 @@ namespace JBusType
             return new json((object)a_value);
         }
 
-        public static explicit operator json(JSON a_value)
+        public static implicit operator json(JSON a_value)
         {
             return new json(a_value);
         }

@@ -53,7 +53,7 @@ namespace LORSAVAN
         /// <param name="a_key">config identification string.</param>
         /// <returns>config value</returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static JBusType.json get(string a_key, string sessionid)
+        public static JBusType.json get(string a_key, string sessionid = "")
         {
             // Every accessor calls init first, so the first use by a session always registers the
             // config object before the bus call.
@@ -83,7 +83,7 @@ namespace LORSAVAN
         /// <param name="a_key">config identification string</param>
         /// <returns>bool value for this whether config item exsits</returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool exists(string a_key, string sessionid)
+        public static bool exists(string a_key, string sessionid = "")
         {
             init(sessionid);
             JBusBridge jbridge = new JBusBridge(sessionid);

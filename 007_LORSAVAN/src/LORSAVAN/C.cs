@@ -32,3 +32,31 @@ namespace LORSAVAN
         public const string kTM_PLUGIN_HOST = "plugins";
     }
 }
+
+namespace LORSAVAN
+{
+    // Names that JBusSocket asks the session for and listens on.
+    public static class TYPE
+    {
+        public static class SAPI
+        {
+            public const string H168_GetLocalIp = "H168_GetLocalIp";
+        }
+    }
+
+    public static class SOCKET
+    {
+        public static class PROTOCOL
+        {
+            public const string TCP = "tcp";
+        }
+    }
+
+    public static class ADDONS
+    {
+        public static class SOCKET
+        {
+            public const string PORT = "8009";
+        }
+    }
+}

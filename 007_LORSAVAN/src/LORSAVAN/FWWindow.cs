@@ -331,7 +331,7 @@ namespace LORSAVAN
                                     case FWLogger.LogLevel.Debug:
                                         FWLogger.Logger.Debug(jsonContent.asJSON(), "", LORSAVANLoggerConfig.loggerName, "FWWindow", 400);
                                         break;
-                                    case FWLogger.LogLevel.TraceLog:
+                                    case FWLogger.LogLevel.Trace:
                                         FWLogger.Logger.TraceLog(jsonContent.asJSON(), "", LORSAVANLoggerConfig.loggerName, "FWWindow", 403);
                                         break;
                                     case FWLogger.LogLevel.Performance:

@@ -19,7 +19,6 @@ using System.Security.Cryptography;
 
 using JBusType;
 using JBusCore;
-using Plugin;
 
 namespace LORSAVAN
 {

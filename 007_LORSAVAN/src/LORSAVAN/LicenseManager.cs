@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace LORSAVAN
 {
     using RenneRa;
-    using static JBusType;
+    using JBusType;
     using JBusCore;
 
     public class LicenseManager : JsonRpcService

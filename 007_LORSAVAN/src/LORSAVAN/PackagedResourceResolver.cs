@@ -4,8 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Windows;
 using LORSAVAN;
-using FW5JBus.Types;
-using FW5Logger;
 using System.Threading.Tasks;
 
 namespace LORSAVAN

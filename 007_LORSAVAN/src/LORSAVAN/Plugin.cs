@@ -45,7 +45,7 @@ namespace LORSAVAN
         }
         catch (Exception exc)
         {
-          FWLogger.Logger.Error((LORSAVANLogger.json)exc.Message, "");
+          FWLogger.Logger.Error((json)exc.Message, "");
         }
       }
       return plugins;
@@ -272,7 +272,7 @@ namespace LORSAVAN
       // pass the checks.
       if (APIVersion < MinimumVersionAPI)
       {
-        FWLogger.Logger.Warning((LORSAVANLogger.json)(Name + ": FW is outdated (" + APIVersion + " / " + MinimumVersionAPI + "). Install it later."), "");
+        FWLogger.Logger.Warning((json)(Name + ": FW is outdated (" + APIVersion + " / " + MinimumVersionAPI + "). Install it later."), "");
         return false;
       }
 
@@ -282,7 +282,7 @@ namespace LORSAVAN
         // given version. Version compares numerically, so "1.10" counts as newer than "1.2".
         if ( false == PluginVersions.ContainsKey(jp.key) || PluginVersions[jp.key] < new Version((string)jp.value) )
         {
-          FWLogger.Logger.Warning((LORSAVANLogger.json)(jp.key + ": supporting plugin is outdated (" + (PluginVersions.ContainsKey(jp.key) ? PluginVersions[jp.key].ToString() : "none") + " / " + (string)jp.value + "). Install it later."), "");
+          FWLogger.Logger.Warning((json)(jp.key + ": supporting plugin is outdated (" + (PluginVersions.ContainsKey(jp.key) ? PluginVersions[jp.key].ToString() : "none") + " / " + (string)jp.value + "). Install it later."), "");
           return false;
         }
       }
@@ -326,7 +326,7 @@ namespace LORSAVAN
           // the copied archive.
           Location = location;
 
-          FWLogger.Logger.Info((LORSAVANLogger.json)(Name + " is installed to " + location), "");
+          FWLogger.Logger.Info((json)(Name + " is installed to " + location), "");
 
           if (a_loadArchive)
           {
@@ -348,7 +348,7 @@ namespace LORSAVAN
       }
       catch (Exception exc)
       {
-        FWLogger.Logger.Error((LORSAVANLogger.json)exc.Message, "");
+        FWLogger.Logger.Error((json)exc.Message, "");
         return false;
       }
 
@@ -361,7 +361,7 @@ namespace LORSAVAN
       // Example: a_location "JBusData/", Types "widgets", Id "X" gives "JBusData/widgets/X/".
       string path = a_location + Types + "/" + Id + "/";
 
-      FWLogger.Logger.Info((LORSAVANLogger.json)("Uninstalling: " + path), "");
+      FWLogger.Logger.Info((json)("Uninstalling: " + path), "");
 
       if ( Id.Equals("Default") )
       {
@@ -380,6 +380,14 @@ namespace LORSAVAN
       }
 
       return true;
+    }
+
+    /// <summary>
+    /// The plugin's global resource map: wildcard to the files it names.
+    /// </summary>
+    public json GlobalResourceFiles
+    {
+      get { return getGlobalResource(); }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -114,6 +114,35 @@ namespace LORSAVAN
             return dir;
         }
 
+        public Task<FWStorageFolder> TmpDir()
+        {
+            return FWStorageFolder.CreateFolderFromPathAsync(TmpDirPath());
+        }
+
+        public Task<FWStorageFolder> CacheDir()
+        {
+            return FWStorageFolder.CreateFolderFromPathAsync(CacheDirPath());
+        }
+
+        public Task<FWStorageFolder> PluginDir()
+        {
+            return FWStorageFolder.CreateFolderFromPathAsync(PluginDirPath());
+        }
+
+        public Task<FWStorageFolder> PluginDataDir()
+        {
+            return FWStorageFolder.CreateFolderFromPathAsync(PluginDataDirPath());
+        }
+
+        /// <summary>
+        /// Blocks until the plugins are initialized.
+        /// </summary>
+        public void waitForLoad()
+        {
+            m_fw5_Initialized.Wait();
+            m_fw5_Initialized.Release();
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         [JsonRpcMethod(JsonRpcMethod.ALLOW, JsonRpcMethod.ALLOW)]
         public string CacheDirPath()

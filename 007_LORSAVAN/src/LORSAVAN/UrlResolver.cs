@@ -66,6 +66,14 @@ namespace LORSAVAN
             m_jstreams = new Dictionary<string, JStream>();
         }
 
+        /// <summary>
+        /// The UI locale, as the session's "JsonRpcService" (FWJsonRpcService) reports it.
+        /// </summary>
+        public string Locale
+        {
+            get { return (string)m_jsonRpcHandler.JCall("JsonRpcService::getLocale", false); }
+        }
+
         public bool HasScheme(string a_scheme)
         {
             // Keys are looked up lowercased, so this only matches schemes that were registered in
@@ -126,7 +134,7 @@ namespace LORSAVAN
             m_jstreams.Remove(a_jstream);
         }
 
-        private async Task<Stream> Resolve(Uri a_uri, ResolveOptions a_opt)
+        internal async Task<Stream> Resolve(Uri a_uri, ResolveOptions a_opt)
         {
             if (m_schemes.ContainsKey(a_uri.Scheme))
             {

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Windows.Globalization;
 using Windows.System.UserProfile;
-using Windows.UI.ViewManagement;
 
 namespace RenneRa
 {
