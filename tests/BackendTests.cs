@@ -157,6 +157,51 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void HttpAndJbusSchemesReachTheirTargets()
+        {
+            string session = Start();
+            new CounterService(session, "COUNTER", false, 0);
+            int port;
+            using (System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp))
+            {
+                socket.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+                port = ((System.Net.IPEndPoint)socket.LocalEndPoint).Port;
+            }
+
+            System.Net.HttpListener server = new System.Net.HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                System.Net.HttpListenerContext context = server.GetContext();
+                byte[] body = System.Text.Encoding.UTF8.GetBytes("page " + context.Request.Url.AbsolutePath);
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            try
+            {
+                Assert.Equal("page /a.htm", Call(session, "mgmt::getResource", "[\"http://127.0.0.1:" + port + "/a.htm\",\"\"]").ToUTF8());
+            }
+            finally
+            {
+                server.Stop();
+            }
+
+            Assert.Equal(1, (int)Call(session, "mgmt::getResource", "[\"jbus://counter/next\",\"\"]"));
+            Assert.Equal(-32000, (int)Call(session, "mgmt::getResource", "[\"jbus://nothing/next\",\"\"]")["code"]);
+        }
+
+        [Fact]
+        public void LicenceQuestionsAreRefused()
+        {
+            string session = Start();
+
+            Assert.False((bool)Call(session, "LICENSEMANAGER::IsValid", "[\"file:///licence\"]"));
+            Assert.Equal("InvalidHandle", (string)Call(session, "LICENSEMANAGER::CreateNewTrial", "[\"file:///licence\"]"));
+            Assert.Equal(-32601, (int)Call(session, "LICENSEMANAGER::GetLicenseHandle", "[\"n\",\"p\",\"file:///licence\",\"file:///alias\",\"pw\"]")["code"]);
+        }
+
+        [Fact]
         public void UserSystemAndLogServicesAnswer()
         {
             string session = Start();

@@ -82,6 +82,7 @@ namespace Backend.Tests
             Assert.Contains("\"result\":\"ab\"", Call("rpc-call", "{\"method\":\"Sample::v1::echo\",\"params\":{\"a_text\":\"ab\"},\"id\":1}"));
             Assert.Contains("\"result\":\"ab\"", Call("rpc-call", "{\"method\":\"Dot.echo\",\"params\":[\"ab\"],\"id\":1}"));
             Assert.Contains("\"result\":\"ab\"", Call("rpc-call", "{\"method\":\"echo\",\"params\":[\"ab\"],\"id\":1}"));
+            Assert.Contains("\"result\":\"ab\"", Call("rpc-call", "{\"method\":\"any.SampleService.echo\",\"params\":[\"ab\"],\"id\":1}"));
         }
 
         [Fact]
@@ -94,6 +95,7 @@ namespace Backend.Tests
             Assert.Contains("\"code\":-32600", Call("rpc-errors", "{\"params\":[],\"id\":2}"));
             Assert.Contains("\"code\":-32601", Call("rpc-errors", "{\"method\":\"Sample::unexported\",\"id\":3}"));
             Assert.Contains("\"code\":-32601", Call("rpc-errors", "{\"method\":\"Other::echo\",\"params\":[\"a\"],\"id\":3}"));
+            Assert.Contains("\"code\":-32601", Call("rpc-errors", "{\"method\":\"Other.echo\",\"params\":[\"a\"],\"id\":3}"));
             Assert.Contains("\"code\":-32602", Call("rpc-errors", "{\"method\":\"Sample::echo\",\"params\":[5],\"id\":4}"));
             Assert.Contains("\"code\":-32602", Call("rpc-errors", "{\"method\":\"Sample::echo\",\"params\":[\"a\",1,2],\"id\":4}"));
             Assert.Contains("\"code\":-32602", Call("rpc-errors", "{\"method\":\"Sample::echo\",\"params\":{},\"id\":4}"));

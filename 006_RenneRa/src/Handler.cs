@@ -13,8 +13,8 @@ namespace RenneRa
     /// The JSON-RPC session: one per session id ("" is the default session). It holds the methods
     /// that the session's services registered and calls them by name. A name is routed as
     /// "ns::method", split at the last "::" (a namespace may hold "::" itself); a dotted
-    /// "ns.method" the same way at the last "."; a bare or dotted name whose namespace is not
-    /// registered goes to the first namespace that has a method of that name.
+    /// "ns.method" the same way at the last "." ("ns.Class.method" reaches a service of that
+    /// class); a bare name goes to the first namespace that has a method of that name.
     /// </summary>
     public sealed class Handler
     {
@@ -185,20 +185,25 @@ namespace RenneRa
             }
 
             string name = a_method.Substring(sep + sepLength);
+            string prefix = sep < 0 ? null : a_method.Substring(0, sep);
             List<Method> overloads = null;
             lock (m_namespaces)
             {
                 Dictionary<string, List<Method>> methods;
-                if (sep >= 0 && m_namespaces.TryGetValue(a_method.Substring(0, sep), out methods))
+                if (prefix != null && m_namespaces.TryGetValue(prefix, out methods))
                 {
                     methods.TryGetValue(name, out overloads);
                 }
-                else if (sep < 0 || sepLength == 1)
+                else if (prefix == null || sepLength == 1)
                 {
+                    // "ns.Class.method": the class name stands for the unregistered namespace.
+                    string className = prefix == null ? null : prefix.Substring(prefix.LastIndexOf('.') + 1);
                     foreach (Dictionary<string, List<Method>> other in m_namespaces.Values)
                     {
-                        if (other.TryGetValue(name, out overloads))
+                        List<Method> found;
+                        if (other.TryGetValue(name, out found) && (className == null || found[0].Service.GetType().Name == className))
                         {
+                            overloads = found;
                             break;
                         }
                     }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using JBusCore;
 using JsonRpcEvents;
 using LORSAVAN;
@@ -52,8 +53,29 @@ namespace Host
             new User(sessionId);
             new AlviZoSNMP(sessionId);
             new mDNS(sessionId);
-            resolver.AddScheme(new FileResolver());
             resolver.AddScheme(new PBResolver(sessionId));
+            resolver.AddScheme(new FileResolver());
+            resolver.AddScheme(new HTTPResolver());
+            resolver.AddScheme(new InfoResolver(sessionId));
+            resolver.AddScheme(new JBUSResolver(sessionId));
+            resolver.AddScheme(new RegistryResolver());
+            resolver.AddScheme(new TIPSResolver(sessionId));
+            resolver.AddScheme(new AlviZoSNMPResolver(sessionId));
+            new LicenseManager(sessionId);
+            try
+            {
+                PluginCache pluginCache = new PluginCache(FWStorageFolder.CreateFolderFromPathAsync(Path.Combine(Path.GetTempPath(), "Backend")).Result, sessionId);
+                string installDir = AppDomain.CurrentDomain.BaseDirectory;
+                resolver.AddScheme(new DataResolver(pluginCache, resolver, installDir));
+                resolver.AddScheme(new PathResolver(pluginCache, resolver, installDir));
+                resolver.AddScheme(new PackagedResourceResolver(pluginCache, resolver, sessionId));
+            }
+            catch (NotSupportedException e)
+            {
+                // The plugin cache names its keys and paths through the hidden strings.
+                Console.Error.WriteLine("Plugin cache not started: " + e.Message);
+            }
+
             resolver.AddJStream(new JStreamFile(sessionId));
             resolver.AddScheme(new AlviZoNetworkResolver(sessionId));
             resolver.AddJStream(new JStreamNetwork(sessionId));

@@ -770,6 +770,19 @@ namespace LORSAVAN
                 Resolver.AddScheme(new PBResolver(SessionId));
             }
             Resolver.AddScheme(new FileResolver());
+            Resolver.AddScheme(new HTTPResolver());
+            Resolver.AddScheme(new InfoResolver(SessionId));
+            Resolver.AddScheme(new JBUSResolver(SessionId));
+            Resolver.AddScheme(new RegistryResolver());
+            Resolver.AddScheme(new TIPSResolver(SessionId));
+            Resolver.AddScheme(new AlviZoSNMPResolver(SessionId));
+            objectCollection.Add(new LicenseManager(SessionId));
+            PluginCache pluginCache = new PluginCache(AppDataFolder, SessionId);
+            objectCollection.Add(pluginCache);
+            string installDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            Resolver.AddScheme(new DataResolver(pluginCache, Resolver, installDir));
+            Resolver.AddScheme(new PathResolver(pluginCache, Resolver, installDir));
+            Resolver.AddScheme(new PackagedResourceResolver(pluginCache, Resolver, SessionId));
 
             FWLogger.Logger.Debug("FWWindow::initRpcEssential() - JsonRpcRafInterface -->", "", LORSAVANLoggerConfig.loggerName, "FWWindow", 749);
             m_jsonRpcRaf = new JsonRpcRafInterface (this, SessionId, "fw", "fw");
