@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using LORSAVAN;
 using JBusType;
+using JsonValue = JBusType.json;
 
 namespace MELLATEC
 {

@@ -5,7 +5,6 @@ using System.Text;
 using RenneRa;
 using JBusType;
 using LORSAVAN;
-using FW5JsonRpc;
 using System.Threading.Tasks;
 using Microsoft.Samples.Printing.PrinterExtension;
 using Microsoft.Samples.Printing.PrinterExtension.Bundle;

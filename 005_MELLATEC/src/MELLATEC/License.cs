@@ -8,6 +8,7 @@ using JBusCore;
 using JBusType;
 using System.Windows;
 using System.Runtime.CompilerServices;
+using JsonValue = JBusType.json;
 
 namespace MELLATEC
 {
@@ -25,7 +26,7 @@ public class License : JsonRpcService
   /// Maps each license handle returned by init to the name given for it. closeFrame uses this to
   /// key the message it sends.
   /// </summary>
-  private JsonValue m_alive = new JsonValue(json_t.arr);
+  private JsonValue m_alive = new JsonValue(json_t.Array);
   private JBusBridge m_jbBridge;
   private string m_nativeSessionID;
 
@@ -56,7 +57,7 @@ public class License : JsonRpcService
       // ParseExact with a null provider uses the current culture. A reply that does not match the
       // format throws, and the catch below absorbs it.
       DateTime exp = DateTime.ParseExact ( m_jbBridge.JCall ( StringTable.StringTable.Get ( 1958 ), new List<JSON> ( ) { new JSON ( (object)e ) } ).asString ( ), StringTable.StringTable.Get ( 2010 ), null );
-      JsonValue trialLicense = new JsonValue ( json_t.obj );
+      JsonValue trialLicense = new JsonValue ( json_t.Object );
       trialLicense [ StringTable.StringTable.Get ( 2034 ) ] = (JsonValue)exp.ToString ( StringTable.StringTable.Get ( 2064 ) );
       trialLicense [ StringTable.StringTable.Get ( 2088 ) ] = (JsonValue)m_jbBridge.JCall ( StringTable.StringTable.Get ( 2106 ), new List<JSON> ( ) { new JSON ( (object)e ) } );
       trialLicense [ StringTable.StringTable.Get ( 2146 ) ] = (JsonValue)m_jbBridge.JCall ( StringTable.StringTable.Get ( 2178 ), new List<JSON> ( ) { new JSON ( (object)e ) } );

@@ -23,6 +23,8 @@ using System.Printing;
 
 
 using PrintTicket = PrintTicketHelper.PrintTicket;
+using JsonValue = JBusType.json;
+using Logger = FWLogger.Logger;
 
 namespace MELLATEC
 {
@@ -40,7 +42,7 @@ namespace MELLATEC
 
         private string _nativeSessionId = null;
 
-        private JsonValue _list_IsAvailable_DevicePropertyそのもの_printers = new JsonValue(json_t.array);
+        private JsonValue _list_IsAvailable_DevicePropertyそのもの_printers = new JsonValue(json_t.Array);
 
         public class ComparibleIPAddress : IPAddress
         {
@@ -160,7 +162,7 @@ namespace MELLATEC
 
             // The cached list is rebuilt from scratch on every call. AddCustomPaperSize and the
             // delete methods rely on this to see the spooler's current forms.
-            _customPaperSizes = new JsonValue(json_t.array);
+            _customPaperSizes = new JsonValue(json_t.Array);
 
 
             bool needsToSetPrintCapabilitiesDocument = true;
@@ -273,13 +275,13 @@ namespace MELLATEC
 
                 string downloaded = LORSAVANNick.@false;
 
-                JsonValue detail = new JsonValue(json_t.@object);
+                JsonValue detail = new JsonValue(json_t.Object);
 
                 // Per-size unit and downloaded settings are kept in the user configuration, keyed
                 // by display name. Missing or non-object data falls back to the defaults set
                 // above.
                 JsonValue allDetails = jsrpch.JCall(LORSAVANNick.Appp_ConfO, new object[] { LORSAVANNick.user_customPaperSizes, LORSAVANNick.array });
-                if (allDetails.getType() == json_t.@object && allDetails.ContainsKey(_paperSizeName))
+                if (allDetails.getType() == json_t.Object && allDetails.ContainsKey(_paperSizeName))
                 {
                     detail = allDetails[_paperSizeName];
                 }
@@ -299,7 +301,7 @@ namespace MELLATEC
 
                 if (_paperSizeName != "" && width != 0 && height != 0)
                 {
-                    JsonValue item = new JsonValue(json_t.@object);
+                    JsonValue item = new JsonValue(json_t.Object);
                     item[XmlNick.PropertyName] = (JsonValue)_paperSizeName;
                     item[LORSAVANNick.uid] = (JsonValue)paperID;
                     item[LORSAVANNick.width] = (JsonValue)width.ToString();
@@ -362,16 +364,16 @@ namespace MELLATEC
             {
                 Handler jsrpch = Handler.GetSessionHandler(_jsonrpcSessionId);
 
-                JsonValue detail = new JsonValue(json_t.@object);
+                JsonValue detail = new JsonValue(json_t.Object);
                 detail[LORSAVANNick.unit] = (JsonValue)a_units;
                 detail[LORSAVANNick.downloaded] = (JsonValue)(a_downloaded ? LORSAVANNick.@true : LORSAVANNick.@false);
 
                 // The unit and downloaded flag are saved only after the form is confirmed. An
                 // existing config that is not an object is replaced by a new object.
                 JsonValue allDetails = jsrpch.JCall(LORSAVANNick.Appp_ConfO, new object[] { LORSAVANNick.user_customPaperSizes, LORSAVANNick.array });
-                if (allDetails.getType() != json_t.@object)
+                if (allDetails.getType() != json_t.Object)
                 {
-                    allDetails = new JsonValue(json_t.@object);
+                    allDetails = new JsonValue(json_t.Object);
                 }
                 allDetails[a_name] = detail;
 
@@ -421,7 +423,7 @@ namespace MELLATEC
 						// User-level capabilities are preferred. System capabilities are used when
 						// the user query returns null.
 						JsonValue tmpXML = (JsonValue)_bridge.JCall("getUserPrintCapabilitiesAsXml", _printerName);
-						if (tmpXML.getType() == json_t.null_)
+						if (tmpXML.getType() == json_t.Null)
 						{
 							tmpXML = (JsonValue)_bridge.JCall("getSystemPrintCapabilitiesAsXml", _printerName);
 						}
@@ -1223,7 +1225,7 @@ namespace MELLATEC
                 return _list_IsAvailable_DevicePropertyそのもの_printers;
             }
 
-            _list_IsAvailable_DevicePropertyそのもの_printers = new JsonValue(json_t.array);
+            _list_IsAvailable_DevicePropertyそのもの_printers = new JsonValue(json_t.Array);
 
             string containerIdField = "System.Devices.ContainerId";
             string driverPackageProviderField = "System.Devices.DriverPackageProvider";

@@ -4,7 +4,6 @@ using System.Linq;
 using RenneRa;
 using JBusType;
 using LORSAVAN;
-using FW5JsonRpc;
 using System.Text;
 using System.Management;
 using Microsoft.Samples.Printing.PrinterExtension;
@@ -20,6 +19,13 @@ namespace MELLATEC
     /// </summary>
     public class PropertyLoader
     {
+        // Bridge commands of the property sources, and the prefix of the driver's own keys.
+        protected const string PROPERTIES_API = "PROPERTIES_API";
+        protected const string PRINTERSPOOLER = "PRINTERSPOOLER";
+        protected const string PRINTERQPBSPSPOOLER = "PRINTERQPBSPSPOOLER";
+        protected const string GETFROMREGISTRY = "GETFROMREGISTRY";
+        protected const string ROOT = "/";
+
         public json m_cache;
         
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -20,6 +20,7 @@ namespace MELLATEC
     using PrinterPropertyStores;
     using SettingStores;
     using UrlJsonHelpers;
+    using JsonValue = JBusType.json;
 
     public partial class QueuePropertyBagResolver : UrlResolverHost
     {
@@ -67,7 +68,7 @@ public QueuePropertyBagResolver(
         {
             
             
-mPropertyCache = new JsonValue(json_t.objectK);
+mPropertyCache = new JsonValue(json_t.Object);
             mQPBExtras = new QueuePropertyBagResolver.QPBExtras(a_sessionId, this);
 
             mNativeSessionID = a_nativeSessionID;
@@ -258,12 +259,12 @@ public override async Task<JsonValue> ResolveSet(Uri a_uri, JsonValue a_data, Js
                         }
                         else
                         {
-                            dataForPBag.Add(path.First(), new JsonValue(json_t.objectK));
+                            dataForPBag.Add(path.First(), new JsonValue(json_t.Object));
                         }
                     }
                     catch (Exception)
                     {
-                        dataForPBag = new JsonValue(json_t.objectK);
+                        dataForPBag = new JsonValue(json_t.Object);
                     }
                     dataForPBag = UrlJsonHelper.SetNestedValue(dataForPBag, path, a_data);
                     mPropertyBag.SetValue(path.First(), (string)dataForPBag[path.First()]);

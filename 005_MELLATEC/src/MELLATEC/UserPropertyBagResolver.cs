@@ -12,10 +12,6 @@ namespace MELLATEC
     using JBusType;
     using JBusCore;
 
-    using JsonRpc.Standard.Contracts;
-    using JsonRpc.Standard.Server;
-    using JsonRpc.Streams;
-    using JsonRpc.Standard.Client;
 
     using Microsoft.Samples.Printing.PrinterExtension;
     using System.Printing;
@@ -27,6 +23,7 @@ namespace MELLATEC
     using JBusDriverStores;
     using NullStores;
     using UrlJsonHelpers;
+    using JsonValue = JBusType.json;
     public class UserPropertyBagResolver : UrlResolverHost
     {
         // [JBattery]+ : Resolver for userset property
@@ -47,8 +44,8 @@ namespace MELLATEC
         #endregion
         public UserPropertyBagResolver(UrlResolver a_resolver, string a_printerName, PrinterExtensionEventArgs a_printerContext, string notused, string a_nativeSessionID)
         {
-            cache = new JsonValue(json_t.CLASS_OBJECT);
-            currentContext = new JsonValue(json_t.CLASS_NULL);
+            cache = new JsonValue(json_t.Object);
+            currentContext = new JsonValue(json_t.Null);
             uniqueFSSessionID = a_nativeSessionID;
 
 
@@ -185,7 +182,7 @@ namespace MELLATEC
                 cache = UrlJsonHelper.SetNestedValue(cache, path, a_data);
                 lock (this.jobPB)
                 {
-                    JsonValue jDataOrig = new JsonValue(json_t.CLASS_OBJECT);
+                    JsonValue jDataOrig = new JsonValue(json_t.Object);
                     string origPropValue;
                     // A failed read of the stored value falls back to an empty object, so the set
                     // still goes ahead.
@@ -198,12 +195,12 @@ namespace MELLATEC
                         }
                         else
                         {
-                            jDataOrig.Add(path.First(), new JsonValue(json_t.CLASS_OBJECT));
+                            jDataOrig.Add(path.First(), new JsonValue(json_t.Object));
                         }
                     }
                     catch (Exception)
                     {
-                        jDataOrig = new JsonValue(json_t.CLASS_OBJECT);
+                        jDataOrig = new JsonValue(json_t.Object);
                     }
                     jDataOrig = UrlJsonHelper.SetNestedValue(jDataOrig, path, a_data);
                     JsonValue origPath = jDataOrig[path.First()];
@@ -269,7 +266,7 @@ namespace MELLATEC
                 result = value;
             }
             // Only objects carrying a "Develop" key go through the bus before being returned.
-            if (result.getType() == json_t.CLASS_OBJECT && result.ContainsKey("Develop"))
+            if (result.getType() == json_t.Object && result.ContainsKey("Develop"))
             {
                 var jBusBridge = new JBusBridge(this.uniqueFSSessionID);
                 result = (JsonValue)jBusBridge.JCall(Constants.Value.Update, result.asJSON(), "GJ");

@@ -97,7 +97,7 @@ namespace MELLATEC
 
                     // The configured user agent is appended to the stored HTTP data, or to a new
                     // empty value when none is stored.
-                    JBusType.JsonValue httpdata;
+                    JBusType.json httpdata;
                     if (LORSAVAN.AppConfig.exists("_httpdata", nativeSessionID))
                     {
                         httpdata = LORSAVAN.AppConfig.get("_httpdata", nativeSessionID);
@@ -105,16 +105,16 @@ namespace MELLATEC
                     }
                     else
                     {
-                        httpdata = new JBusType.JsonValue(default(JBusType.json_t));
+                        httpdata = new JBusType.json(default(JBusType.json_t));
                         httpdata.push(new object[] { LORSAVAN.AppConfig.get("user-agent", nativeSessionID) });
                     }
 
-                    JBusType.JsonValue request = new JBusType.JsonValue(JBusType.json_t.@object);
-                    request["url"] = (JBusType.JsonValue)server;
+                    JBusType.json request = new JBusType.json(JBusType.json_t.Object);
+                    request["url"] = (JBusType.json)server;
                     // Timeout is 3000, presumably milliseconds, so a slow server delays tipsReady
                     // only briefly.
-                    request["timeout"] = (JBusType.JsonValue)3000;
-                    var read_result = (JBusType.JsonValue)_spooler.JCall("downloadfile", new object[] { request.asJSON(), httpdata.asJSON() });
+                    request["timeout"] = (JBusType.json)3000;
+                    var read_result = (JBusType.json)_spooler.JCall("downloadfile", new object[] { request.asJSON(), httpdata.asJSON() });
                     if ((bool)read_result["ret"])
                     {
                         if (read_result.ContainsKey("data"))
@@ -134,7 +134,7 @@ namespace MELLATEC
                         {
                             if (read_result["data"].ContainsKey("USER_APUSER"))
                             {
-                                LORSAVAN.AppConfig.set("_CloudVersion", (JBusType.JsonValue)"http://127.0.0.1:9288/fW6~tips", nativeSessionID);
+                                LORSAVAN.AppConfig.set("_CloudVersion", (JBusType.json)"http://127.0.0.1:9288/fW6~tips", nativeSessionID);
                             }
                         }
                     }
@@ -152,9 +152,9 @@ namespace MELLATEC
                             {
                                 _spooler.JCall("setTipsState", "overdue");
                             } 
-                            JBusType.JsonValue Res = new JBusType.JsonValue(JBusType.json_t.@object);
-                            Res["loadUpdate"] = (JBusType.JsonValue)0;
-                            Res["data"] = (JBusType.JsonValue)false; 
+                            JBusType.json Res = new JBusType.json(JBusType.json_t.Object);
+                            Res["loadUpdate"] = (JBusType.json)0;
+                            Res["data"] = (JBusType.json)false; 
                             _spooler.JCall("logger", new List<JBusType.JSON> { new JBusType.JSON((object)"loadUpdate"), Res.asJSON() }); 
                         }
                     }
@@ -198,12 +198,12 @@ namespace MELLATEC
             }
 
             //upgradeqpb 
-            JBusType.JsonValue outdata = (JBusType.JsonValue)_spooler.JCall("getCheckFilePath", printer, "fW_proc.json");
+            JBusType.json outdata = (JBusType.json)_spooler.JCall("getCheckFilePath", printer, "fW_proc.json");
             if ((string)outdata == "")
             {
                 return false;
             }
-            JBusType.JsonValue fw_proc = JBusType.JsonValue.parse((string)outdata);
+            JBusType.json fw_proc = JBusType.json.parse((string)outdata);
 
             string server_fw_version = (string)theJSON.JCall("server2Str", "canMenuFwVersionSv", "");//from server
             // No upgrade happens without a server version or a recorded version, or when the
@@ -219,28 +219,28 @@ namespace MELLATEC
              
             // The stored settings come from the same bridge call as fw_proc, so both start from
             // the same file content. The merge result is then written to fw_poargs.json.
-            JBusType.JsonValue upg_poarg = (JBusType.JsonValue)_spooler.JCall("getCheckFilePath", printer, "fW_proc.json");
+            JBusType.json upg_poarg = (JBusType.json)_spooler.JCall("getCheckFilePath", printer, "fW_proc.json");
             if ((string)upg_poarg == "")
             {
                 return false;
             }
-            JBusType.JsonValue fw_poarg = JBusType.JsonValue.parse((string)upg_poarg);
+            JBusType.json fw_poarg = JBusType.json.parse((string)upg_poarg);
 
             if (fw_proc.ContainsKey("upg_pro"))
             {
-                JBusType.JsonValue up = JBusType.JsonValue.parse((string)fw_proc["upg_pro"]);
+                JBusType.json up = JBusType.json.parse((string)fw_proc["upg_pro"]);
 
                 string upname = "";
                 string uporigname = "";
                 if (fw_poarg.ContainsKey("upg"))
                 {
-                    JBusType.JsonValue upg = fw_poarg["upg"];
+                    JBusType.json upg = fw_poarg["upg"];
                     uporigname = upg.ToUTF8();
                 }
                    
                 if (fw_proc.ContainsKey("upg"))
                 {
-                    JBusType.JsonValue fwp = fw_proc["upg"];
+                    JBusType.json fwp = fw_proc["upg"];
                     upname = fwp.ToUTF8();
                 }
 
@@ -251,8 +251,8 @@ namespace MELLATEC
                 if (fw_proc.ContainsKey(upnamefw01) && uporigname != upname)
                 {
                     //new fw_01_add
-                    JBusType.JsonValue add_fw01 = JBusType.JsonValue.parse((string)fw_proc[upnamefw01]);
-                    foreach (JBusType.JsonValue v in add_fw01)
+                    JBusType.json add_fw01 = JBusType.json.parse((string)fw_proc[upnamefw01]);
+                    foreach (JBusType.json v in add_fw01)
                     {
                        up.push(new object[] { v });
                     }
@@ -262,18 +262,18 @@ namespace MELLATEC
                 // string. If both the new and stored values parse to objects, stored sub-values
                 // are kept unless the sub-key itself appears in the upgrade list. Anything else
                 // takes the new value whole.
-                foreach (JBusType.JsonValue item in up)
+                foreach (JBusType.json item in up)
                 {
                     string upkey = item.ToUTF8();
                     if (fw_proc.ContainsKey(upkey))
                     {
                         try
                         {
-                            JBusType.JsonValue upnew = JBusType.JsonValue.parse((string)fw_proc[upkey]);
-                            JBusType.JsonValue uporig = JBusType.JsonValue.parse((string)fw_poarg[upkey]);
-                            if (upnew.getType() == JBusType.json_t.@object && uporig.getType() == JBusType.json_t.@object)
+                            JBusType.json upnew = JBusType.json.parse((string)fw_proc[upkey]);
+                            JBusType.json uporig = JBusType.json.parse((string)fw_poarg[upkey]);
+                            if (upnew.getType() == JBusType.json_t.Object && uporig.getType() == JBusType.json_t.Object)
                             {
-                                JBusType.JsonValue jneworig = new JBusType.JsonValue(JBusType.json_t.@object);
+                                JBusType.json jneworig = new JBusType.json(JBusType.json_t.Object);
                                 foreach (JBusType.jsonPair item3 in upnew)
                                 {
                                     string str = item3.key;
@@ -289,7 +289,7 @@ namespace MELLATEC
                                         jneworig[str] = item3.value;
                                     }
                                 }
-                                fw_poarg[upkey] = (JBusType.JsonValue)jneworig.stringify(false);
+                                fw_poarg[upkey] = (JBusType.json)jneworig.stringify(false);
                             }
                             else
                             {
@@ -439,9 +439,9 @@ namespace MELLATEC
         }
  
         [RenneRa.JsonRpcMethod("", "")]
-        public JBusType.JsonValue GetPrinters()
+        public JBusType.json GetPrinters()
         {
-            JBusType.JsonValue js = default(JBusType.JsonValue);  
+            JBusType.json js = default(JBusType.json);  
             return js;
         }
 
@@ -560,18 +560,18 @@ namespace MELLATEC
 
             RenneRa.Handler theJSON = RenneRa.Handler.GetSessionHandler(m_sessionid);
             String key = (String)m_JSON.JCall("key", new object[] { });
-            JBusType.JsonValue orderdata = (JBusType.JsonValue)jbus.JCall("getorderdataSafe", key);
+            JBusType.json orderdata = (JBusType.json)jbus.JCall("getorderdataSafe", key);
             // A string result from the safe order-data call is treated as unusable, and the plain
             // call is used instead.
-            if (orderdata.getType() == JBusType.json_t.@string)
+            if (orderdata.getType() == JBusType.json_t.String)
             {
-                orderdata = (JBusType.JsonValue)jbus.JCall("getorderdata", key);
+                orderdata = (JBusType.json)jbus.JCall("getorderdata", key);
             }
             // The previous RPC instance under this fixed ID is removed before a new
             // PrintTicketRpcService registers under the same ID.
             theJSON.RemoveInstance("d055af17-c08c-493b-bc52-6f1e00dd074d");
-            JBusType.JsonValue paramdata = (JBusType.JsonValue)jbus.JCall("gettmdata", key, orderdata.asJSON());
-            JBusType.JsonValue dgdata = (JBusType.JsonValue)jbus.JCall("dgetdata", key);
+            JBusType.json paramdata = (JBusType.json)jbus.JCall("gettmdata", key, orderdata.asJSON());
+            JBusType.json dgdata = (JBusType.json)jbus.JCall("dgetdata", key);
             // Both payloads must be well-formed XML. XElement.Parse throws otherwise, and the
             // exception propagates out of this RPC method.
             PrintTicketHelper.PrintTicket pt = new PrintTicketHelper.PrintTicket(XElement.Parse(dgdata.ToUTF8()), XElement.Parse(paramdata.ToUTF8()), m_sessionid, m_nativeSessionId);

@@ -31,9 +31,9 @@ namespace PrintTicketHelper
 		/// ljs_extra_ is the merged settings map, r_js_extra_ lists the keys that Commit moves into
 		/// the settings parameter, and m_js_extra_ collects those keys.
 		/// </summary>
-		internal JBusType.JsonValue ljs_extra_ = new JBusType.JsonValue(JBusType.json_t.temp_obj_);
-		internal JBusType.JsonValue r_js_extra_ = new JBusType.JsonValue(JBusType.json_t.jarr_);
-		internal JBusType.JsonValue m_js_extra_ = new JBusType.JsonValue(JBusType.json_t.temp_obj_);
+		internal JBusType.json ljs_extra_ = new JBusType.json(JBusType.json_t.Object);
+		internal JBusType.json r_js_extra_ = new JBusType.json(JBusType.json_t.Array);
+		internal JBusType.json m_js_extra_ = new JBusType.json(JBusType.json_t.Object);
 
 		
 		internal object m_cap_mutex_ = new object();
@@ -160,10 +160,10 @@ namespace PrintTicketHelper
 		/// extra parameter for any key found in both.
 		/// </summary>
 		private void loadExtra() {
-			this.ljs_extra_ = new JBusType.JsonValue(JBusType.json_t.temp_obj_);
-			this.m_js_extra_ = new JBusType.JsonValue(JBusType.json_t.temp_obj_);
+			this.ljs_extra_ = new JBusType.json(JBusType.json_t.Object);
+			this.m_js_extra_ = new JBusType.json(JBusType.json_t.Object);
 
-			JBusType.JsonValue js = "";
+			JBusType.json js = "";
 			// If the settings parameter is missing, added_ becomes false. The device checks below
 			// and the settings write in Commit are then skipped.
 			try {
@@ -172,7 +172,7 @@ namespace PrintTicketHelper
 				added_ = false;
 			}
 
-			JBusType.JsonValue extra = "";
+			JBusType.json extra = "";
 			// get extra settings first
 			try {
 				// If the extra parameter is missing, the method returns with both maps left empty.
@@ -185,7 +185,7 @@ namespace PrintTicketHelper
 			try {
 				if ( !String.IsNullOrWhiteSpace((string)extra) ) {
 					// parse JSON
-					extra = (JBusType.JsonValue)this.jbus_.JCall("JSON.parse", new List<JBusType.JSON> { extra.asJSON(), new JBusType.JSON(CLIPDM.LAST_SETTINGS) });
+					extra = (JBusType.json)this.jbus_.JCall("JSON.parse", new List<JBusType.JSON> { extra.asJSON(), new JBusType.JSON(CLIPDM.LAST_SETTINGS) });
 					// Device registration and config conversion run only when the settings
 					// parameter exists. If either call fails, the parsed extra is kept as it is.
 					if ( added_ ) {
@@ -194,19 +194,19 @@ namespace PrintTicketHelper
 							if (!b_valid) {
 								this.jbus_.JCall("Event.fireEvent", new object[] { CLIPDM.DEVICE_PLUGED, new Dictionary<string, string> { { "deviceID", CLIPDM.DEVICE_ID }, { "sessionID", this.sess_id_ } } });
 							}
-							extra = (JBusType.JsonValue)this.jbus_.JCall("Device.getDeviceConfig", new object[] { extra.asJSON() });
+							extra = (JBusType.json)this.jbus_.JCall("Device.getDeviceConfig", new object[] { extra.asJSON() });
 						} catch (Exception) {
 						}
 					}
 
-					this.ljs_extra_ = JBusType.JsonValue.parse(extra.ToUTF8());
+					this.ljs_extra_ = JBusType.json.parse(extra.ToUTF8());
 
 
 				}
 
 				// then check settings
 				if (!String.IsNullOrWhiteSpace ((string)js)) {
-					this.m_js_extra_ = (JBusType.JsonValue)this.jbus_.JCall ("JSON.parse", new List<JBusType.JSON> { js.asJSON(), new JBusType.JSON (CLIPDM.SETTINGS_KEY) });
+					this.m_js_extra_ = (JBusType.json)this.jbus_.JCall ("JSON.parse", new List<JBusType.JSON> { js.asJSON(), new JBusType.JSON (CLIPDM.SETTINGS_KEY) });
 					foreach (JBusType.jsonPair s in this.m_js_extra_) {
 						this.ljs_extra_ [s.key] = s.value;
 					}
@@ -219,7 +219,7 @@ namespace PrintTicketHelper
 			}
 		}
 
-		public JBusType.JsonValue getExtra() {
+		public JBusType.json getExtra() {
 			return this.ljs_extra_;
 		}
 
@@ -260,7 +260,7 @@ namespace PrintTicketHelper
 				// encoded as UTF-8.
 				if ( this.m_js_extra_.Count() > 0 ) {
 					var ss = this.m_js_extra_.stringify(false);
-					ss = (String)(JBusType.JsonValue)this.jbus_.JCall("encodeBase64", new List<JBusType.JSON> { new JBusType.JSON(ss), new JBusType.JSON (CLIPDM.ENCODING_UTF8)});
+					ss = (String)(JBusType.json)this.jbus_.JCall("encodeBase64", new List<JBusType.JSON> { new JBusType.JSON(ss), new JBusType.JSON (CLIPDM.ENCODING_UTF8)});
 					// write settings into psf
 					this.SetParameterValue(CLIPDM.SETTINGS_KEY,ss);
 				}
@@ -272,11 +272,11 @@ namespace PrintTicketHelper
 			// Only a ticket that had the settings parameter sends its extra map through the device
 			// config conversion before encoding.
 			if ( added_ ) {
-				JBusType.JsonValue temjs = (JBusType.JsonValue)this.jbus_.JCall("Device.getConfigFromExtra", new List<JBusType.JSON> { new JBusType.JSON(sl) });
-				sl = (String)(JBusType.JsonValue)this.jbus_.JCall("encodeBase64", new List<JBusType.JSON> { temjs.asJSON(), new JBusType.JSON (CLIPDM.ENCODING_UTF8)});
+				JBusType.json temjs = (JBusType.json)this.jbus_.JCall("Device.getConfigFromExtra", new List<JBusType.JSON> { new JBusType.JSON(sl) });
+				sl = (String)(JBusType.json)this.jbus_.JCall("encodeBase64", new List<JBusType.JSON> { temjs.asJSON(), new JBusType.JSON (CLIPDM.ENCODING_UTF8)});
 			}
 			else {
-				sl = (String)(JBusType.JsonValue)this.jbus_.JCall ("encodeBase64", new List<JBusType.JSON> { new JBusType.JSON (sl), new JBusType.JSON (CLIPDM.ENCODING_UTF8) });
+				sl = (String)(JBusType.json)this.jbus_.JCall ("encodeBase64", new List<JBusType.JSON> { new JBusType.JSON (sl), new JBusType.JSON (CLIPDM.ENCODING_UTF8) });
 			}
 			this.SetParameterValue(CLIPDM.EXTRA_KEY,sl);
 
@@ -483,7 +483,7 @@ namespace PrintTicketHelper
 		/// the one before it in the capabilities, or an exception is thrown before anything
 		/// changes.
 		/// </summary>
-		public void SetNestedPropertyValue(JBusType.JsonValue features, string property, string value)
+		public void SetNestedPropertyValue(JBusType.json features, string property, string value)
 		{
 			lock ( m_cap_mutex_ ) {
 				string first_key = features[0];
@@ -537,7 +537,7 @@ namespace PrintTicketHelper
 		/// Copies the named option from the innermost feature of the path into the ticket. It
 		/// replaces every existing Option at that level.
 		/// </summary>
-		public void SetSelectedOption(JBusType.JsonValue features, string option)
+		public void SetSelectedOption(JBusType.json features, string option)
 		{		
 			lock ( m_cap_mutex_ ) {
 				string first_key = features[0];
@@ -594,7 +594,7 @@ namespace PrintTicketHelper
 		/// Single-feature form: a path of length one.
 		/// </summary>
 		public void SetSelectedOption(String feature, String option) {
-			JBusType.JsonValue j_feature = new JBusType.JsonValue (JBusType.json_t.jarr_);
+			JBusType.json j_feature = new JBusType.json (JBusType.json_t.Array);
 			j_feature.push (feature);
 			this.SetSelectedOption (j_feature, option);
 		}
@@ -685,12 +685,12 @@ namespace PrintTicketHelper
 		/// </summary>
 		/// <param name="ex">ex.</param>
 
-		public void updateExtraEx(JBusType.JsonValue ex)
+		public void updateExtraEx(JBusType.json ex)
 		{
 			// Adds keys that Commit will move into the settings parameter. An array adds each
 			// element, any other value is added as one entry, and duplicates are kept.
 			lock ( m_cap_mutex_ ) {
-				if ( ex.getType() == JBusType.json_t.jarr_ ) {
+				if ( ex.getType() == JBusType.json_t.Array ) {
 					for(var i = 0; i < ex.Count(); ++i)
 					{
 						this.r_js_extra_.push_back(ex[i]);
@@ -715,7 +715,7 @@ namespace PrintTicketHelper
 		/// Each key in a_extra overwrites the same key in the merged map. This takes effect in the
 		/// ticket only on the next Commit.
 		/// </summary>
-		public void SetExtra(JBusType.JsonValue a_extra)
+		public void SetExtra(JBusType.json a_extra)
 		{
 			foreach (JBusType.jsonPair s in a_extra) {
 				this.ljs_extra_ [s.key] = s.value;

@@ -5,8 +5,8 @@ using System.Printing.Interop;
 using System.Xml.Linq;
 using System.Text;
 using RenneRa;
-using Security;
 using JBusType;
+using JsonValue = JBusType.json;
 
 namespace PrintTicketHelper
 {
@@ -21,6 +21,10 @@ namespace PrintTicketHelper
 		private Handler m_handler;
 		private JsonValue m_printTicketJSON;
 		private string m_nativeSessionID;
+
+		// The bridge command that turns a ticket's XML into JSON, and the form it is asked for.
+		private const string RPC_METHOD_JSON_GET_PRINT_TICKET_AS_STRING = "JSON.getPrintTicketAsString";
+		private const string RPC_METHOD_JSON_JSONIZED_PRINT_TICKET = "jsonized";
 
 		public PrintTicketRpcService(PrintTicket a_printTicket, string a_sessionID, string a_nativeSessionID, string a_ns = "PRINTTICKET")
 			: base(a_sessionID, a_ns, true, false)
@@ -110,7 +114,7 @@ namespace PrintTicketHelper
 		{
 			// The bridge is called only while the cached value is JSON null. Once it is set, later
 			// calls return the same value and do not convert the current ticket again.
-			if (m_printTicketJSON.getType() == json_t.NULL)
+			if (m_printTicketJSON.getType() == json_t.Null)
 			{
 				JBusCore.JBusBridge bridge = new JBusCore.JBusBridge(m_nativeSessionID);
 				// The ticket's current XML is sent with RPC_METHOD_JSON_JSONIZED_PRINT_TICKET as

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml.XPath;
 using LORSAVAN;
 using JBusType;
+using JsonValue = JBusType.json;
 
 namespace UrlJsonHelpers
 {
@@ -41,7 +42,7 @@ namespace UrlJsonHelpers
 		/// <param name="path"></param>
 		/// <param name="value"></param>
 		/// <returns></returns>
-		public static bool TryGetNestedValue(JBusType.JsonValue root, List<string> path, out JBusType.JsonValue value)
+		public static bool TryGetNestedValue(JBusType.json root, List<string> path, out JBusType.json value)
 		{
 			// An empty path selects the root itself.
 			if (path.Count == 0)
@@ -54,7 +55,7 @@ namespace UrlJsonHelpers
 			// non-object value fails.
 			for (int i = 0; i < path.Count - 1; i++)
 			{
-				if (json.getType() == JBusType.json_t.json_object && json.ContainsKey(path[i]))
+				if (json.getType() == JBusType.json_t.Object && json.ContainsKey(path[i]))
 					json = json[path[i]];
 				else
 				{
@@ -62,7 +63,7 @@ namespace UrlJsonHelpers
 					return false;
 				}
 			}
-			if (json.getType() == JBusType.json_t.json_object && json.ContainsKey(path.Last()))
+			if (json.getType() == JBusType.json_t.Object && json.ContainsKey(path.Last()))
 			{
 				value = json[path.Last()];
 				return true;
@@ -81,12 +82,12 @@ namespace UrlJsonHelpers
 		/// <param name="path"></param>
 		/// <param name="value"></param>
 		/// <returns></returns>
-		public static JsonValue SetNestedValue(JBusType.JsonValue root, List<string> path, JBusType.JsonValue value)
+		public static JsonValue SetNestedValue(JBusType.json root, List<string> path, JBusType.json value)
 		{
 			// A root that is not an object is replaced by a new empty object, discarding its old
 			// value.
-			if (root.getType() != JBusType.json_t.json_object)
-				root = new JBusType.JsonValue(JBusType.json_t.json_object);
+			if (root.getType() != JBusType.json_t.Object)
+				root = new JBusType.json(JBusType.json_t.Object);
 
 			var p = root;
 			var jj = p;
@@ -94,14 +95,14 @@ namespace UrlJsonHelpers
 			{
 				// A non-object value met along the path is replaced by an empty object under the
 				// previous key.
-				if (p.getType() != JBusType.json_t.json_object)
+				if (p.getType() != JBusType.json_t.Object)
 				{
-					jj.Add(path[i - 1], new JBusType.JsonValue(JBusType.json_t.json_object));
+					jj.Add(path[i - 1], new JBusType.json(JBusType.json_t.Object));
 					p = jj[path[i - 1]];
 				}
 
 				if (!p.ContainsKey(path[i]))
-					p.Add(path[i], new JBusType.JsonValue(JBusType.json_t.json_object));
+					p.Add(path[i], new JBusType.json(JBusType.json_t.Object));
 
 				jj = p;
 				p = p[path[i]];

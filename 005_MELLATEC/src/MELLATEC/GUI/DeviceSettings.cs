@@ -8,6 +8,7 @@ using LORSAVANLogger;
 using LORSAVAN;
 using JBusType;
 using JsonRpcEvents;
+using JsonValue = JBusType.json;
 
 namespace MELLATEC.GUI
 {
@@ -149,7 +150,7 @@ namespace MELLATEC.GUI
 			{
 				return;
 			}
-			JsonValue config = new JsonValue(json_t.JSON_OBJECT);
+			JsonValue config = new JsonValue(json_t.Object);
 			// Starts from the plugin config when there is one, otherwise from an empty object. The
 			// driver config is always pushed on top.
 			if (AppConfig.exists("Plugin", m_nativeSessionID))
@@ -210,7 +211,7 @@ namespace MELLATEC.GUI
 							// "1" is recorded before the save starts. It is later replaced by
 							// "yes" or by a failure status.
 							JSON.JCall("RPC.Set", "1", "");
-							JsonValue config = new JsonValue(json_t.JSON_OBJECT);
+							JsonValue config = new JsonValue(json_t.Object);
 							if (AppConfig.exists("Plugin", m_nativeSessionID))
 							{
 								config = AppConfig.get("Plugin", m_nativeSessionID);

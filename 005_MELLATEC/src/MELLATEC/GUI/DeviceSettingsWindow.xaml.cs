@@ -9,10 +9,9 @@ using System.Windows.Threading;
 using System.ComponentModel;
 using LORSAVAN;
 using JBusType;
-using LORSAVAN.JsonRpc;
 using System.Runtime.CompilerServices;
-using FW5Logger;
 using LORSAVANLogger;
+using JsonValue = JBusType.json;
 
 namespace MELLATEC.GUI
 {

@@ -1,4 +1,3 @@
-using FW5PrinterExtensionLibrary.Types;
 using LORSAVAN;
 using LORSAVAN.GUI;
 using JBusType;
@@ -19,7 +18,7 @@ namespace MELLATEC.GUI
     {
         // A reference to the PrintPreferences object that holds
         // the data contained in the PrintingPreferences application.
-        private MELLATEC.PrintPreferences print_preferences;
+        private PrintPreferences print_preferences;
         private SplashWindow spalshWindows;
         private Boolean agent_mode;
 
@@ -102,7 +101,7 @@ namespace MELLATEC.GUI
 
         public Boolean isHeadless()
         {
-            JBusType.JsonValue cloud_info = LORSAVAN.AppConfig.loadAppMode(print_preferences.m_nativeSessionID, "");
+            JBusType.json cloud_info = LORSAVAN.AppConfig.loadAppMode(print_preferences.m_nativeSessionID, "");
             if (cloud_info.ContainsKey("TimeStamp"))
             {
                 string time_str;

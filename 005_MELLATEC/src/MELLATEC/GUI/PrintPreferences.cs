@@ -11,9 +11,6 @@ using System.Windows.Threading;
 using System.Xml.Linq;
 using MELLATEC;
 using LORSAVAN;
-using FW5JsonRpc;
-using FW5JsonRpc.Types;
-using FW5JsonRpc.JsonData;
 using Microsoft.Samples.Printing.PrinterExtension;
 using Microsoft.Samples.Printing.PrinterExtension.Types;
 
@@ -79,7 +76,7 @@ namespace MELLATEC.GUI
             // continues.
             Task.Run(async () =>
             {
-                FWLogger.Logger.Performance(FWLogger.ExeTime(), "");
+                FWLogger.Logger.Performance(LORSAVANLogger.LORSAVANLoggerConfig.perfBegin, "");
                 string UserPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 // Only cap.xml is checked, but pt.xml is read too, so a missing pt.xml here throws
                 // inside the task.
@@ -101,7 +98,7 @@ namespace MELLATEC.GUI
                     Sdk.m_pthelper.loadpt();
                 }
                 await Sdk.initDSDK(args, Resolver, "");
-                FWLogger.Logger.Performance(FWLogger.ExeTime(), "");
+                FWLogger.Logger.Performance(LORSAVANLogger.LORSAVANLoggerConfig.perfEnd, "");
             });
         }
         /// <summary>
