@@ -2,7 +2,9 @@
 // session it keeps what the managed side hands it and answers from that. A "set" command stores
 // its last parameter (or each entry of an object parameter) under the other parameters, and the
 // matching "get" and "exists" commands read it back ("SetPrinterData"/"GetPrinterData",
-// "SM_setValues"/"SM_getValue"), and "clear" drops what a module holds. Once initProxies has linked a managed JSON-RPC session, any other
+// "SM_setValues"/"SM_getValue"), and "clear" drops what a module holds. "checkextension" tells
+// whether that file is installed beside the program, and "logger" writes its parameters to the
+// log. Once initProxies has linked a managed JSON-RPC session, any other
 // command goes to that session through JBusProxy.JBusBridgeProxy; without one, it fails with an
 // error that names it. Licence and trial commands are never served.
 using System;
@@ -72,6 +74,17 @@ namespace JBusCore
                     s_stores.Remove(m_target + "|" + m_session);
                 }
 
+                return new JSON(true);
+            }
+
+            if (a_command == "checkextension")
+            {
+                return new JSON(System.IO.File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, a_params[0].asString())));
+            }
+
+            if (a_command == "logger")
+            {
+                FWLogger.Logger.Info(new JSON(a_params).stringify(false), m_target);
                 return new JSON(true);
             }
 

@@ -67,11 +67,6 @@ namespace JBusType
             get { return new json(m_node.asArray()[a_index]); }
         }
 
-        public json_t getType()
-        {
-            return m_node.getType();
-        }
-
         public bool ContainsKey(string a_key)
         {
             IDictionary<string, JSON> obj = m_node.asObject();
@@ -363,5 +358,19 @@ namespace JBusType
         public string key;
 
         public json value;
+    }
+}
+
+/// <summary>
+/// In the global namespace, so that every file that writes JBusType.json finds it.
+/// </summary>
+public static class jsonExtensions
+{
+    /// <summary>
+    /// An unset handle (default(json)) reads as Null, as the native value does.
+    /// </summary>
+    public static JBusType.json_t getType(this JBusType.json a_value)
+    {
+        return a_value is null ? JBusType.json_t.Null : a_value.asJSON().getType();
     }
 }

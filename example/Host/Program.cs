@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using MELLATEC;
+using Microsoft.Samples.Printing.PrinterExtension;
+using PrintTicketHelper;
+using Windows.Devices.Printers.Extensions;
 using JBusCore;
 using JsonRpcEvents;
 using LORSAVAN;
@@ -19,7 +23,9 @@ namespace Host
         {
             // FWWindow names its session after the clock; the host hands it the native session.
             string sessionId = DateTime.Now.ToString();
-            CreateBackend(sessionId, "host-" + sessionId);
+            UrlResolver resolver = CreateBackend(sessionId, "host-" + sessionId);
+            ConfigureLogger("host-" + sessionId);
+            CreatePrinterServices(resolver, sessionId, "host-" + sessionId, args.Length > 0 ? args[0] : "Printer");
             string line;
             while ((line = Console.In.ReadLine()) != null)
             {
@@ -35,7 +41,7 @@ namespace Host
         /// <summary>
         /// What FWWindow creates for a session, in its order.
         /// </summary>
-        public static void CreateBackend(string sessionId, string nativeSessionId)
+        public static UrlResolver CreateBackend(string sessionId, string nativeSessionId)
         {
             // FWWindow.initResolver, initJBridge
             UrlResolver resolver = new UrlResolver(sessionId, nativeSessionId, "mgmt");
@@ -76,9 +82,60 @@ namespace Host
                 Console.Error.WriteLine("Plugin cache not started: " + e.Message);
             }
 
+            return resolver;
+
             resolver.AddJStream(new JStreamFile(sessionId));
             resolver.AddScheme(new AlviZoNetworkResolver(sessionId));
             resolver.AddJStream(new JStreamNetwork(sessionId));
+        }
+
+        /// <summary>
+        /// FWWindow.loadCommonAPIPath: the logger takes its configuration from the app mode. A
+        /// default log file goes to %APPDATA%, which the host provides.
+        /// </summary>
+        public static void ConfigureLogger(string nativeSessionId)
+        {
+            if (Environment.GetEnvironmentVariable("APPDATA") == null)
+            {
+                Environment.SetEnvironmentVariable("APPDATA", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
+            }
+
+            JBusType.json mode = AppConfig.loadAppMode(nativeSessionId, "");
+            if (!mode.ContainsKey("logFile") || (string)mode["logFile"] == null)
+            {
+                mode["logFile"] = "none";
+            }
+
+            FWLogger.Logger.SetConfig(mode.stringify(false));
+        }
+
+        /// <summary>
+        /// What the print preferences window sets up for its printer (PrintPreferences.initAPP).
+        /// </summary>
+        public static void CreatePrinterServices(UrlResolver resolver, string sessionId, string nativeSessionId, string printerName)
+        {
+            PrinterExtensionEventArgs printer = new PrinterExtensionEventArgs(PrintExtensionContext.FromDeviceId(printerName));
+            DSDK sdk = new DSDK(sessionId, nativeSessionId, "DEV_OK");
+            // What the engine or the hidden strings cannot give here stops that step alone.
+            Step("upgradeQPB", () => sdk.upgradeQPB(sessionId, nativeSessionId, printer, resolver, ""));
+            Step("loadpt", () =>
+            {
+                sdk.m_pthelper = new PrintTicket(printer.Ticket, sessionId, nativeSessionId);
+                sdk.m_pthelper.loadpt();
+            });
+            Step("initDSDK", () => sdk.initDSDK(printer, resolver, "").Wait());
+        }
+
+        private static void Step(string name, Action step)
+        {
+            try
+            {
+                step();
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine(name + ": " + (e.InnerException ?? e).Message);
+            }
         }
     }
 }
