@@ -4,9 +4,9 @@
 // matching "get" and "exists" commands read it back ("SetPrinterData"/"GetPrinterData",
 // "SM_setValues"/"SM_getValue"), and "clear" drops what a module holds. "checkextension" tells
 // whether that file is installed beside the program, and "logger" writes its parameters to the
-// log. Once initProxies has linked a managed JSON-RPC session, any other
-// command goes to that session through JBusProxy.JBusBridgeProxy; without one, it fails with an
-// error that names it. Licence and trial commands are never served.
+// log. initProxies links the native session to its managed JSON-RPC session, whose way in is
+// JBusProxy.JBusBridgeProxy. Any other command fails with an error that names it. Licence and
+// trial commands are never served.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -96,7 +96,7 @@ namespace JBusCore
                 return Store(family, verb.Groups["verb"].Value.ToLowerInvariant(), a_command, a_params);
             }
 
-            return Forward(a_command, a_params);
+            return Unserved(a_command);
         }
 
         private JSON Store(string a_family, string a_verb, string a_command, List<JSON> a_params)
@@ -140,7 +140,7 @@ namespace JBusCore
                 }
             }
 
-            return Forward(a_command, a_params);
+            return Unserved(a_command);
         }
 
         private static string Key(string a_family, IEnumerable<JSON> a_params)
@@ -148,20 +148,9 @@ namespace JBusCore
             return a_family + "(" + string.Join(",", a_params.Select(p => p.stringify(false))) + ")";
         }
 
-        private JSON Forward(string a_command, List<JSON> a_params)
+        private JSON Unserved(string a_command)
         {
-            string managed;
-            lock (s_stores)
-            {
-                s_managedSessions.TryGetValue(m_session, out managed);
-            }
-
-            if (managed == null)
-            {
-                throw new InvalidOperationException("The engine does not serve " + a_command + (m_target.Length > 0 ? " in " + m_target : ""));
-            }
-
-            return new JBusProxy.JBusBridgeProxy(managed).JCall(a_command, new JSON(a_params));
+            throw new InvalidOperationException("The engine does not serve " + a_command + (m_target.Length > 0 ? " in " + m_target : ""));
         }
     }
 }

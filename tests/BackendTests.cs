@@ -80,7 +80,7 @@ namespace Backend.Tests
 
             Assert.Equal("{\"features\":{},\"options\":{}}", Call(session, "StateMachine::setValue", "[{\"Color\":\"Red\"}]").stringify(false));
             Assert.Equal("Red", (string)Call(session, "StateMachine::getValue", "[\"Color\"]"));
-            Assert.Equal(-32601, (int)Call(session, "StateMachine::getValue", "[\"Size\"]")["code"]);
+            Assert.Equal("The engine does not serve SM_getValue", (string)Call(session, "StateMachine::getValue", "[\"Size\"]")["message"]);
 
             Assert.False((bool)Call(session, "JBusAppConfig::exists", "[\"key\"]"));
             Assert.True((bool)Call(session, "JBusAppConfig::set", "[\"key\",{\"a\":[1,\"b\"]}]"));
