@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
+    [Collection("Logger")]
     public class LoggerTests
     {
         [Fact]
