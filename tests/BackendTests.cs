@@ -87,6 +87,7 @@ namespace Backend.Tests
             Assert.True((bool)Call(session, "JBusAppConfig::exists", "[\"key\"]"));
             Assert.Equal("{\"a\":[1,\"b\"]}", Call(session, "JBusAppConfig::get", "[\"key\"]").stringify(false));
             Assert.Equal(json_t.Object, Call(session, "JBusAppConfig::loadAppMode", "[]").getType());
+            Assert.Equal("Error saving app mode.", (string)Call(session, "JBusAppConfig::setAppMode", "[{}]")["message"]);
         }
 
         [Fact]
@@ -173,21 +174,28 @@ namespace Backend.Tests
             server.Start();
             System.Threading.Tasks.Task.Run(() =>
             {
-                System.Net.HttpListenerContext context = server.GetContext();
-                byte[] body = System.Text.Encoding.UTF8.GetBytes("page " + context.Request.Url.AbsolutePath);
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
+                for (int i = 0; i < 2; i++)
+                {
+                    System.Net.HttpListenerContext context = server.GetContext();
+                    byte[] body = System.Text.Encoding.UTF8.GetBytes("page " + context.Request.Url.AbsolutePath);
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
             });
             try
             {
                 Assert.Equal("page /a.htm", Call(session, "mgmt::getResource", "[\"http://127.0.0.1:" + port + "/a.htm\",\"\"]").ToUTF8());
+                Assert.Equal("{\"failed\":false,\"size\":7}", Call(session, "mgmt::stat", "[\"http://127.0.0.1:" + port + "/b\"]").stringify(false));
             }
             finally
             {
                 server.Stop();
             }
 
+            Assert.Equal("{\"failed\":true}", Call(session, "mgmt::stat", "[\"http://127.0.0.1:" + port + "/b\"]").stringify(false));
             Assert.Equal(1, (int)Call(session, "mgmt::getResource", "[\"jbus://counter/next\",\"\"]"));
+            new SampleService(session, "SAMPLE");
+            Assert.Equal("ribbon.size=3", (string)Call(session, "mgmt::getResource", "[\"jbus://sample/echo?ribbon.size=3\",\"\"]"));
             Assert.Equal(-32000, (int)Call(session, "mgmt::getResource", "[\"jbus://nothing/next\",\"\"]")["code"]);
         }
 
@@ -199,6 +207,58 @@ namespace Backend.Tests
             Assert.False((bool)Call(session, "LICENSEMANAGER::IsValid", "[\"file:///licence\"]"));
             Assert.Equal("InvalidHandle", (string)Call(session, "LICENSEMANAGER::CreateNewTrial", "[\"file:///licence\"]"));
             Assert.Equal(-32601, (int)Call(session, "LICENSEMANAGER::GetLicenseHandle", "[\"n\",\"p\",\"file:///licence\",\"file:///alias\",\"pw\"]")["code"]);
+        }
+
+        [Fact]
+        public void FileStreamReadsAndWritesAtPositions()
+        {
+            string session = Start();
+            string uri = new Uri(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt")).AbsoluteUri;
+
+            string stream = (string)Call(session, "mgmt::getJStream", "[\"" + uri + "\"]");
+            Call(session, stream + "::Write", "[\"abcdef\"]");
+            Assert.Equal("cd", Call(session, stream + "::Read", "[2,2]").ToUTF8());
+            Call(session, stream + "::Write", "[\"XY\",2]");
+            Assert.Equal("abXY", Call(session, stream + "::Read", "[-1,-1]").ToUTF8());
+            Assert.Equal("Open successful.", (string)Call(session, stream + "::Open", "[]"));
+            Call(session, stream + "::Close", "[]");
+
+            Assert.Contains("already Closed", (string)Call(session, stream + "::Read", "[0,1]")["message"]);
+        }
+
+        [Fact]
+        public void NetworkStreamTalksToItsPeerAndClosesTheConnection()
+        {
+            string session = Start();
+            System.Net.Sockets.TcpListener peer = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            peer.Start();
+            int port = ((System.Net.IPEndPoint)peer.LocalEndpoint).Port;
+            System.Threading.Tasks.Task<int> echo = System.Threading.Tasks.Task.Run(() =>
+            {
+                using (System.Net.Sockets.TcpClient client = peer.AcceptTcpClient())
+                {
+                    System.Net.Sockets.NetworkStream wire = client.GetStream();
+                    byte[] buffer = new byte[16];
+                    int read = wire.Read(buffer, 0, buffer.Length);
+                    wire.Write(buffer, 0, read);
+                    wire.ReadTimeout = 5000;
+                    return wire.Read(buffer, 0, buffer.Length);
+                }
+            });
+            try
+            {
+                string stream = (string)Call(session, "mgmt::getJStream", "[\"tcp://127.0.0.1:" + port + "\"]");
+                Assert.Equal("true", (string)Call(session, stream + "::Write", "[[104,105],-1]"));
+                Assert.Equal("hi", Call(session, stream + "::Read", "[-1,-1]").ToUTF8());
+                Assert.Equal("true", (string)Call(session, stream + "::Close", "[]"));
+
+                Assert.Equal(0, echo.Result);
+                Assert.Equal("NetworkStream has already been closed", (string)Call(session, stream + "::Read", "[-1,-1]")["message"]);
+            }
+            finally
+            {
+                peer.Stop();
+            }
         }
 
         [Fact]

@@ -17,6 +17,7 @@ namespace Backend.Tests
             Assert.Equal(json_t.Null, value["z"].getType());
             Assert.Equal(json_t.Array, value["a"].getType());
             Assert.Equal(json_t.Binary, value["b"].getType());
+            Assert.Equal("[-1,2]", json.parse("[-1,2]").stringify(false));
             Assert.Equal("{\"s\":\"a\\\"b\",\"n\":3,\"f\":2.5,\"t\":true,\"z\":null,\"a\":[\"x\",300],\"b\":[1,2]}", value.stringify(false));
         }
 

@@ -143,6 +143,9 @@ namespace Backend.Tests
                 byte[] reply = new byte[16];
                 udp.Socket.ReceiveTimeout = 5000;
                 Assert.Equal("pong", Encoding.UTF8.GetString(reply, 0, udp.Socket.Receive(reply)));
+
+                udp.Write(Encoding.UTF8.GetBytes("[ok]"), 1, 2);
+                Assert.True(SpinWait.SpinUntil(() => { lock (atServer) { return atServer.ToString() == "pingok"; } }, 5000));
             }
             finally
             {

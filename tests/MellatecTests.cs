@@ -11,6 +11,32 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>
+    /// The page's side of an upgrade: the server's firmware version, and the files it writes.
+    /// </summary>
+    public class UpgradeFiles : JsonRpcService
+    {
+        public json Written;
+
+        public UpgradeFiles(string a_sessionId)
+            : base(a_sessionId, "UpgradeFiles", true, false)
+        {
+        }
+
+        [JsonRpcMethod]
+        public string server2Str(string a_key, string a_default)
+        {
+            return "3";
+        }
+
+        [JsonRpcMethod]
+        public bool writeFile(string a_path, json a_data, string a_append)
+        {
+            Written = a_data;
+            return true;
+        }
+    }
+
+    /// <summary>
     /// The printer services as the start program sets them up for one printer.
     /// </summary>
     [Collection("Logger")]
@@ -122,6 +148,22 @@ namespace Backend.Tests
             Assert.Equal("cold", ticket.GetExtraSetting("tone"));
             Assert.Equal("{\"tone\":\"cold\",\"gloss\":\"on\"}", ticket.getExtra().stringify(false));
             Assert.False(ticket.hasExtra());
+        }
+
+        [Fact]
+        public void UpgradeKeepsTheStoredSettingsOfTheUpgradedKeys()
+        {
+            string session = Guid.NewGuid().ToString("N");
+            string native = "native-" + session;
+            UrlResolver resolver = Host.Program.CreateBackend(session, native);
+            UpgradeFiles files = new UpgradeFiles(session);
+            JBusCore.JBusBridge driver = new JBusCore.JBusBridge(native);
+            driver.JCall("SetCheckFilePath", "P", "fW_proc.json", "{\"_fwversion\":\"2\",\"upg_pro\":\"[\\\"paper\\\"]\",\"paper\":\"{\\\"size\\\":\\\"A4\\\"}\",\"other\":\"new\"}");
+            driver.JCall("SetCheckFilePath", "P", "fw_poargs.json", "{\"_fwversion\":\"1\",\"paper\":\"{\\\"size\\\":\\\"Letter\\\"}\",\"other\":\"old\",\"gone\":\"x\"}");
+
+            Assert.True(new DSDK(session, native).upgradeQPB(session, native, null, resolver, "P"));
+
+            Assert.Equal("{\"_fwversion\":\"1\",\"paper\":\"{\\\"size\\\":\\\"Letter\\\"}\",\"other\":\"old\",\"upg_pro\":\"[\\\"paper\\\"]\"}", files.Written.stringify(false));
         }
 
         [Fact]

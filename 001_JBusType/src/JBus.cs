@@ -702,7 +702,7 @@ namespace JBusType
                         expect('}');
                         return jSON;
                     }
-                // An array whose elements are all integers up to 255, or null (stored as 0), is
+                // An array whose elements are all integers from 0 to 255, or null (stored as 0), is
                 // collected into a MemoryStream and returned as Binary. Example: [1,2,300] gives 1
                 // and 2 as Number elements, then 300.
                 case '[':
@@ -716,10 +716,10 @@ namespace JBusType
                             do
                             {
                                 JSON jSON = parse();
-                                // The first element that is not a Number, or is over 255, ends
-                                // byte mode. Bytes collected so far are replayed as Number values
+                                // The first element that is not a Number, or is outside 0 to
+                                // 255, ends byte mode. Bytes collected so far are replayed as Number values
                                 // so the element order is kept.
-                                if (flag2 && (jSON.getType() != json_t.Number || jSON.asNumber() > 255))
+                                if (flag2 && (jSON.getType() != json_t.Number || jSON.asNumber() > 255 || jSON.asNumber() < 0))
                                 {
                                     flag2 = false;
                                     if (memoryStream.Length > 0L)
@@ -742,8 +742,7 @@ namespace JBusType
                                 {
                                     byte b = 0;
                                     // Null can never reach here, because the check above already
-                                    // left byte mode for any type other than Number. Negative
-                                    // numbers are not excluded and wrap when cast to byte.
+                                    // left byte mode for any type other than Number.
                                     if (jSON.getType() == json_t.Null)
                                     {
                                         b = 0;

@@ -82,11 +82,10 @@ namespace Host
                 Console.Error.WriteLine("Plugin cache not started: " + e.Message);
             }
 
-            return resolver;
-
             resolver.AddJStream(new JStreamFile(sessionId));
             resolver.AddScheme(new AlviZoNetworkResolver(sessionId));
             resolver.AddJStream(new JStreamNetwork(sessionId));
+            return resolver;
         }
 
         /// <summary>

@@ -217,9 +217,8 @@ namespace MELLATEC
                 return false;
             }
              
-            // The stored settings come from the same bridge call as fw_proc, so both start from
-            // the same file content. The merge result is then written to fw_poargs.json.
-            JBusType.json upg_poarg = (JBusType.json)_spooler.JCall("getCheckFilePath", printer, "fW_proc.json");
+            // The stored settings come from fw_poargs.json, where the merge result is written back.
+            JBusType.json upg_poarg = (JBusType.json)_spooler.JCall("getCheckFilePath", printer, "fw_poargs.json");
             if ((string)upg_poarg == "")
             {
                 return false;

@@ -40,7 +40,7 @@ namespace LORSAVAN
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void CloseStream()
+		public virtual void CloseStream()
 		{
 			Closed = true;
 

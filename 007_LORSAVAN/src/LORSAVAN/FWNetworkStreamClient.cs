@@ -64,7 +64,7 @@ namespace LORSAVAN
 		{
             if (Closed)
 			{
-				throw new JsonRpcException(-32000, "NetworkStream has already been opened", null);
+				throw new JsonRpcException(-32000, "NetworkStream has already been closed", null);
 			}
 
             // Blocks until onDataSocket has written received bytes and signalled ewh; if no data
@@ -85,7 +85,7 @@ namespace LORSAVAN
 
 		}
 
-        public void CloseStream()
+        public override void CloseStream()
         {
 			fwSocket.Close();
 

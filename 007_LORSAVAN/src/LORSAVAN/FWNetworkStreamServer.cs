@@ -73,7 +73,7 @@ namespace LORSAVAN
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		// Closes server
-		public void CloseStream()
+		public override void CloseStream()
 		{
 			foreach (var conn in clients)
 			{

@@ -252,8 +252,7 @@ namespace LORSAVAN
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Write(byte[] a_buffer, int a_offset, int a_size)
         {
-            // The whole array is sent; a_offset and a_size are not passed on.
-            this.mSocket.BeginSend(a_buffer, 0, a_buffer.Length, SocketFlags.None, new AsyncCallback(this.cb_WriteHandler), null);
+            this.mSocket.BeginSend(a_buffer, a_offset, a_size, SocketFlags.None, new AsyncCallback(this.cb_WriteHandler), null);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

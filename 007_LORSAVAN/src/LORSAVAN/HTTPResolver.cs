@@ -57,7 +57,7 @@ namespace LORSAVAN
         public override JBusType.json Stat(Uri a_uri)
         {
             JBusType.json self = new json(json_t.Object);
-            self["failed"] = false;
+            self["failed"] = true;
 
             try
             {
@@ -67,7 +67,7 @@ namespace LORSAVAN
                 t.Wait();
 
                 self["size"] = (json)t.Result.Length;
-                self["failed"] = true;
+                self["failed"] = false;
             }
             catch (Exception) { }
 

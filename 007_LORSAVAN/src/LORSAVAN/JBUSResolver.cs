@@ -36,7 +36,7 @@ namespace LORSAVAN
             // host makes the lookup at index 0 fail.
             pathParts.RemoveAt(0);
             string request = a_uri.Query;
-            object[] look = Regex.Matches(request, @"ribbon.\w+=[\w\-\.]+[&]?").Cast<Match>().Select(a1 => a1.Value).Where(a1 => a1.IndexOf('=') == -1).ToArray();
+            object[] look = Regex.Matches(request, @"ribbon.\w+=[\w\-\.]+[&]?").Cast<Match>().Select(a1 => a1.Value).Where(a1 => a1.IndexOf('=') != -1).ToArray();
             string moduleClass = host +"."+pathParts[0];
             // The call runs synchronously, so the async members below finish before they return.
             json response = h.JCall(moduleClass, look);

@@ -124,7 +124,7 @@ namespace LORSAVAN
             }
             catch
             {
-                throw new JsonRpcException(-32000, "Error loading app mode.");
+                throw new JsonRpcException(-32000, "Error saving app mode.");
             }
         }
     }

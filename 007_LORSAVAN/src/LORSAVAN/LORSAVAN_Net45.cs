@@ -42,7 +42,7 @@ namespace LORSAVAN
 
         public override string[] Name()
         {
-            return new string[] { "Stream" };
+            return new string[] { "file" };
         }
 
         [JsonRpcMethod("", "")]
@@ -89,12 +89,8 @@ namespace LORSAVAN
                 throw new JsonRpcException(-32000, base.localNamespace + " already Closed.", null);
             }
             Stream stream = LORSAVAN.UrlResolver.FromString((string)a_data, false);
-            // -1 means append. Any other value leaves the current position unchanged, because the
-            // argument is not otherwise applied.
-            if (a_position == -1)
-            {
-                this.stream.Position = this.stream.Length;
-            }
+            // -1 means append; any other value is where the data goes.
+            this.stream.Position = (a_position == -1) ? this.stream.Length : a_position;
             // The copy runs on the thread pool and is waited on synchronously, so the RPC call
             // returns only after the data is flushed.
             Task<string> task = Task.Run<string>(async () =>
