@@ -172,11 +172,17 @@ namespace Backend.Tests
             System.Net.HttpListener server = new System.Net.HttpListener();
             server.Prefixes.Add("http://127.0.0.1:" + port + "/");
             server.Start();
+            string posted = null;
             System.Threading.Tasks.Task.Run(() =>
             {
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < 3; i++)
                 {
                     System.Net.HttpListenerContext context = server.GetContext();
+                    if (context.Request.HttpMethod == "POST")
+                    {
+                        posted = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    }
+
                     byte[] body = System.Text.Encoding.UTF8.GetBytes("page " + context.Request.Url.AbsolutePath);
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
@@ -186,6 +192,8 @@ namespace Backend.Tests
             {
                 Assert.Equal("page /a.htm", Call(session, "mgmt::getResource", "[\"http://127.0.0.1:" + port + "/a.htm\",\"\"]").ToUTF8());
                 Assert.Equal("{\"failed\":false,\"size\":7}", Call(session, "mgmt::stat", "[\"http://127.0.0.1:" + port + "/b\"]").stringify(false));
+                Call(session, "mgmt::setResource", "[\"http://127.0.0.1:" + port + "/c\",\"form=1\",\"\"]");
+                Assert.Equal("form=1", posted);
             }
             finally
             {
@@ -197,6 +205,16 @@ namespace Backend.Tests
             new SampleService(session, "SAMPLE");
             Assert.Equal("ribbon.size=3", (string)Call(session, "mgmt::getResource", "[\"jbus://sample/echo?ribbon.size=3\",\"\"]"));
             Assert.Equal(-32000, (int)Call(session, "mgmt::getResource", "[\"jbus://nothing/next\",\"\"]")["code"]);
+        }
+
+        [Fact]
+        public void SnmpTakesItsTargetButTheExchangeNeedsTheNativeModule()
+        {
+            string session = Start();
+
+            Assert.True((bool)Call(session, "SNMP::setAddress", "[\"127.0.0.1\"]"));
+            Assert.True((bool)Call(session, "SNMP::setSNMPVersion", "[\"2\"]"));
+            Assert.Equal("The engine does not serve snmpversion in cvsnmp", (string)Call(session, "SNMP::getString", "[\"1.3.6.1.2.1.1.5.0\"]")["message"]);
         }
 
         [Fact]
