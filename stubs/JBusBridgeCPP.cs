@@ -4,9 +4,9 @@
 // matching "get" and "exists" commands read it back ("SetPrinterData"/"GetPrinterData",
 // "SM_setValues"/"SM_getValue"), and "clear" drops what a module holds. "checkextension" tells
 // whether that file is installed beside the program, and "logger" writes its parameters to the
-// log. initProxies links the native session to its managed JSON-RPC session, whose way in is
-// JBusProxy.JBusBridgeProxy. Any other command fails with an error that names it. Licence and
-// trial commands are never served.
+// log. The engine starts no call of its own, so the managed session that initProxies names (whose
+// way in is JBusProxy.JBusBridgeProxy) is never called. Any other command fails with an error that
+// names it. Licence and trial commands are never served.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,8 +18,6 @@ namespace JBusCore
     public class JBusBridgeCPP
     {
         private static readonly Dictionary<string, Dictionary<string, JSON>> s_stores = new Dictionary<string, Dictionary<string, JSON>>();
-
-        private static readonly Dictionary<string, string> s_managedSessions = new Dictionary<string, string>();
 
         private static readonly Regex s_verb = new Regex(@"^(?<family>.*?)(?<verb>set|get|exists)(?<noun>[A-Z_]\w*)?$", RegexOptions.IgnoreCase);
 
@@ -38,13 +36,11 @@ namespace JBusCore
             m_session = a_session ?? "";
         }
 
+        /// <summary>
+        /// The engine sends nothing on its own, so the link needs no state here.
+        /// </summary>
         public bool initProxies(string a_nativeSession, string a_managedSession)
         {
-            lock (s_stores)
-            {
-                s_managedSessions[a_nativeSession] = a_managedSession;
-            }
-
             return true;
         }
 
