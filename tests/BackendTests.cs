@@ -251,10 +251,12 @@ namespace Backend.Tests
             System.Net.Sockets.TcpListener peer = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             peer.Start();
             int port = ((System.Net.IPEndPoint)peer.LocalEndpoint).Port;
+            ManualResetEvent accepted = new ManualResetEvent(false);
             System.Threading.Tasks.Task<int> echo = System.Threading.Tasks.Task.Run(() =>
             {
                 using (System.Net.Sockets.TcpClient client = peer.AcceptTcpClient())
                 {
+                    accepted.Set();
                     System.Net.Sockets.NetworkStream wire = client.GetStream();
                     byte[] buffer = new byte[16];
                     int read = wire.Read(buffer, 0, buffer.Length);
@@ -266,6 +268,9 @@ namespace Backend.Tests
             try
             {
                 string stream = (string)Call(session, "mgmt::getJStream", "[\"tcp://127.0.0.1:" + port + "\"]");
+                // The stream connects in the background; a write before the connection is up fails.
+                Assert.True(accepted.WaitOne(5000));
+                Thread.Sleep(200);
                 Assert.Equal("true", (string)Call(session, stream + "::Write", "[[104,105],-1]"));
                 Assert.Equal("hi", Call(session, stream + "::Read", "[-1,-1]").ToUTF8());
                 Assert.Equal("true", (string)Call(session, stream + "::Close", "[]"));
