@@ -10,7 +10,6 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    [Collection("Logger")]
     public class LoggerTests
     {
         [Fact]

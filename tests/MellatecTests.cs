@@ -39,7 +39,6 @@ namespace Backend.Tests
     /// <summary>
     /// The printer services as the start program sets them up for one printer.
     /// </summary>
-    [Collection("Logger")]
     public class MellatecTests
     {
         private const string Psf = "http://schemas.microsoft.com/windows/2003/08/printing/printschemaframework";

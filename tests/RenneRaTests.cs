@@ -3,6 +3,10 @@ using JBusType;
 using RenneRa;
 using Xunit;
 
+// The back end keeps process-wide state (the logger, AppConfig's session table) that one window
+// at a time uses; the tests take turns as well.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Backend.Tests
 {
     public class SampleService : JsonRpcService
