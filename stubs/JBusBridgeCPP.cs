@@ -1,17 +1,24 @@
 // Stand-in for the native engine behind JBusCore.JBusBridge. It runs no native module: per native
-// session it keeps what the managed side hands it and answers from that. A "set" command stores
-// its last parameter (or each entry of an object parameter) under the other parameters, and the
-// matching "get" and "exists" commands read it back ("SetPrinterData"/"GetPrinterData",
-// "SM_setValues"/"SM_getValue"), and "clear" drops what a module holds. "checkextension" tells
-// whether that file is installed beside the program, and "logger" writes its parameters to the
-// log. The engine starts no call of its own, so the managed session that initProxies names (whose
-// way in is JBusProxy.JBusBridgeProxy) is never called. Any other command fails with an error that
-// names it. Licence and trial commands are never served.
+// session it keeps what the managed side hands it and answers each command that a job sends
+// plainly, computed from its parameters. A "set" command stores its last parameter (or each entry
+// of an object parameter) under the other parameters, and the matching "get" and "exists"
+// commands read a copy of it back ("SetPrinterData"/"GetPrinterData"), and "clear" drops what a
+// module holds. The commands in s_commands answer from the files, settings and environment of this
+// machine: file commands work over System.IO, the state machine keeps the values it is given (its
+// rules engine is not rebuilt), and a notice whose answer the caller ignores answers true. The
+// engine starts no call of its own: it never sends a name back into the managed session. Any other
+// command fails with a "Method not found" error that names it. Licence and trial commands are
+// never served.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using JBusType;
+using RenneRa;
 
 namespace JBusCore
 {
@@ -20,6 +27,61 @@ namespace JBusCore
         private static readonly Dictionary<string, Dictionary<string, JSON>> s_stores = new Dictionary<string, Dictionary<string, JSON>>();
 
         private static readonly Regex s_verb = new Regex(@"^(?<family>.*?)(?<verb>set|get|exists)(?<noun>[A-Z_]\w*)?$", RegexOptions.IgnoreCase);
+
+        private static readonly Dictionary<string, Func<JBusBridgeCPP, List<JSON>, JSON>> s_commands = new Dictionary<string, Func<JBusBridgeCPP, List<JSON>, JSON>>
+        {
+            // The engine's own registrations and notices: their callers ignore the answer.
+            { "sys_call", (e, p) => new JSON(true) },
+            { "SYSTEM.useService", (e, p) => new JSON(true) },
+            { "checkextension", (e, p) => new JSON(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, p[0].asString()))) },
+            { "logger", (e, p) => Log(new JSON(p).stringify(false), e.m_target) },
+
+            // URL resolver: the engine holds no resolver of its own; a filter selects with JSONPath.
+            { "hasUrlResolver", (e, p) => new JSON(false) },
+            { "data_filter", (e, p) => Filter(p[0], p[1].asString()) },
+            { "tips.cfg.resolver", (e, p) => TipsConfig(p[0].asString()) },
+            { "/pb/get.v1", (e, p) => e.PbGet(p[0].asString(), p[1].asString()) },
+            { "/pb/set.v1", (e, p) => Keep(e, "/pb/" + p[0].asString(), JSON.parse(p[1].asString())) },
+            { "/info/ie.v1", (e, p) => new JSON("") }, // no Internet Explorer on this machine
+            { "/info/device.v1", (e, p) => new JSON(new JSON(new Dictionary<string, string> { { "name", Environment.MachineName }, { "os", Environment.OSVersion.ToString() } }).stringify(false)) },
+            { "getPlatform", (e, p) => new JSON(Environment.OSVersion.Platform.ToString()) },
+            { "getDevice", (e, p) => new JSON(Environment.MachineName) },
+
+            // State machine: the values given are the state; the rules are kept, not run.
+            { "SM_setValues", (e, p) => SetValues(e, p) },
+            { "SM_getValue", (e, p) => e.Values().TryGetValue(p[0].asString(), out JSON value) ? new JSON(value) : throw new InvalidOperationException("No value for feature " + p[0].asString()) },
+            { "SM_resetState", (e, p) => { e.Values().Clear(); return new JSON(true); } },
+            { "SM_getInitialState", (e, p) => Transition(e.Values()) },
+            { "SM_getInitialStateForPlugin", (e, p) => Transition(e.Values()) },
+            { "SM_getAll", (e, p) => Transition(e.Values()) },
+            { "SM_getFeatures", (e, p) => Transition(e.Values()) },
+            { "SM_loadRules", (e, p) => Keep(e, "SM_rules", new JSON(p)) },
+            { "SM_reload", (e, p) => new JSON(true) },
+            { "SM_createDatabase", (e, p) => Keep(e, "SM_database", new JSON(p)) },
+            { "SM_getEnabled", (e, p) => new JSON(true) },
+            { "SM_getFeaturesByPlugin", (e, p) => new JSON(json_t.Array) },
+            { "SM_getFeaturesByAnnotation", (e, p) => new JSON(json_t.Array) },
+            { "SM_getFeatureOptions", (e, p) => e.Values().TryGetValue(p[0].asString(), out JSON value) ? new JSON(new Dictionary<string, bool> { { value.asString(), true } }) : new JSON(json_t.Object) },
+
+            // App configuration: the mode file named by its URL.
+            { "appconf_urlExists", (e, p) => new JSON(File.Exists(LocalPath(p[0]))) },
+            { "appconf_readURI", (e, p) => new JSON(File.ReadAllText(LocalPath(p[0]))) },
+            { "appconf_writeURI", (e, p) => WriteFile(p[0], p[1]) },
+
+            // Files and settings of this machine.
+            { "util.isFileExists", (e, p) => new JSON(File.Exists(LocalPath(p[0]))) },
+            { "util.readFile", (e, p) => new JSON(File.ReadAllText(LocalPath(p[0]))) },
+            { "util.writeFile", (e, p) => WriteFile(p[0], p[1]) },
+            { "util.getSetting", (e, p) => new JSON(Environment.GetEnvironmentVariable("DO_NOT_TRACK") != "1") },
+            { "WIDGET.getOS", (e, p) => new JSON(Environment.OSVersion.ToString()) },
+            { "WIDGET.getLocale", (e, p) => new JSON(CultureInfo.CurrentUICulture.Name) },
+            { "WIDGET.getGeoLocale", (e, p) => new JSON(RegionInfo.CurrentRegion.Name) },
+            { "WIDGET.getDomainName", (e, p) => new JSON(Environment.UserDomainName) },
+            { "WIDGET.getAppDataPath", (e, p) => new JSON(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)) },
+            { "WIDGET.getWC3IPAddress", (e, p) => new JSON(LocalAddress()) },
+            { "WIDGET.createFolder", (e, p) => new JSON(Directory.CreateDirectory(LocalPath(p[0])).Exists) },
+            { "H168_GetLocalIp", (e, p) => new JSON(LocalAddress()) },
+        };
 
         private readonly string m_session;
 
@@ -57,10 +119,10 @@ namespace JBusCore
                 throw new InvalidOperationException("The engine refuses " + a_command);
             }
 
-            // The engine's own registration call (AppConfig.init: "addObject").
-            if (a_command == "sys_call")
+            Func<JBusBridgeCPP, List<JSON>, JSON> command;
+            if (s_commands.TryGetValue(a_command, out command))
             {
-                return new JSON(true);
+                return command(this, a_params);
             }
 
             if (a_command == "clear")
@@ -70,17 +132,6 @@ namespace JBusCore
                     s_stores.Remove(m_target + "|" + m_session);
                 }
 
-                return new JSON(true);
-            }
-
-            if (a_command == "checkextension")
-            {
-                return new JSON(System.IO.File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, a_params[0].asString())));
-            }
-
-            if (a_command == "logger")
-            {
-                FWLogger.Logger.Info(new JSON(a_params).stringify(false), m_target);
                 return new JSON(true);
             }
 
@@ -95,7 +146,7 @@ namespace JBusCore
             return Unserved(a_command);
         }
 
-        private JSON Store(string a_family, string a_verb, string a_command, List<JSON> a_params)
+        private Dictionary<string, JSON> Module()
         {
             lock (s_stores)
             {
@@ -106,18 +157,27 @@ namespace JBusCore
                     s_stores.Add(m_target + "|" + m_session, store);
                 }
 
+                return store;
+            }
+        }
+
+        private JSON Store(string a_family, string a_verb, string a_command, List<JSON> a_params)
+        {
+            Dictionary<string, JSON> store = Module();
+            lock (store)
+            {
                 if (a_verb == "set")
                 {
                     if (a_params.Count == 1 && a_params[0].getType() == json_t.Object)
                     {
                         foreach (KeyValuePair<string, JSON> item in a_params[0].asObject())
                         {
-                            store[Key(a_family, new[] { new JSON(item.Key) })] = item.Value;
+                            store[Key(a_family, new[] { new JSON(item.Key) })] = Copy(item.Value);
                         }
                     }
                     else if (a_params.Count > 0)
                     {
-                        store[Key(a_family, a_params.Take(a_params.Count - 1))] = a_params[a_params.Count - 1];
+                        store[Key(a_family, a_params.Take(a_params.Count - 1))] = Copy(a_params[a_params.Count - 1]);
                     }
 
                     return new JSON(true);
@@ -132,7 +192,7 @@ namespace JBusCore
 
                 if (found)
                 {
-                    return value;
+                    return Copy(value);
                 }
             }
 
@@ -144,9 +204,187 @@ namespace JBusCore
             return a_family + "(" + string.Join(",", a_params.Select(p => p.stringify(false))) + ")";
         }
 
+        /// <summary>
+        /// A deep copy: what the engine keeps is its own, whatever the caller does later with
+        /// what it handed in or got back.
+        /// </summary>
+        private static JSON Copy(JSON a_value)
+        {
+            switch (a_value.getType())
+            {
+                case json_t.Array:
+                    return new JSON(a_value.asArray().Select(Copy).ToList());
+                case json_t.Object:
+                    return new JSON(a_value.asObject().ToDictionary(item => item.Key, item => Copy(item.Value)));
+                default:
+                    return new JSON(a_value);
+            }
+        }
+
+        private static JSON Keep(JBusBridgeCPP a_engine, string a_key, JSON a_value)
+        {
+            Dictionary<string, JSON> store = a_engine.Module();
+            lock (store)
+            {
+                store[a_key] = Copy(a_value);
+            }
+
+            return new JSON(true);
+        }
+
+        private static JSON Log(string a_text, string a_category)
+        {
+            FWLogger.Logger.Info(a_text, a_category);
+            return new JSON(true);
+        }
+
+        private Dictionary<string, JSON> Values()
+        {
+            Dictionary<string, JSON> store = Module();
+            lock (store)
+            {
+                JSON values;
+                if (!store.TryGetValue("SM_values", out values))
+                {
+                    values = new JSON(json_t.Object);
+                    store.Add("SM_values", values);
+                }
+
+                return (Dictionary<string, JSON>)values.asObject();
+            }
+        }
+
+        /// <summary>
+        /// SM_setValues takes an object of feature values, or a feature and its value; the
+        /// transition names the values given.
+        /// </summary>
+        private static JSON SetValues(JBusBridgeCPP a_engine, List<JSON> a_params)
+        {
+            Dictionary<string, JSON> given = a_params.Count == 2
+                ? new Dictionary<string, JSON> { { a_params[0].asString(), a_params[1] } }
+                : a_params[0].asObject().ToDictionary(item => item.Key, item => item.Value);
+            Dictionary<string, JSON> values = a_engine.Values();
+            lock (values)
+            {
+                foreach (KeyValuePair<string, JSON> item in given)
+                {
+                    values[item.Key] = Copy(item.Value);
+                }
+            }
+
+            return Transition(given);
+        }
+
+        private static JSON Transition(Dictionary<string, JSON> a_values)
+        {
+            JSON result = new JSON(json_t.Object);
+            lock (a_values)
+            {
+                result.asObject()["features"] = new JSON(a_values.ToDictionary(item => item.Key, item => Copy(item.Value)));
+            }
+
+            result.asObject()["options"] = new JSON(json_t.Object);
+            return result;
+        }
+
+        /// <summary>
+        /// The part of a_value that the JSONPath a_filter selects: one match as it is, several as
+        /// an array.
+        /// </summary>
+        private static JSON Filter(JSON a_value, string a_filter)
+        {
+            // A resource read as bytes (a file) is filtered as the JSON text it holds.
+            string text = a_value.getType() == json_t.Binary ? System.Text.Encoding.UTF8.GetString(a_value.asBytes()) : a_value.stringify(false);
+            List<Newtonsoft.Json.Linq.JToken> found = Newtonsoft.Json.Linq.JToken.Parse(text).SelectTokens(a_filter, true).ToList();
+            Newtonsoft.Json.Linq.JToken selected = found.Count == 1 ? found[0] : new Newtonsoft.Json.Linq.JArray(found);
+            return JSON.parse(selected.ToString(Newtonsoft.Json.Formatting.None));
+        }
+
+        /// <summary>
+        /// The tips configuration: a URL is fetched (its JSON, else its text); a module name gives
+        /// the server host set under that name in the settings.
+        /// </summary>
+        private static JSON TipsConfig(string a_name)
+        {
+            if (!a_name.Contains("://"))
+            {
+                JSON host;
+                return Settings().asObject().TryGetValue(a_name, out host) ? host : throw new InvalidOperationException("No server set for " + a_name);
+            }
+
+            using (WebClient client = new WebClient())
+            {
+                string text = client.DownloadString(a_name);
+                try
+                {
+                    return JSON.parse(text);
+                }
+                catch (Exception)
+                {
+                    return new JSON(text);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The engine's settings: server.json in the program's data folder (%ProgramData%).
+        /// </summary>
+        private static JSON Settings()
+        {
+            string file = Path.Combine(Environment.GetEnvironmentVariable("ProgramData") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "server.json");
+            return File.Exists(file) ? JSON.parse(File.ReadAllText(file)) : new JSON(json_t.Object);
+        }
+
+        /// <summary>
+        /// A property database: "*" reads the whole of what /pb/set.v1 wrote (an empty object at
+        /// first); ("string", "product") reads the product's version.
+        /// </summary>
+        private JSON PbGet(string a_db, string a_key)
+        {
+            if (a_db == "string" && a_key == "product")
+            {
+                return new JSON(typeof(JBusBridgeCPP).Assembly.GetName().Version.ToString());
+            }
+
+            Dictionary<string, JSON> store = Module();
+            lock (store)
+            {
+                JSON db;
+                if (!store.TryGetValue("/pb/" + a_db, out db))
+                {
+                    db = new JSON(json_t.Object);
+                }
+
+                return Copy(a_key == "*" ? db : db.asObject()[a_key]);
+            }
+        }
+
+        private static string LocalPath(JSON a_uri)
+        {
+            Uri uri;
+            return Uri.TryCreate(a_uri.asString(), UriKind.Absolute, out uri) && uri.IsFile ? uri.LocalPath : a_uri.asString();
+        }
+
+        private static JSON WriteFile(JSON a_uri, JSON a_data)
+        {
+            string path = LocalPath(a_uri);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            File.WriteAllText(path, a_data.getType() == json_t.String ? a_data.asString() : a_data.stringify(false));
+            return new JSON(true);
+        }
+
+        /// <summary>
+        /// This machine's first IPv4 address, else the loopback address.
+        /// </summary>
+        private static string LocalAddress()
+        {
+            IPAddress address = Dns.GetHostAddresses(Dns.GetHostName()).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+            return (address ?? IPAddress.Loopback).ToString();
+        }
+
         private JSON Unserved(string a_command)
         {
-            throw new InvalidOperationException("The engine does not serve " + a_command + (m_target.Length > 0 ? " in " + m_target : ""));
+            throw new JsonRpcException((int)error_response.METHOD_NOT_FOUND, "The engine does not serve " + a_command + (m_target.Length > 0 ? " in " + m_target : ""));
         }
     }
 }

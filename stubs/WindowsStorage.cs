@@ -56,7 +56,8 @@ namespace Windows.Storage
 
         public Task<Stream> OpenStreamForReadAsync()
         {
-            return Task.FromResult<Stream>(File.OpenRead(m_path));
+            // Windows Runtime streams share the file: one that was read can be written next.
+            return Task.FromResult<Stream>(new FileStream(m_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
         }
 
         public Task<IRandomAccessStream> OpenAsync(FileAccessMode a_mode)

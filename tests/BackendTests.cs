@@ -67,8 +67,8 @@ namespace Backend.Tests
             Assert.True(bridge.JCall("SetPrinterDataAsString", "printer", "Tray", "2").asBool());
             Assert.Equal("2", bridge.JCall("GetPrinterDataAsString", "printer", "Tray").asString());
             Assert.False(bridge.JCall("appconf_exists", "Tray").asBool());
-            Assert.Contains("GetPrinterDataAsString", Assert.Throws<InvalidOperationException>(() => bridge.JCall("GetPrinterDataAsString", "other", "Tray")).Message);
-            Assert.Contains("brdg::hasApp", Assert.Throws<InvalidOperationException>(() => bridge.JCall("brdg::hasApp", "mgmt")).Message);
+            Assert.Contains("GetPrinterDataAsString", Assert.Throws<JsonRpcException>(() => bridge.JCall("GetPrinterDataAsString", "other", "Tray")).Message);
+            Assert.Contains("brdg::hasApp", Assert.Throws<JsonRpcException>(() => bridge.JCall("brdg::hasApp", "mgmt")).Message);
             Assert.Throws<InvalidOperationException>(() => bridge.JCall("SHARK.setLicenseInfo", "key", "value"));
             Assert.Throws<InvalidOperationException>(() => bridge.JCall("SHARK.isValid"));
         }
@@ -78,16 +78,72 @@ namespace Backend.Tests
         {
             string session = Start();
 
-            Assert.Equal("{\"features\":{},\"options\":{}}", Call(session, "StateMachine::setValue", "[{\"Color\":\"Red\"}]").stringify(false));
+            Assert.Equal("{\"features\":{\"Color\":\"Red\"},\"options\":{}}", Call(session, "StateMachine::setValue", "[{\"Color\":\"Red\"}]").stringify(false));
             Assert.Equal("Red", (string)Call(session, "StateMachine::getValue", "[\"Color\"]"));
-            Assert.Equal("The engine does not serve SM_getValue", (string)Call(session, "StateMachine::getValue", "[\"Size\"]")["message"]);
+            Assert.Equal("No value for feature Size", (string)Call(session, "StateMachine::getValue", "[\"Size\"]")["message"]);
+            Assert.Equal("{\"features\":{\"Color\":\"Red\"},\"options\":{}}", Call(session, "StateMachine::getFeatureMap", "[]").stringify(false));
 
             Assert.False((bool)Call(session, "JBusAppConfig::exists", "[\"key\"]"));
             Assert.True((bool)Call(session, "JBusAppConfig::set", "[\"key\",{\"a\":[1,\"b\"]}]"));
             Assert.True((bool)Call(session, "JBusAppConfig::exists", "[\"key\"]"));
             Assert.Equal("{\"a\":[1,\"b\"]}", Call(session, "JBusAppConfig::get", "[\"key\"]").stringify(false));
-            Assert.Equal(json_t.Object, Call(session, "JBusAppConfig::loadAppMode", "[]").getType());
-            Assert.Equal("Error saving app mode.", (string)Call(session, "JBusAppConfig::setAppMode", "[{}]")["message"]);
+        }
+
+        [Fact]
+        public void AppModeIsReadFromAndWrittenToTheModeFileUnderHome()
+        {
+            string session = Start();
+            string home = Environment.GetEnvironmentVariable("HOME");
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "mode"));
+            File.WriteAllText(Path.Combine(folder, "mode", "office.json"), "{\"logCache\":false,\"theme\":\"dark\"}");
+            Environment.SetEnvironmentVariable("HOME", folder);
+            try
+            {
+                Call(session, "JBusAppConfig::set", "[\"appModeCache\",\"office\"]");
+
+                Assert.Equal("{\"logCache\":false,\"theme\":\"dark\",\"appModeCache\":\"office\"}", Call(session, "JBusAppConfig::loadAppMode", "[]").stringify(false));
+                Assert.True((bool)Call(session, "JBusAppConfig::setAppMode", "[{\"theme\":\"light\"}]"));
+                Assert.Equal("{\"theme\":\"light\"}", File.ReadAllText(Path.Combine(folder, "mode", "office.json")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HOME", home);
+            }
+        }
+
+        [Fact]
+        public void SessionSendsTheNamesItDoesNotHoldToTheEngine()
+        {
+            string session = Start();
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, "{\"a\":{\"b\":[1,2]}}");
+
+            Assert.True((bool)Call(session, "util.isFileExists", "[\"" + new Uri(file).AbsoluteUri + "\"]"));
+            Assert.Equal(2, (int)Call(session, "mgmt::getResource", "[\"" + new Uri(file).AbsoluteUri + "\",\"$.a.b[1]\"]"));
+            Assert.Equal(Environment.GetEnvironmentVariable("DO_NOT_TRACK") != "1", (bool)Call(session, "USER::getPrivacyAllowed", "[]"));
+            json missing = Call(session, "nothing::here", "[]");
+            Assert.Equal(-32601, (int)missing["code"]);
+            Assert.Equal("Method not found: nothing::here", (string)missing["message"]);
+        }
+
+        [Fact]
+        public void EndpointAnswersAJsonRpcRequestPostedOverHttp()
+        {
+            string session = Start();
+            new JBusSocket(session);
+            string body = "{\"jsonrpc\":\"2.0\",\"method\":\"USER::getUserName\",\"params\":[],\"id\":7}";
+
+            using (System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient("127.0.0.1", 8009))
+            {
+                byte[] request = System.Text.Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nHost: localhost\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
+                client.GetStream().Write(request, 0, request.Length);
+                client.GetStream().ReadTimeout = 10000;
+                string reply = new StreamReader(client.GetStream()).ReadToEnd();
+
+                Assert.StartsWith("HTTP/1.1 200 OK\r\n", reply);
+                Assert.Contains("\"result\":\"" + Environment.UserName + "\"", reply);
+            }
         }
 
         [Fact]
@@ -149,9 +205,11 @@ namespace Backend.Tests
 
             Assert.Equal("", (string)Call(session, "mgmt::setResource", "[\"" + uri + "\",\"hello\",\"\"]"));
             Assert.Equal("hello", Call(session, "mgmt::getResource", "[\"" + uri + "\",\"\"]").ToUTF8());
+            Assert.Equal("", (string)Call(session, "mgmt::setResource", "[\"" + uri + "\",\"again\",\"\"]"));
+            Assert.Equal("again", Call(session, "mgmt::getResource", "[\"" + uri + "\",\"\"]").ToUTF8());
             Assert.True((bool)Call(session, "mgmt::exists", "[\"" + uri + "\"]"));
             json batch = Call(session, "mgmt::getResourceBatch", "[[{\"Uri\":\"" + uri + "\",\"Filter\":\"\"},{\"Uri\":\"" + uri + ".none\",\"Filter\":\"\"}]]");
-            Assert.Equal("hello", batch["Resources"][uri].ToUTF8());
+            Assert.Equal("again", batch["Resources"][uri].ToUTF8());
             Assert.Equal(uri + ".none", (string)batch["NotFound"][0]);
             Assert.Equal(-32000, (int)Call(session, "mgmt::getResource", "[\"no uri\",\"\"]")["code"]);
             Assert.Equal(-32000, (int)Call(session, "mgmt::getJStream", "[\"nostream://x/y\"]")["code"]);
@@ -224,7 +282,7 @@ namespace Backend.Tests
 
             Assert.False((bool)Call(session, "LICENSEMANAGER::IsValid", "[\"file:///licence\"]"));
             Assert.Equal("InvalidHandle", (string)Call(session, "LICENSEMANAGER::CreateNewTrial", "[\"file:///licence\"]"));
-            Assert.Equal(-32601, (int)Call(session, "LICENSEMANAGER::GetLicenseHandle", "[\"n\",\"p\",\"file:///licence\",\"file:///alias\",\"pw\"]")["code"]);
+            Assert.Equal("The engine refuses SHARK.setLicenseInfo", (string)Call(session, "LICENSEMANAGER::GetLicenseHandle", "[\"n\",\"p\",\"file:///licence\",\"file:///alias\",\"pw\"]")["message"]);
         }
 
         [Fact]

@@ -22,6 +22,27 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void ANumberThatEndsTheTextKeepsItsLastDigit()
+        {
+            Assert.Equal(42, JSON.parse("42").asInt32());
+            Assert.Equal(2.5, JSON.parse("2.5").asDouble());
+            Assert.Equal(-5, JSON.parse("-5").asInt32());
+        }
+
+        [Fact]
+        public void ANodeHeldTwiceIsWrittenWithItsCommas()
+        {
+            JSON five = new JSON(5);
+            JSON obj = new JSON(json_t.Object);
+            obj.asObject()["a"] = five;
+            obj.asObject()["b"] = five;
+            JSON list = new JSON(new System.Collections.Generic.List<JSON> { five, new JSON("x"), five });
+
+            Assert.Equal("{\"a\":5,\"b\":5}", obj.stringify(false));
+            Assert.Equal("[5,\"x\",5]", list.stringify(false));
+        }
+
+        [Fact]
         public void HandlesShareTheNodesTheyCameFrom()
         {
             json root = new json(json_t.Object);

@@ -433,16 +433,16 @@ namespace JBusType
                                 m_sb.Append("\n");
                             }
 
+                            bool first = true;
                             foreach (KeyValuePair<string, JSON> item in dictionary)
                             {
-                                // A comma goes before every entry but the first. The test compares
-                                // values by reference, so a later key that holds the same JSON
-                                // instance as the first gets no comma.
-                                if (item.Value != dictionary.First().Value)
+                                // A comma goes before every entry but the first.
+                                if (!first)
                                 {
                                     m_sb.Append(a_pretty ? ",\n" : ",");
                                 }
 
+                                first = false;
                                 action(a_curIndent + 1);
                                 string text = item.Key;
                                 if (!string.IsNullOrEmpty(text))
@@ -483,11 +483,10 @@ namespace JBusType
                                 m_sb.Append("\n");
                             }
 
-                            foreach (JSON item2 in list)
+                            for (int i = 0; i < list.Count; i++)
                             {
-                                // Same reference comparison as for objects: a repeated first
-                                // instance is printed without a comma.
-                                if (item2 != list.First())
+                                JSON item2 = list[i];
+                                if (i > 0)
                                 {
                                     m_sb.Append(a_pretty ? ",\n" : ",");
                                 }
@@ -802,13 +801,15 @@ namespace JBusType
                     {
                         // m_pos is one past the first digit, so the start index points back at it.
                         int num5 = m_pos - 1;
+                        bool more;
                         while (true)
                         {
                             // Scans digits and the characters . e E + -; next() skips whitespace,
                             // so "1 2" would scan as one token.
-                            if (!next() || !char.IsDigit(m_current))
+                            more = next();
+                            if (!more || !char.IsDigit(m_current))
                             {
-                                if (m_current == '.' || m_current == 'e' || m_current == 'E' || m_current == '+' || m_current == '-')
+                                if (more && (m_current == '.' || m_current == 'e' || m_current == 'E' || m_current == '+' || m_current == '-'))
                                 {
                                     continue;
                                 }
@@ -819,10 +820,10 @@ namespace JBusType
 
                         try
                         {
-                            // The length leaves out the character that ended the scan. A whole
-                            // value that fits in int is stored as int, so 3.0 becomes Number 3 and
-                            // 2.5 stays NumberFloat.
-                            double num6 = double.Parse(m_buffer.Substring(num5, m_pos - num5 - 1), NumberFormatInfo.InvariantInfo);
+                            // The length leaves out the character that ended the scan, unless
+                            // the number ends the text. A whole value that fits in int is stored
+                            // as int, so 3.0 becomes Number 3 and 2.5 stays NumberFloat.
+                            double num6 = double.Parse(m_buffer.Substring(num5, m_pos - num5 - (more ? 1 : 0)), NumberFormatInfo.InvariantInfo);
                             int num7 = (int)num6;
                             if (num6 == (double)num7)
                             {

@@ -43,6 +43,12 @@ namespace RenneRa
         /// </summary>
         public PreProcessHandler PreProcess { get; set; }
 
+        /// <summary>
+        /// The native session that JBusBridge.initProxies linked to this session: a name that no
+        /// service here holds is sent to it.
+        /// </summary>
+        public JBusCore.JBusBridge Engine { get; set; }
+
         public static Handler GetSessionHandler(string a_sessionId)
         {
             lock (s_sessions)
@@ -148,6 +154,18 @@ namespace RenneRa
         internal JSON Invoke(string a_method, JSON a_params)
         {
             List<Method> overloads = Lookup(a_method);
+            if (overloads == null && Engine != null)
+            {
+                try
+                {
+                    json_t type = a_params == null ? json_t.Null : a_params.getType();
+                    return Engine.JCall(a_method, type == json_t.Array ? a_params.asArray().ToList() : type == json_t.Null ? new List<JSON>() : new List<JSON> { a_params });
+                }
+                catch (JsonRpcException e) when (e.code == (int)error_response.METHOD_NOT_FOUND)
+                {
+                }
+            }
+
             if (overloads == null)
             {
                 throw new JsonRpcException((int)error_response.METHOD_NOT_FOUND, "Method not found: " + a_method);

@@ -25,6 +25,14 @@ namespace Host
             string sessionId = DateTime.Now.ToString();
             UrlResolver resolver = CreateBackend(sessionId, "host-" + sessionId);
             ConfigureLogger("host-" + sessionId);
+            new JBusSocket(sessionId);
+            // FWWindow.backgroundThread: with logCache on, the window takes bus clients' events.
+            JBusType.json mode = AppConfig.loadAppMode("host-" + sessionId, "");
+            if (mode.ContainsKey("logCache") && (bool)mode["logCache"])
+            {
+                new JsonRpcEventClient(sessionId, "");
+            }
+
             CreatePrinterServices(resolver, sessionId, "host-" + sessionId, args.Length > 0 ? args[0] : "Printer");
             string line;
             while ((line = Console.In.ReadLine()) != null)
@@ -105,7 +113,15 @@ namespace Host
                 mode["logFile"] = "none";
             }
 
-            FWLogger.Logger.SetConfig(mode.stringify(false));
+            try
+            {
+                FWLogger.Logger.SetConfig(mode.stringify(false));
+            }
+            catch (Exception e)
+            {
+                // FWWindow reports a configuration that the logger rejects to the event log.
+                Console.Error.WriteLine("Logger not configured: " + e.Message);
+            }
         }
 
         /// <summary>

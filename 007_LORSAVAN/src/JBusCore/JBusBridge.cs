@@ -22,6 +22,7 @@ namespace JBusCore
 
         public bool initProxies(string a_nativeSession, string a_managedSession)
         {
+            RenneRa.Handler.GetSessionHandler(a_managedSession).Engine = new JBusBridge(a_nativeSession);
             return m_native.initProxies(a_nativeSession, a_managedSession);
         }
 

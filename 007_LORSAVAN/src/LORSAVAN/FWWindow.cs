@@ -752,6 +752,7 @@ namespace LORSAVAN
             objectCollection.Add(new RenneRa.User(SessionId));
             objectCollection.Add(new AlviZoSNMP(SessionId));
             objectCollection.Add(new mDNS(SessionId));
+            objectCollection.Add(new JBusSocket(SessionId));
             MyAboutBoxInit();
 
             JBusType.json sessionIdReq = new JBusType.json(JBusType.json_t.Object);
