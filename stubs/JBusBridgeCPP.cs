@@ -81,7 +81,54 @@ namespace JBusCore
             { "WIDGET.getWC3IPAddress", (e, p) => new JSON(LocalAddress()) },
             { "WIDGET.createFolder", (e, p) => new JSON(Directory.CreateDirectory(LocalPath(p[0])).Exists) },
             { "H168_GetLocalIp", (e, p) => new JSON(LocalAddress()) },
+
+            // Session set-up of the printer services: the printer's files live in its folder under
+            // the program's data folder.
+            { "key", (e, p) => new JSON(e.Printer()) },
+            { "server2Str", (e, p) => Settings().asObject().TryGetValue(p[0].asString(), out JSON value) ? value : p[1] },
+            { "getCheckFilePath", (e, p) => new JSON(File.Exists(DataPath(p[0].asString(), p[1].asString())) ? File.ReadAllText(DataPath(p[0].asString(), p[1].asString())) : "") },
+            { "writeFile", (e, p) => WriteFile(new JSON(DataPath(p[0].asString())), p[1], p[2].asString() == "true") },
+            { "registerApp", (e, p) => new JSON(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, p[0].asString()))) },
+            { "getorderdata", (e, p) => OrderData(p[0].asString()) },
+            { "getorderdataSafe", (e, p) => OrderData(p[0].asString()) },
+            { "gettmdata", (e, p) => new JSON(PrintSchema("PrintTicket", "ParameterInit", p[1]).ToString()) },
+            { "dgetdata", (e, p) => new JSON(PrintSchema("PrintCapabilities", "ParameterDef", OrderData(p[0].asString())).ToString()) },
+
+            // Print ticket.
+            { "JSON.getPrintTicketAsString", (e, p) => TicketJson(p[0].asString()) },
+            { "JSON.parse", (e, p) => JSON.parse(Decode64(p[0].asString())) },
+            { "encodeBase64", (e, p) => new JSON(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(p[0].getType() == json_t.String ? p[0].asString() : p[0].stringify(false)))) },
+            { "Event.fireEvent", (e, p) => Keep(e, "device|" + p[1].asObject()["deviceID"].asString(), new JSON(true)) },
+            { "Device.isAddedDevice", (e, p) => new JSON(e.Module().ContainsKey("device|" + p[0].asString())) },
+            { "Device.getDeviceConfig", (e, p) => Copy(p[0]) },
+            { "Device.getConfigFromExtra", (e, p) => JSON.parse(p[0].asString()) },
+
+            // Spooler: ports, forms and printer data that were added or set here.
+            { "isValidIPv4Address", (e, p) => new JSON(IsAddress(p[0].asString(), AddressFamily.InterNetwork)) },
+            { "isValidIPv6Address", (e, p) => new JSON(IsAddress(p[0].asString(), AddressFamily.InterNetworkV6)) },
+            { "AddPort", (e, p) => new JSON(Keep(e, "port|" + p[0].asObject()["name"].asString(), p[0]).asBool() ? "true" : "false") },
+            { "SetPrinterPort", (e, p) => { Keep(e, "port|" + p[1].asString(), new JSON(json_t.Object)); return Keep(e, "printerport|" + p[0].asString(), p[1]); } },
+            { "getPrinterPortName", (e, p) => e.Module().TryGetValue("printerport|" + p[0].asString(), out JSON port) ? new JSON(port) : new JSON("") },
+            { "EnumPorts", (e, p) => new JSON(e.Module().Keys.Where(k => k.StartsWith("port|")).Select(k => new JSON(k.Substring(5))).ToList()) },
+            { "GetPortInfo", (e, p) => PortInfo(p[0].asString()) },
+            { "getPortInfoEx", (e, p) => PortInfo(p[0].asString()) },
+            { "getPortNumber", (e, p) => PortInfo(p[0].asString()).asObject()["Address"] },
+            { "addPaperSize", (e, p) => Keep(e, "form|" + p[3].asString() + "|" + p[0].asString(), new JSON(new Dictionary<string, string> { { "name", p[0].asString() }, { "width", p[1].asString() }, { "height", p[2].asString() } })) },
+            { "deletePaperSize", (e, p) => new JSON(e.Module().Remove("form|" + p[1].asString() + "|" + p[0].asString())) },
+            { "EnumForms", (e, p) => new JSON(e.Module().Where(k => k.Key.StartsWith("form|" + p[1].asString() + "|")).Select(k => Copy(k.Value)).ToList()) },
+            { "canManagePrinter", (e, p) => new JSON(Environment.UserName == "root") },
+            { "needsAdmin", (e, p) => new JSON(Environment.UserName != "root") },
+            { "getPrinterData", (e, p) => e.PrinterData(p[0].asString(), p[1].asString(), p[2]) },
+            { "Appp_ConfO", (e, p) => e.Module().TryGetValue("conf|" + p[0].asString(), out JSON value) ? Copy(value) : new JSON(p[1].asString() == "array" ? json_t.Array : json_t.Object) },
+            { "Appp_WconfO", (e, p) => new JSON(Keep(e, "conf|" + p[0].asString(), JSON.parse(p[1].asString())).asBool() ? "true" : "false") },
+            { "system_language", (e, p) => new JSON(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName))) },
+
+            // Property resolvers.
+            { "jbus.printerServices.getPrinters", (e, p) => e.Printers() },
+            { "Value.Update", (e, p) => Copy(p[0]) },
         };
+
+        private static readonly Dictionary<string, string> s_printers = new Dictionary<string, string>();
 
         private readonly string m_session;
 
@@ -96,6 +143,17 @@ namespace JBusCore
         {
             m_target = a_target;
             m_session = a_session ?? "";
+        }
+
+        /// <summary>
+        /// The native host opens its session for one printer: "key" answers that printer.
+        /// </summary>
+        public static void OpenSession(string a_nativeSession, string a_printer)
+        {
+            lock (s_printers)
+            {
+                s_printers[a_nativeSession] = a_printer;
+            }
         }
 
         /// <summary>
@@ -359,17 +417,170 @@ namespace JBusCore
             }
         }
 
+        private string Printer()
+        {
+            lock (s_printers)
+            {
+                string printer;
+                return s_printers.TryGetValue(m_session, out printer) ? printer : throw new InvalidOperationException("No printer opened for " + m_session);
+            }
+        }
+
+        /// <summary>
+        /// The printers that the device enumeration lists, and the printer of the session.
+        /// </summary>
+        private JSON Printers()
+        {
+            Dictionary<string, string> printers = new Dictionary<string, string>();
+            Windows.Devices.Enumeration.DeviceInformationCollection devices = Windows.Devices.Enumeration.DeviceInformation.FindAllAsync("").Result;
+            for (int i = 0; i < devices.Count; i++)
+            {
+                printers[(string)devices[i].Properties["System.ItemNameDisplay"]] = devices[i].Properties["System.Devices.ContainerId"].ToString();
+            }
+
+            lock (s_printers)
+            {
+                string printer;
+                if (s_printers.TryGetValue(m_session, out printer) && !printers.ContainsKey(printer))
+                {
+                    printers.Add(printer, printer);
+                }
+            }
+
+            return new JSON(printers.Select(item => new JSON(new Dictionary<string, string> { { "name", item.Key }, { "id", item.Value } })).ToList());
+        }
+
+        /// <summary>
+        /// A member of the printer data that SetPrinterData stored for the printer, else a_default.
+        /// </summary>
+        private JSON PrinterData(string a_printer, string a_key, JSON a_default)
+        {
+            Dictionary<string, JSON> store = Module();
+            JSON data, value;
+            lock (store)
+            {
+                if (!store.TryGetValue(Key("|printerdata", new[] { new JSON(a_printer) }), out data))
+                {
+                    return a_default;
+                }
+            }
+
+            data = data.getType() == json_t.String ? JSON.parse(data.asString()) : data;
+            return data.getType() == json_t.Object && data.asObject().TryGetValue(a_key, out value) ? Copy(value) : a_default;
+        }
+
+        private static string DataPath(params string[] a_parts)
+        {
+            return Path.Combine(new[] { Environment.GetEnvironmentVariable("ProgramData") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) }.Concat(a_parts).ToArray());
+        }
+
+        /// <summary>
+        /// The printer's order data: order.json in its folder, an empty object when there is none.
+        /// </summary>
+        private static JSON OrderData(string a_printer)
+        {
+            string file = DataPath(a_printer, "order.json");
+            return File.Exists(file) ? JSON.parse(File.ReadAllText(file)) : new JSON(json_t.Object);
+        }
+
+        private static readonly System.Xml.Linq.XNamespace s_psf = "http://schemas.microsoft.com/windows/2003/08/printing/printschemaframework";
+
+        /// <summary>
+        /// A print schema document with one a_element per entry of a_values (its name, and its
+        /// value where the element takes one).
+        /// </summary>
+        private static System.Xml.Linq.XElement PrintSchema(string a_root, string a_element, JSON a_values)
+        {
+            return new System.Xml.Linq.XElement(s_psf + a_root, new System.Xml.Linq.XAttribute(System.Xml.Linq.XNamespace.Xmlns + "psf", s_psf), new System.Xml.Linq.XAttribute("version", "1"),
+                a_values.asObject().Select(item => new System.Xml.Linq.XElement(s_psf + a_element, new System.Xml.Linq.XAttribute("name", item.Key),
+                    a_element == "ParameterInit" ? new System.Xml.Linq.XElement(s_psf + "Value", item.Value.getType() == json_t.String ? item.Value.asString() : item.Value.stringify(false)) : null)));
+        }
+
+        /// <summary>
+        /// The ticket as JSON: each feature's selected option and each parameter's value, by name.
+        /// </summary>
+        private static JSON TicketJson(string a_xml)
+        {
+            System.Xml.Linq.XElement ticket = System.Xml.Linq.XElement.Parse(a_xml);
+            Dictionary<string, string> values = new Dictionary<string, string>();
+            foreach (System.Xml.Linq.XElement feature in ticket.Descendants(s_psf + "Feature"))
+            {
+                System.Xml.Linq.XElement option = feature.Element(s_psf + "Option");
+                values[(string)feature.Attribute("name")] = option == null ? "" : (string)option.Attribute("name") ?? "";
+            }
+
+            foreach (System.Xml.Linq.XElement parameter in ticket.Descendants(s_psf + "ParameterInit"))
+            {
+                values[(string)parameter.Attribute("name")] = (string)parameter.Element(s_psf + "Value") ?? "";
+            }
+
+            return new JSON(values);
+        }
+
+        /// <summary>
+        /// Base64 text decoded as UTF-8; any other text as it is.
+        /// </summary>
+        private static string Decode64(string a_text)
+        {
+            try
+            {
+                return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(a_text));
+            }
+            catch (FormatException)
+            {
+                return a_text;
+            }
+        }
+
+        private static bool IsAddress(string a_text, AddressFamily a_family)
+        {
+            IPAddress address;
+            return IPAddress.TryParse(a_text, out address) && address.AddressFamily == a_family && (a_family != AddressFamily.InterNetwork || a_text.Split('.').Length == 4);
+        }
+
+        /// <summary>
+        /// The address and port read off a port's name: "IP_10.0.0.7", "10.0.0.7:9100",
+        /// "http://host:631/ipp".
+        /// </summary>
+        private static JSON PortInfo(string a_port)
+        {
+            string address = a_port.StartsWith("IP_", StringComparison.OrdinalIgnoreCase) ? a_port.Substring(3) : a_port;
+            string port = "";
+            Uri uri;
+            if (a_port.Contains("://") && Uri.TryCreate(a_port, UriKind.Absolute, out uri))
+            {
+                address = uri.Host.Trim('[', ']');
+                port = uri.Port.ToString();
+            }
+            else if (!IsAddress(address, AddressFamily.InterNetworkV6) && address.LastIndexOf(':') > 0)
+            {
+                port = address.Substring(address.LastIndexOf(':') + 1);
+                address = address.Substring(0, address.LastIndexOf(':'));
+            }
+
+            return new JSON(new Dictionary<string, string> { { "Address", address }, { "Port", port } });
+        }
+
         private static string LocalPath(JSON a_uri)
         {
             Uri uri;
             return Uri.TryCreate(a_uri.asString(), UriKind.Absolute, out uri) && uri.IsFile ? uri.LocalPath : a_uri.asString();
         }
 
-        private static JSON WriteFile(JSON a_uri, JSON a_data)
+        private static JSON WriteFile(JSON a_uri, JSON a_data, bool a_append = false)
         {
             string path = LocalPath(a_uri);
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-            File.WriteAllText(path, a_data.getType() == json_t.String ? a_data.asString() : a_data.stringify(false));
+            string text = a_data.getType() == json_t.String ? a_data.asString() : a_data.stringify(false);
+            if (a_append)
+            {
+                File.AppendAllText(path, text);
+            }
+            else
+            {
+                File.WriteAllText(path, text);
+            }
+
             return new JSON(true);
         }
 

@@ -220,7 +220,8 @@ namespace Microsoft.Samples.Printing.PrinterExtension
 
         public IPrintSchemaAsyncOperation ValidateAsync()
         {
-            return new Operation(this);
+            // S_PT_NO_CONFLICT: the ticket is valid as it is.
+            return new Operation(this, 0x40001);
         }
 
         public IPrintSchemaAsyncOperation CommitAsync(IPrintSchemaTicket a_ticket)
@@ -230,7 +231,7 @@ namespace Microsoft.Samples.Printing.PrinterExtension
                 m_xml = reader.ReadToEnd();
             }
 
-            return new Operation(this);
+            return new Operation(this, 0);
         }
 
         private sealed class WriteStream : MemoryStream
@@ -253,16 +254,19 @@ namespace Microsoft.Samples.Printing.PrinterExtension
         {
             private readonly IPrintSchemaTicket m_ticket;
 
-            public Operation(IPrintSchemaTicket a_ticket)
+            private readonly int m_status;
+
+            public Operation(IPrintSchemaTicket a_ticket, int a_status)
             {
                 m_ticket = a_ticket;
+                m_status = a_status;
             }
 
             public event EventHandler<PrintSchemaAsyncOperationEventArgs> Completed;
 
             public void Start()
             {
-                Completed?.Invoke(this, new PrintSchemaAsyncOperationEventArgs(0, m_ticket));
+                Completed?.Invoke(this, new PrintSchemaAsyncOperationEventArgs(m_status, m_ticket));
             }
         }
     }

@@ -11,32 +11,6 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>
-    /// The page's side of an upgrade: the server's firmware version, and the files it writes.
-    /// </summary>
-    public class UpgradeFiles : JsonRpcService
-    {
-        public json Written;
-
-        public UpgradeFiles(string a_sessionId)
-            : base(a_sessionId, "UpgradeFiles", true, false)
-        {
-        }
-
-        [JsonRpcMethod]
-        public string server2Str(string a_key, string a_default)
-        {
-            return "3";
-        }
-
-        [JsonRpcMethod]
-        public bool writeFile(string a_path, json a_data, string a_append)
-        {
-            Written = a_data;
-            return true;
-        }
-    }
-
-    /// <summary>
     /// The printer services as the start program sets them up for one printer.
     /// </summary>
     public class MellatecTests
@@ -105,6 +79,22 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void BagsStoreANestedSetThatPassesTheCache()
+        {
+            string printer = Guid.NewGuid().ToString("N");
+            string session = Start(printer);
+
+            Call(session, "mgmt::setResource", "pb://user/Layout/NUp?byPass=true", "4", "");
+            Call(session, "mgmt::setResource", "pb://queueProps/Layout/NUp?type=slice", "2", "");
+            Assert.Equal("2", (string)Call(session, "mgmt::getResource", "pb://queueProps/Layout/NUp", ""));
+
+            // A later window on the printer reads what the bags stored.
+            session = Start(printer);
+            Assert.Equal("4", (string)Call(session, "mgmt::getResource", "pb://user/Layout/NUp", ""));
+            Assert.Equal("2", (string)Call(session, "mgmt::getResource", "pb://queueProps/Layout/NUp", ""));
+        }
+
+        [Fact]
         public void SpoolerClassifiesPortsAndAddressRanges()
         {
             string session = Start("Printer");
@@ -149,20 +139,60 @@ namespace Backend.Tests
             Assert.False(ticket.hasExtra());
         }
 
-        [Fact]
-        public void UpgradeKeepsTheStoredSettingsOfTheUpgradedKeys()
+        /// <summary>
+        /// The program's data folder, where the engine keeps each printer's files and the server
+        /// settings.
+        /// </summary>
+        private static string DataFolder(string a_printer)
         {
-            string session = Guid.NewGuid().ToString("N");
-            string native = "native-" + session;
-            UrlResolver resolver = Host.Program.CreateBackend(session, native);
-            UpgradeFiles files = new UpgradeFiles(session);
-            JBusCore.JBusBridge driver = new JBusCore.JBusBridge(native);
-            driver.JCall("SetCheckFilePath", "P", "fW_proc.json", "{\"_fwversion\":\"2\",\"upg_pro\":\"[\\\"paper\\\"]\",\"paper\":\"{\\\"size\\\":\\\"A4\\\"}\",\"other\":\"new\"}");
-            driver.JCall("SetCheckFilePath", "P", "fw_poargs.json", "{\"_fwversion\":\"1\",\"paper\":\"{\\\"size\\\":\\\"Letter\\\"}\",\"other\":\"old\",\"gone\":\"x\"}");
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, a_printer));
+            Environment.SetEnvironmentVariable("ProgramData", folder);
+            return folder;
+        }
 
-            Assert.True(new DSDK(session, native).upgradeQPB(session, native, null, resolver, "P"));
+        [Fact]
+        public void UpgradeAtStartKeepsTheStoredSettingsOfTheUpgradedKeys()
+        {
+            string data = DataFolder("P");
+            File.WriteAllText(Path.Combine(data, "P", "fW_proc.json"), "{\"_fwversion\":\"2\",\"upg_pro\":\"[\\\"paper\\\"]\",\"paper\":\"{\\\"size\\\":\\\"A4\\\"}\",\"other\":\"new\"}");
+            File.WriteAllText(Path.Combine(data, "P", "fw_poargs.json"), "{\"_fwversion\":\"1\",\"paper\":\"{\\\"size\\\":\\\"Letter\\\"}\",\"other\":\"old\",\"gone\":\"x\"}");
+            File.WriteAllText(Path.Combine(data, "server.json"), "{\"canMenuFwVersionSv\":\"3\"}");
 
-            Assert.Equal("{\"_fwversion\":\"1\",\"paper\":\"{\\\"size\\\":\\\"Letter\\\"}\",\"other\":\"old\",\"upg_pro\":\"[\\\"paper\\\"]\"}", files.Written.stringify(false));
+            Start("P");
+
+            Assert.Equal("{\"_fwversion\":\"1\",\"paper\":\"{\\\"size\\\":\\\"Letter\\\"}\",\"other\":\"old\",\"upg_pro\":\"[\\\"paper\\\"]\"}", File.ReadAllText(Path.Combine(data, "dependent", "fwInstall", "config.exe", "fw_poargs.json")));
+        }
+
+        [Fact]
+        public void PrintTicketServiceIsBuiltFromThePrintersOrderData()
+        {
+            string data = DataFolder("P");
+            File.WriteAllText(Path.Combine(data, "P", "order.json"), "{\"Title\":\"report\"}");
+            string session = Start("P");
+
+            Assert.True((bool)Call(session, "DEV_OK::initPTResolver", true));
+            Assert.True((bool)Call(session, "d055af17-c08c-493b-bc52-6f1e00dd074d::setParameterValue", "Title", "memo"));
+            Assert.Equal("{\"Title\":\"report\"}", Call(session, "d055af17-c08c-493b-bc52-6f1e00dd074d::getPrintTicketJSON").stringify(false));
+            // Without a reset the ticket service that is there stays.
+            Assert.True((bool)Call(session, "DEV_OK::initPTResolver", false));
+            Assert.Contains("<psf:Value>memo</psf:Value>", (string)Call(session, "d055af17-c08c-493b-bc52-6f1e00dd074d::getPrintTicket"));
+            Call(session, "mgmt::setResource", "alvizo://tone", "warm", "");
+            Assert.Equal("warm", (string)Call(session, "mgmt::getResource", "alvizo://tone", ""));
+        }
+
+        [Fact]
+        public void SpoolerChecksAddressesAndKeepsThePortsItAdds()
+        {
+            string session = Start("Printer");
+
+            Assert.True((bool)Call(session, "pg(551)::isValidIPAddress", "10.1.2.3"));
+            Assert.True((bool)Call(session, "pg(551)::isValidIPAddress", "fe80::1"));
+            Assert.False((bool)Call(session, "pg(551)::isValidIPAddress", "300.1.1.1"));
+            Assert.Equal("10.1.2.3", (string)Call(session, "pg(551)::getPortIPAddress", "http://10.1.2.3:631/ipp"));
+            Assert.Equal("true", (string)Call(session, "pg(551)::createPort", json.parse("{\"name\":\"IP_10.0.0.9\"}")));
+            Assert.Equal("false", (string)Call(session, "pg(551)::createPort", json.parse("{\"name\":\"IP_10.0.0.9\"}")));
+            Assert.Equal("10.0.0.9", (string)Call(session, "pg(551)::GetPortInfo", "IP_10.0.0.9")["Address"]);
         }
 
         [Fact]

@@ -129,6 +129,8 @@ namespace Host
         /// </summary>
         public static void CreatePrinterServices(UrlResolver resolver, string sessionId, string nativeSessionId, string printerName)
         {
+            // The host opens its native session for the printer.
+            JBusBridgeCPP.OpenSession(nativeSessionId, printerName);
             PrinterExtensionEventArgs printer = new PrinterExtensionEventArgs(PrintExtensionContext.FromDeviceId(printerName));
             DSDK sdk = new DSDK(sessionId, nativeSessionId, "DEV_OK");
             // What the engine or the hidden strings cannot give here stops that step alone.

@@ -267,7 +267,7 @@ public override async Task<JsonValue> ResolveSet(Uri a_uri, JsonValue a_data, Js
                         dataForPBag = new JsonValue(json_t.Object);
                     }
                     dataForPBag = UrlJsonHelper.SetNestedValue(dataForPBag, path, a_data);
-                    mPropertyBag.SetValue(path.First(), (string)dataForPBag[path.First()]);
+                    mPropertyBag.SetValue(path.First(), dataForPBag[path.First()].getType() == json_t.String ? (string)dataForPBag[path.First()] : dataForPBag[path.First()].stringify(false));
                 }
             }
 

@@ -190,7 +190,7 @@ namespace MELLATEC
                 a_resolver.AddScheme(new LORSAVAN.PBResolver(m_sessionid));
             }
             LORSAVAN.UrlResolverScheme pbScheme = a_resolver.GetScheme("pb");
-            if (!pbScheme.hasHost("queue"))
+            if (!pbScheme.hasHost("queueProps"))
             {
                 // Uses the field m_Resolver rather than a_resolver, so this needs m_Resolver to
                 // have been set by initPBResolver.
@@ -382,7 +382,7 @@ namespace MELLATEC
             {
                 pbScheme.addHost(new UserPropertyBagResolver(m_Resolver, printer, a_info, m_sessionid, m_nativeSessionId));
             }
-            if (!pbScheme.hasHost("queue"))
+            if (!pbScheme.hasHost("queueProps"))
             {
                 pbScheme.addHost(new QueuePropertyBagResolver(m_Resolver, printer, a_info, m_sessionid, m_nativeSessionId));
             }
@@ -549,13 +549,13 @@ namespace MELLATEC
                 jbus.JCall("logger", "extensionState", new Dictionary<string, string>() { { "config", "fPortrait.exe" } });
             }
 
-            // An existing "pt" scheme is kept unless reset is requested. Otherwise it is removed
+            // An existing "alvizo" scheme is kept unless reset is requested. Otherwise it is removed
             // and rebuilt from fresh order, parameter and device data.
-            if (m_Resolver.HasScheme("pt") && !reset)
+            if (m_Resolver.HasScheme("alvizo") && !reset)
             {
                 return true;
             }
-            m_Resolver.RemoveScheme("pt");
+            m_Resolver.RemoveScheme("alvizo");
 
             RenneRa.Handler theJSON = RenneRa.Handler.GetSessionHandler(m_sessionid);
             String key = (String)m_JSON.JCall("key", new object[] { });

@@ -763,9 +763,9 @@ namespace LORSAVAN
             sessionIdReq["sharedFolder"] = (JBusType.json)AppDataFolder.Path;
             JBridge.JCall("brdg::call", "setSessionID", sessionIdReq.asJSON());
 
-            // The "pb5" scheme is registered once. A window that shares the resolver through clone
+            // The "pb" scheme is registered once. A window that shares the resolver through clone
             // does not register it again.
-            if (!Resolver.HasScheme("pb5"))
+            if (!Resolver.HasScheme("pb"))
             {
                 FWLogger.Logger.Debug("FWWindow::initRpcEssential() - pb5 AddScheme.", "", LORSAVANLoggerConfig.loggerName, "FWWindow", 741);
                 Resolver.AddScheme(new PBResolver(SessionId));

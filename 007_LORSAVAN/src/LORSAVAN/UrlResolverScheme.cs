@@ -9,12 +9,12 @@ using JBusType;
 namespace LORSAVAN
 {
 	/// <summary>
-	/// Routes requests to the handler registered for a URL's host name; keys are exact,
-	/// case-sensitive strings as the dictionary compares them.
+	/// Routes requests to the handler registered for a URL's host name; a URL's host comes
+	/// lower-cased, so names are compared without case.
 	/// </summary>
 	public class UrlResolverScheme : UrlResolverHelper
 	{
-		protected Dictionary<string, UrlResolverHost> m_hosts = new Dictionary<string, UrlResolverHost>();
+		protected Dictionary<string, UrlResolverHost> m_hosts = new Dictionary<string, UrlResolverHost>(StringComparer.OrdinalIgnoreCase);
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public virtual string[] Scheme()
