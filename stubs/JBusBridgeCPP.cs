@@ -5,7 +5,9 @@
 // commands read a copy of it back ("SetPrinterData"/"GetPrinterData"), and "clear" drops what a
 // module holds. The commands in s_commands answer from the files, settings and environment of this
 // machine: file commands work over System.IO, the state machine keeps the values it is given (its
-// rules engine is not rebuilt), and a notice whose answer the caller ignores answers true. The
+// rules engine is not rebuilt), the SNMP module and its transport reach SnmpDevice, an mDNS
+// datagram is decoded with the DNS package, and a notice whose answer the caller ignores answers
+// true (a device's status goes to the log). The
 // engine starts no call of its own: it never sends a name back into the managed session. Any other
 // command fails with a "Method not found" error that names it. Licence and trial commands are
 // never served.
@@ -123,6 +125,28 @@ namespace JBusCore
             { "Appp_WconfO", (e, p) => new JSON(Keep(e, "conf|" + p[0].asString(), JSON.parse(p[1].asString())).asBool() ? "true" : "false") },
             { "system_language", (e, p) => new JSON(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName))) },
 
+            // SNMP: the module's messages and its TCP transport reach the device stand-in.
+            { "Net::TCP::IPv4check", (e, p) => new JSON(IsAddress(p[0].asString(), AddressFamily.InterNetwork)) },
+            { "Net::TCP::IPv6check", (e, p) => new JSON(IsAddress(p[0].asString(), AddressFamily.InterNetworkV6)) },
+            { "Net::TCP::ipv4", (e, p) => SnmpDevice.Open(p[0].asString()) },
+            { "snmpversion", (e, p) => e.Stored("cv_|snmpver", new JSON(1)) },
+            { "snmp_getRequestMsg", (e, p) => SnmpDevice.Request("get", p[0].asString(), null, e.Stored("cv_|snmpver", new JSON(1)), e.Stored("cv_|communityname", new JSON(""))) },
+            { "snmp_getNextRequestMsg", (e, p) => SnmpDevice.Request("getnext", p[0].asString(), null, e.Stored("cv_|snmpver", new JSON(1)), e.Stored("cv_|communityname", new JSON(""))) },
+            { "snmp_setStringRequestMsg", (e, p) => SnmpDevice.Request("set", p[0].asString(), p[1].asString(), e.Stored("cv_|snmpver", new JSON(1)), e.Stored("cv_|communityname", new JSON(""))) },
+            { "snmp3_getFirstRequestMsg", (e, p) => SnmpDevice.Request("discover", "0", null, new JSON(3), e.Stored("cv_|communityname", new JSON(""))) },
+            { "snmp3_processFirstResponseMsg", (e, p) => Keep(e, "snmp3_engine", SnmpDevice.Read(p[0], "value")) },
+            { "snmp_processResponseMsg", (e, p) => SnmpDevice.Read(p[0], "value") },
+            { "snmp_getValueStr", (e, p) => SnmpDevice.Read(p[0], "value") },
+            { "snmp_getValueInt", (e, p) => new JSON(int.Parse(SnmpDevice.Read(p[0], "value").asString(), CultureInfo.InvariantCulture)) },
+            { "snmp_getValueBytes", (e, p) => new JSON(System.Text.Encoding.UTF8.GetBytes(SnmpDevice.Read(p[0], "value").asString())) },
+            { "snmp_getNextOIDStr", (e, p) => SnmpDevice.Read(p[0], "oid") },
+            { "snmp_endReach", (e, p) => SnmpDevice.Read(p[0], "end") },
+            { "cv_localDiscovery", (e, p) => SnmpDevice.Devices() },
+
+            // mDNS: a datagram decoded with the DNS package; a device's status goes to the log.
+            { "Decode", (e, p) => DecodeDns(p[0].asBytes()) },
+            { "OnStatus", (e, p) => Log(new JSON(p).stringify(false), p[0].asString()) },
+
             // Property resolvers.
             { "jbus.printerServices.getPrinters", (e, p) => e.Printers() },
             { "Value.Update", (e, p) => Copy(p[0]) },
@@ -181,6 +205,12 @@ namespace JBusCore
             if (s_commands.TryGetValue(a_command, out command))
             {
                 return command(this, a_params);
+            }
+
+            JSON answer = SnmpDevice.Connection(a_command, a_params);
+            if (answer != null)
+            {
+                return answer;
             }
 
             if (a_command == "clear")
@@ -255,6 +285,16 @@ namespace JBusCore
             }
 
             return Unserved(a_command);
+        }
+
+        private JSON Stored(string a_family, JSON a_default)
+        {
+            Dictionary<string, JSON> store = Module();
+            lock (store)
+            {
+                JSON value;
+                return store.TryGetValue(Key(a_family, new JSON[0]), out value) ? Copy(value) : a_default;
+            }
         }
 
         private static string Key(string a_family, IEnumerable<JSON> a_params)
@@ -559,6 +599,37 @@ namespace JBusCore
             }
 
             return new JSON(new Dictionary<string, string> { { "Address", address }, { "Port", port } });
+        }
+
+        /// <summary>
+        /// A DNS message as mDNS reads it: "Host", the address of its first A or AAAA record, and
+        /// "Answers", each with its "Type", "TypeName" (the record's name) and "Name" (a pointer's
+        /// target, else the record's name).
+        /// </summary>
+        private static JSON DecodeDns(byte[] a_datagram)
+        {
+            JSON result = new JSON(json_t.Object);
+            if (!DNS.Protocol.Header.FromArray(a_datagram).Response)
+            {
+                // A query (such as the browser's own, heard back from the group) answers nothing.
+                result.asObject()["Answers"] = new JSON(json_t.Array);
+                return result;
+            }
+
+            DNS.Protocol.Response message = DNS.Protocol.Response.FromArray(a_datagram);
+            DNS.Protocol.ResourceRecords.IPAddressResourceRecord host = message.AnswerRecords.Concat(message.AdditionalRecords).OfType<DNS.Protocol.ResourceRecords.IPAddressResourceRecord>().FirstOrDefault();
+            if (host != null)
+            {
+                result.asObject()["Host"] = new JSON(host.IPAddress.ToString());
+            }
+
+            result.asObject()["Answers"] = new JSON(message.AnswerRecords.Select(record => new JSON(new Dictionary<string, string>
+            {
+                { "Type", record.Type.ToString() },
+                { "TypeName", record.Name.ToString() },
+                { "Name", record is DNS.Protocol.ResourceRecords.PointerResourceRecord ? ((DNS.Protocol.ResourceRecords.PointerResourceRecord)record).PointerDomainName.ToString() : record.Name.ToString() },
+            })).ToList());
+            return result;
         }
 
         private static string LocalPath(JSON a_uri)

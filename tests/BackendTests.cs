@@ -266,13 +266,36 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void SnmpTakesItsTargetButTheExchangeNeedsTheNativeModule()
+        public void SnmpSetsGetsAndWalksTheDevicesOids()
         {
             string session = Start();
 
             Assert.True((bool)Call(session, "SNMP::setAddress", "[\"127.0.0.1\"]"));
             Assert.True((bool)Call(session, "SNMP::setSNMPVersion", "[\"2\"]"));
-            Assert.Equal("The engine does not serve snmpversion in cvsnmp", (string)Call(session, "SNMP::getString", "[\"1.3.6.1.2.1.1.5.0\"]")["message"]);
+            Assert.Equal(0, (int)Call(session, "SNMP::setString", "[\"1.3.6.1.2.1.1.5.0\",\"lab\"]"));
+            Assert.Equal("lab", (string)Call(session, "SNMP::getString", "[\"1.3.6.1.2.1.1.5.0\"]"));
+            Call(session, "SNMP::setString", "[\"1.3.6.1.2.1.43.5.1.1.17.1\",\"b\"]");
+            Call(session, "SNMP::setString", "[\"1.3.6.1.2.1.43.5.1.1.9.1\",\"a\"]");
+            Call(session, "SNMP::setString", "[\"1.3.6.1.2.1.44.1\",\"outside\"]");
+
+            Assert.Equal("[\"a\",\"b\"]", Call(session, "SNMP::getWStrings", "[\"1.3.6.1.2.1.43\"]").stringify(false));
+            Assert.Contains("127.0.0.1", Call(session, "SNMP::localDiscovery", "[\"2\",\"public\",1,false]").stringify(false));
+        }
+
+        [Fact]
+        public void MdnsReplyNamingAPrinterReachesTheStatusNotice()
+        {
+            string session = Start();
+            string log = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".log");
+            FWLogger.Logger.SetConfig("{\"loglevel\":255,\"logoutput\":[{\"type\":\"file\",\"params\":{\"filename\":\"" + log + "\"}}]}");
+            DNS.Protocol.Response reply = new DNS.Protocol.Response();
+            reply.AnswerRecords.Add(new DNS.Protocol.ResourceRecords.ResourceRecord(new DNS.Protocol.Domain("_http._tcp.local"), new DNS.Protocol.Domain("Lab._http._tcp.local").ToArray(), DNS.Protocol.RecordType.PTR));
+            reply.AdditionalRecords.Add(new DNS.Protocol.ResourceRecords.IPAddressResourceRecord(new DNS.Protocol.Domain("Lab.local"), System.Net.IPAddress.Loopback));
+
+            // What the browse socket hands to each datagram that comes back.
+            typeof(mDNS).GetMethod("OnRecv", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(new mDNS(session, "MDNS2"), new object[] { null, reply.ToArray(), 0 });
+
+            Assert.Contains("{\\\"DeviceStatus\\\":{\\\"EntityName\\\":\\\"Lab\\\",\\\"EntityIp\\\":\\\"127.0.0.1\\\"}}", File.ReadAllText(log));
         }
 
         [Fact]

@@ -48,8 +48,8 @@ namespace LORSAVAN
 			if (isAddressIPv4())
 			{
 				base_ = (string)m_handler.JCall("Net::TCP::ipv4", new object[] {
-					"tcp.port="	+ m_address	+
-					",tcp.ipv6="+ m_port	+
+					"tcp.ipv6="	+ m_address	+
+					",tcp.port="+ m_port	+
 					",file="		});
 			}
 			else
