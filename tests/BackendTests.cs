@@ -113,6 +113,21 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void StartGoesOnWhenTheLogFolderIsMissing()
+        {
+            string appData = Environment.GetEnvironmentVariable("APPDATA");
+            Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "missing"));
+            try
+            {
+                Host.Program.ConfigureLogger("native-" + Guid.NewGuid().ToString("N"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("APPDATA", appData);
+            }
+        }
+
+        [Fact]
         public void SessionSendsTheNamesItDoesNotHoldToTheEngine()
         {
             string session = Start();
@@ -143,6 +158,16 @@ namespace Backend.Tests
 
                 Assert.StartsWith("HTTP/1.1 200 OK\r\n", reply);
                 Assert.Contains("\"result\":\"" + Environment.UserName + "\"", reply);
+            }
+
+            // A plain page request is answered with the address the endpoint serves on.
+            using (System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient("127.0.0.1", 8009))
+            {
+                byte[] request = System.Text.Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n");
+                client.GetStream().Write(request, 0, request.Length);
+                client.GetStream().ReadTimeout = 10000;
+
+                Assert.Equal("\r\n" + (string)Call(session, "H168_GetLocalIp", "[\"tcp\",\"8009\"]"), new StreamReader(client.GetStream()).ReadToEnd());
             }
         }
 
@@ -233,7 +258,7 @@ namespace Backend.Tests
             string posted = null;
             System.Threading.Tasks.Task.Run(() =>
             {
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < 4; i++)
                 {
                     System.Net.HttpListenerContext context = server.GetContext();
                     if (context.Request.HttpMethod == "POST")
@@ -249,7 +274,8 @@ namespace Backend.Tests
             try
             {
                 Assert.Equal("page /a.htm", Call(session, "mgmt::getResource", "[\"http://127.0.0.1:" + port + "/a.htm\",\"\"]").ToUTF8());
-                Assert.Equal("{\"failed\":false,\"size\":7}", Call(session, "mgmt::stat", "[\"http://127.0.0.1:" + port + "/b\"]").stringify(false));
+                Assert.Equal("{\"failed\":false,\"exists\":true,\"size\":7}", Call(session, "mgmt::stat", "[\"http://127.0.0.1:" + port + "/b\"]").stringify(false));
+                Assert.True((bool)Call(session, "mgmt::exists", "[\"http://127.0.0.1:" + port + "/b\"]"));
                 Call(session, "mgmt::setResource", "[\"http://127.0.0.1:" + port + "/c\",\"form=1\",\"\"]");
                 Assert.Equal("form=1", posted);
             }
@@ -258,7 +284,7 @@ namespace Backend.Tests
                 server.Stop();
             }
 
-            Assert.Equal("{\"failed\":true}", Call(session, "mgmt::stat", "[\"http://127.0.0.1:" + port + "/b\"]").stringify(false));
+            Assert.Equal("{\"failed\":true,\"exists\":false}", Call(session, "mgmt::stat", "[\"http://127.0.0.1:" + port + "/b\"]").stringify(false));
             Assert.Equal(1, (int)Call(session, "mgmt::getResource", "[\"jbus://counter/next\",\"\"]"));
             new SampleService(session, "SAMPLE");
             Assert.Equal("ribbon.size=3", (string)Call(session, "mgmt::getResource", "[\"jbus://sample/echo?ribbon.size=3\",\"\"]"));
@@ -394,6 +420,10 @@ namespace Backend.Tests
             Assert.True(new LORSAVAN.Version("1.2.3.4") < new LORSAVAN.Version("1.2.4.0"));
             Assert.Equal("1.2.3.4", new LORSAVAN.Version("1.2.3.4").ToString());
             Assert.Throws<ArgumentException>(() => new LORSAVAN.Version("1.2"));
+            WildcardToRegexBuilder images = new WildcardToRegexBuilder("*/img/*");
+            Assert.True(images.isMatch("theme/img/logo.png"));
+            Assert.True(images.buildKey("theme/img/logo.png", out key));
+            Assert.Equal("*/img/logo.png", key);
         }
     }
 }

@@ -123,8 +123,7 @@ namespace Backend.Tests
             server.onConnect = client =>
             {
                 client.onData = Collect(atServer, serverGot);
-                IPEndPoint peer = (IPEndPoint)((FWSocketClientUDP)client).Socket.RemoteEndPoint;
-                server.SendTo(Encoding.UTF8.GetBytes("pong"), new IPEndPoint(peer.Address.MapToIPv4(), peer.Port));
+                client.Write(Encoding.UTF8.GetBytes("pong"), 0, 4);
             };
             server.Listen(100);
             FWSocketClientUDP udp = new FWSocketClientUDP();

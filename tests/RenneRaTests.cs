@@ -172,6 +172,10 @@ namespace Backend.Tests
             Assert.True(loader.load(typeof(SampleService).Assembly.Location));
             Assert.True(loader.register("SampleService", new object[] { "rpc-module", "Loaded" }));
             Assert.Equal("z", (string)Handler.GetSessionHandler("rpc-module").JCall("Loaded::echo", "z"));
+            // The back end's own assembly holds window types that cannot load under Mono.
+            Assert.True(loader.load(typeof(Handler).Assembly.Location));
+            Assert.True(loader.register("SystemInfo", new object[] { "rpc-module", "SYS" }));
+            Assert.Equal(Environment.OSVersion.ToString(), (string)Handler.GetSessionHandler("rpc-module").JCall("SYS::getOSVersion"));
         }
     }
 }

@@ -53,9 +53,20 @@ namespace RenneRa
             {
                 foreach (Assembly assembly in m_assemblies)
                 {
-                    foreach (Type type in assembly.GetTypes())
+                    // An assembly may hold types that cannot load here; the others still serve.
+                    Type[] types;
+                    try
                     {
-                        if (type.FullName == a_className || type.Name == a_className)
+                        types = assembly.GetTypes();
+                    }
+                    catch (ReflectionTypeLoadException e)
+                    {
+                        types = e.Types;
+                    }
+
+                    foreach (Type type in types)
+                    {
+                        if (type != null && (type.FullName == a_className || type.Name == a_className))
                         {
                             m_modules.Add(Activator.CreateInstance(type, a_args));
                             return true;

@@ -13,10 +13,11 @@ public class WildcardToRegexBuilder
         string regExMask = "";
 
         keyStringPathList = a_mask.Split('/').ToList();
-        foreach (var keyStringPart in keyStringPathList)
+        for (int index = 0; index < keyStringPathList.Count; index++)
         {
+            var keyStringPart = keyStringPathList[index];
             // this is the regex  to leave alone
-            if (keyStringPart == keyStringPathList.Last())
+            if (index == keyStringPathList.Count - 1)
             {
                 regExMask += keyStringPart;
             }
@@ -59,9 +60,10 @@ public class WildcardToRegexBuilder
 
             var fileName = transformPath.Split('/').ToList().Last();
 
-            foreach (var keyStringPart in keyStringPathList)
+            for (int index = 0; index < keyStringPathList.Count; index++)
             {
-                if (keyStringPart == keyStringPathList.Last())
+                var keyStringPart = keyStringPathList[index];
+                if (index == keyStringPathList.Count - 1)
                 {
                     a_pathKey += fileName;
                 }

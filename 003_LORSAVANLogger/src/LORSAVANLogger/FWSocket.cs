@@ -125,7 +125,8 @@ namespace LORSAVANLogger
                 {
                     // onConnect runs before the first onData, so a handler that sets client.onData
                     // here also gets the first datagram.
-                    client = new FWSocketClientUDP(endPoint);
+                    // The sender is answered from this socket, the address it sent to.
+                    client = new FWSocketClientUDP(this, endPoint);
                     m_connectionMap[endPoint] = client;
                     if (m_onConnect != null)
                     {

@@ -16,6 +16,7 @@ namespace LORSAVAN
         private delOnConnect mConnectCb;
         private delOnDisconnect mDisconnectCb;
         private byte[] mBuffer;
+        private EndPoint mPeer;
 
         private static void sEndWriteHandlerTask(IAsyncResult ar)
         {
@@ -139,6 +140,16 @@ namespace LORSAVAN
             }
         }
 
+        /// <summary>
+        /// A sender heard on a server's socket: writes go to it from that socket.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public FWSocketClientUDP(Socket a_socket, EndPoint a_peer)
+            : this(a_socket)
+        {
+            mPeer = a_peer;
+        }
+
         public delOnData onData
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -252,6 +263,12 @@ namespace LORSAVAN
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Write(byte[] a_buffer, int a_offset, int a_size)
         {
+            if (mPeer != null)
+            {
+                this.mSocket.SendTo(a_buffer, a_offset, a_size, SocketFlags.None, mPeer);
+                return;
+            }
+
             this.mSocket.BeginSend(a_buffer, a_offset, a_size, SocketFlags.None, new AsyncCallback(this.cb_WriteHandler), null);
         }
 

@@ -58,16 +58,18 @@ namespace LORSAVAN
         {
             JBusType.json self = new json(json_t.Object);
             self["failed"] = true;
+            self["exists"] = false;
 
             try
             {
                 Task<Stream> t = Resolve(a_uri, UrlResolver.ResolveOptions.ReadOnly | UrlResolver.ResolveOptions.OpenIfExists);
-                // Blocks until the download finishes; any exception leaves only the "failed" entry
-                // set.
+                // Blocks until the download finishes; any exception leaves it failed and not
+                // existing.
                 t.Wait();
 
                 self["size"] = (json)t.Result.Length;
                 self["failed"] = false;
+                self["exists"] = true;
             }
             catch (Exception) { }
 

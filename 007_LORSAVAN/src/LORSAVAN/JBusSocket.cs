@@ -219,7 +219,7 @@ namespace LORSAVAN
                     for (; iWait > 0; --iWait)
                     {
                         iNameSpaceS = headString.IndexOf("GET / HTTP");
-                        if (iNameSpaceS > 0) break;
+                        if (iNameSpaceS >= 0) break;
 
                         Task<uint> taskLoad3 = input.LoadAsync(512).AsTask<uint>();
                         await taskLoad3;
