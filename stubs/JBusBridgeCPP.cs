@@ -7,10 +7,9 @@
 // machine: file commands work over System.IO, the state machine keeps the values it is given (its
 // rules engine is not rebuilt), the SNMP module and its transport reach SnmpDevice, an mDNS
 // datagram is decoded with the DNS package, and a notice whose answer the caller ignores answers
-// true (a device's status goes to the log). The
-// engine starts no call of its own: it never sends a name back into the managed session. Any other
-// command fails with a "Method not found" error that names it. Licence and trial commands are
-// never served.
+// true (a device's status goes to the log). The engine starts no call of its own: it never sends a
+// name back into the managed session. Any other command fails with a "Method not found" error that
+// names it. Licence and trial commands are never served.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -130,10 +129,10 @@ namespace JBusCore
             { "Net::TCP::IPv6check", (e, p) => new JSON(IsAddress(p[0].asString(), AddressFamily.InterNetworkV6)) },
             { "Net::TCP::ipv4", (e, p) => SnmpDevice.Open(p[0].asString()) },
             { "snmpversion", (e, p) => e.Stored("cv_|snmpver", new JSON(1)) },
-            { "snmp_getRequestMsg", (e, p) => SnmpDevice.Request("get", p[0].asString(), null, e.Stored("cv_|snmpver", new JSON(1)), e.Stored("cv_|communityname", new JSON(""))) },
-            { "snmp_getNextRequestMsg", (e, p) => SnmpDevice.Request("getnext", p[0].asString(), null, e.Stored("cv_|snmpver", new JSON(1)), e.Stored("cv_|communityname", new JSON(""))) },
-            { "snmp_setStringRequestMsg", (e, p) => SnmpDevice.Request("set", p[0].asString(), p[1].asString(), e.Stored("cv_|snmpver", new JSON(1)), e.Stored("cv_|communityname", new JSON(""))) },
-            { "snmp3_getFirstRequestMsg", (e, p) => SnmpDevice.Request("discover", "0", null, new JSON(3), e.Stored("cv_|communityname", new JSON(""))) },
+            { "snmp_getRequestMsg", (e, p) => e.SnmpRequest("get", p[0].asString(), null) },
+            { "snmp_getNextRequestMsg", (e, p) => e.SnmpRequest("getnext", p[0].asString(), null) },
+            { "snmp_setStringRequestMsg", (e, p) => e.SnmpRequest("set", p[0].asString(), p[1].asString()) },
+            { "snmp3_getFirstRequestMsg", (e, p) => e.SnmpRequest("discover", "0", null) },
             { "snmp3_processFirstResponseMsg", (e, p) => Keep(e, "snmp3_engine", SnmpDevice.Read(p[0], "value")) },
             { "snmp_processResponseMsg", (e, p) => SnmpDevice.Read(p[0], "value") },
             { "snmp_getValueStr", (e, p) => SnmpDevice.Read(p[0], "value") },
@@ -295,6 +294,14 @@ namespace JBusCore
                 JSON value;
                 return store.TryGetValue(Key(a_family, new JSON[0]), out value) ? Copy(value) : a_default;
             }
+        }
+
+        /// <summary>
+        /// A request in the SNMP version and with the community name that were set.
+        /// </summary>
+        private JSON SnmpRequest(string a_operation, string a_oid, string a_value)
+        {
+            return SnmpDevice.Request(a_operation, a_oid, a_value, Stored("cv_|snmpver", new JSON(1)), Stored("cv_|communityname", new JSON("")));
         }
 
         private static string Key(string a_family, IEnumerable<JSON> a_params)
