@@ -100,7 +100,7 @@ namespace JBusCore
             { "JSON.parse", (e, p) => JSON.parse(Decode64(p[0].asString())) },
             { "encodeBase64", (e, p) => new JSON(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(p[0].getType() == json_t.String ? p[0].asString() : p[0].stringify(false)))) },
             { "Event.fireEvent", (e, p) => Keep(e, "device|" + p[1].asObject()["deviceID"].asString(), new JSON(true)) },
-            { "Device.isAddedDevice", (e, p) => new JSON(e.Module().ContainsKey("device|" + p[0].asString())) },
+            { "Device.isAddedDevice", (e, p) => new JSON(e.Kept("device|" + p[0].asString()) != null) },
             { "Device.getDeviceConfig", (e, p) => Copy(p[0]) },
             { "Device.getConfigFromExtra", (e, p) => JSON.parse(p[0].asString()) },
 
@@ -109,18 +109,18 @@ namespace JBusCore
             { "isValidIPv6Address", (e, p) => new JSON(IsAddress(p[0].asString(), AddressFamily.InterNetworkV6)) },
             { "AddPort", (e, p) => new JSON(Keep(e, "port|" + p[0].asObject()["name"].asString(), p[0]).asBool() ? "true" : "false") },
             { "SetPrinterPort", (e, p) => { Keep(e, "port|" + p[1].asString(), new JSON(json_t.Object)); return Keep(e, "printerport|" + p[0].asString(), p[1]); } },
-            { "getPrinterPortName", (e, p) => e.Module().TryGetValue("printerport|" + p[0].asString(), out JSON port) ? new JSON(port) : new JSON("") },
-            { "EnumPorts", (e, p) => new JSON(e.Module().Keys.Where(k => k.StartsWith("port|")).Select(k => new JSON(k.Substring(5))).ToList()) },
+            { "getPrinterPortName", (e, p) => e.Kept("printerport|" + p[0].asString()) ?? new JSON("") },
+            { "EnumPorts", (e, p) => new JSON(e.Kept("port|", item => new JSON(item.Key.Substring(5)))) },
             { "GetPortInfo", (e, p) => PortInfo(p[0].asString()) },
             { "getPortInfoEx", (e, p) => PortInfo(p[0].asString()) },
             { "getPortNumber", (e, p) => PortInfo(p[0].asString()).asObject()["Address"] },
             { "addPaperSize", (e, p) => Keep(e, "form|" + p[3].asString() + "|" + p[0].asString(), new JSON(new Dictionary<string, string> { { "name", p[0].asString() }, { "width", p[1].asString() }, { "height", p[2].asString() } })) },
-            { "deletePaperSize", (e, p) => new JSON(e.Module().Remove("form|" + p[1].asString() + "|" + p[0].asString())) },
-            { "EnumForms", (e, p) => new JSON(e.Module().Where(k => k.Key.StartsWith("form|" + p[1].asString() + "|")).Select(k => Copy(k.Value)).ToList()) },
+            { "deletePaperSize", (e, p) => e.Forget("form|" + p[1].asString() + "|" + p[0].asString()) },
+            { "EnumForms", (e, p) => new JSON(e.Kept("form|" + p[1].asString() + "|", item => Copy(item.Value))) },
             { "canManagePrinter", (e, p) => new JSON(Environment.UserName == "root") },
             { "needsAdmin", (e, p) => new JSON(Environment.UserName != "root") },
             { "getPrinterData", (e, p) => e.PrinterData(p[0].asString(), p[1].asString(), p[2]) },
-            { "Appp_ConfO", (e, p) => e.Module().TryGetValue("conf|" + p[0].asString(), out JSON value) ? Copy(value) : new JSON(p[1].asString() == "array" ? json_t.Array : json_t.Object) },
+            { "Appp_ConfO", (e, p) => e.Kept("conf|" + p[0].asString()) ?? new JSON(p[1].asString() == "array" ? json_t.Array : json_t.Object) },
             { "Appp_WconfO", (e, p) => new JSON(Keep(e, "conf|" + p[0].asString(), JSON.parse(p[1].asString())).asBool() ? "true" : "false") },
             { "system_language", (e, p) => new JSON(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName))) },
 
@@ -288,12 +288,7 @@ namespace JBusCore
 
         private JSON Stored(string a_family, JSON a_default)
         {
-            Dictionary<string, JSON> store = Module();
-            lock (store)
-            {
-                JSON value;
-                return store.TryGetValue(Key(a_family, new JSON[0]), out value) ? Copy(value) : a_default;
-            }
+            return Kept(Key(a_family, new JSON[0])) ?? a_default;
         }
 
         /// <summary>
@@ -335,6 +330,40 @@ namespace JBusCore
             }
 
             return new JSON(true);
+        }
+
+        /// <summary>
+        /// A copy of what Keep stored under a_key, null when nothing is.
+        /// </summary>
+        private JSON Kept(string a_key)
+        {
+            Dictionary<string, JSON> store = Module();
+            lock (store)
+            {
+                JSON value;
+                return store.TryGetValue(a_key, out value) ? Copy(value) : null;
+            }
+        }
+
+        /// <summary>
+        /// What Keep stored under the keys that begin with a_prefix, each as a_select makes it.
+        /// </summary>
+        private List<JSON> Kept(string a_prefix, Func<KeyValuePair<string, JSON>, JSON> a_select)
+        {
+            Dictionary<string, JSON> store = Module();
+            lock (store)
+            {
+                return store.Where(item => item.Key.StartsWith(a_prefix, StringComparison.Ordinal)).Select(a_select).ToList();
+            }
+        }
+
+        private JSON Forget(string a_key)
+        {
+            Dictionary<string, JSON> store = Module();
+            lock (store)
+            {
+                return new JSON(store.Remove(a_key));
+            }
         }
 
         private static JSON Log(string a_text, string a_category)
