@@ -21,8 +21,8 @@ namespace JBusCore
         {
             public int Compare(string a_left, string a_right)
             {
-                int[] left = a_left.Split('.').Select(int.Parse).ToArray();
-                int[] right = a_right.Split('.').Select(int.Parse).ToArray();
+                int[] left = a_left.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
+                int[] right = a_right.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
                 for (int i = 0; i < Math.Min(left.Length, right.Length); i++)
                 {
                     if (left[i] != right[i])

@@ -82,6 +82,7 @@ namespace Backend.Tests
             Assert.Equal("Red", (string)Call(session, "StateMachine::getValue", "[\"Color\"]"));
             Assert.Equal("No value for feature Size", (string)Call(session, "StateMachine::getValue", "[\"Size\"]")["message"]);
             Assert.Equal("{\"features\":{\"Color\":\"Red\"},\"options\":{}}", Call(session, "StateMachine::getFeatureMap", "[]").stringify(false));
+            Assert.Equal("{\"features\":{\"Copies\":\"3\"},\"options\":{}}", Call(session, "StateMachine::setValue", "[{\"Copies\":3}]").stringify(false));
 
             Assert.False((bool)Call(session, "JBusAppConfig::exists", "[\"key\"]"));
             Assert.True((bool)Call(session, "JBusAppConfig::set", "[\"key\",{\"a\":[1,\"b\"]}]"));
@@ -117,9 +118,13 @@ namespace Backend.Tests
         {
             string appData = Environment.GetEnvironmentVariable("APPDATA");
             Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "missing"));
+            FWLogger.Logger.Close();
             try
             {
                 Host.Program.ConfigureLogger("native-" + Guid.NewGuid().ToString("N"));
+
+                // The printer services read the level while they are set up.
+                Assert.True(System.Threading.Tasks.Task.Run(() => FWLogger.Logger.GetCurrentLogLevel()).Wait(5000));
             }
             finally
             {
@@ -302,9 +307,11 @@ namespace Backend.Tests
             Assert.Equal("lab", (string)Call(session, "SNMP::getString", "[\"1.3.6.1.2.1.1.5.0\"]"));
             Call(session, "SNMP::setString", "[\"1.3.6.1.2.1.43.5.1.1.17.1\",\"b\"]");
             Call(session, "SNMP::setString", "[\"1.3.6.1.2.1.43.5.1.1.9.1\",\"a\"]");
-            Call(session, "SNMP::setString", "[\"1.3.6.1.2.1.44.1\",\"outside\"]");
+            Call(session, "SNMP::setString", "[\"1.3.6.1.2.1.430.1\",\"outside\"]");
 
             Assert.Equal("[\"a\",\"b\"]", Call(session, "SNMP::getWStrings", "[\"1.3.6.1.2.1.43\"]").stringify(false));
+            Assert.Equal("", (string)Call(session, "mgmt::setResource", "[\"oid://127.0.0.1/1_3_6_1_2_1_1_6_0?timeout=5000&retries=1\",\"room 2\",\"\"]"));
+            Assert.Equal("room 2", Call(session, "mgmt::getResource", "[\"snmp://1_3_6_1_2_1_1_6_0?timeout=5000&retries=1\",\"\"]").ToUTF8());
             Assert.Contains("127.0.0.1", Call(session, "SNMP::localDiscovery", "[\"2\",\"public\",1,false]").stringify(false));
         }
 

@@ -117,8 +117,8 @@ namespace Backend.Tests
         public void UdpServerAndClientExchangeDataBothWays()
         {
             int port = FreePort(SocketType.Dgram, ProtocolType.Udp);
-            StringBuilder atServer = new StringBuilder();
-            ManualResetEvent serverGot = new ManualResetEvent(false);
+            StringBuilder atServer = new StringBuilder(), atClient = new StringBuilder();
+            ManualResetEvent serverGot = new ManualResetEvent(false), clientGot = new ManualResetEvent(false);
             FWSocketServerUDP server = new FWSocketServerUDP("127.0.0.1", port);
             server.onConnect = client =>
             {
@@ -127,6 +127,7 @@ namespace Backend.Tests
             };
             server.Listen(100);
             FWSocketClientUDP udp = new FWSocketClientUDP();
+            udp.onData = Collect(atClient, clientGot);
             LORSAVANLogger.FWSocket socket = new LORSAVANLogger.FWSocket(udp);
             try
             {
@@ -136,11 +137,8 @@ namespace Backend.Tests
 
                 Assert.True(serverGot.WaitOne(5000));
                 Assert.Equal("ping", atServer.ToString());
-                // Mono never runs the connect callback of a datagram socket, which is where the
-                // client starts its receive loop, so the reply is read from the socket itself.
-                byte[] reply = new byte[16];
-                udp.Socket.ReceiveTimeout = 5000;
-                Assert.Equal("pong", Encoding.UTF8.GetString(reply, 0, udp.Socket.Receive(reply)));
+                Assert.True(clientGot.WaitOne(5000));
+                Assert.Equal("pong", atClient.ToString());
 
                 udp.Write(Encoding.UTF8.GetBytes("[ok]"), 1, 2);
                 Assert.True(SpinWait.SpinUntil(() => { lock (atServer) { return atServer.ToString() == "pingok"; } }, 5000));

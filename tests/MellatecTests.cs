@@ -86,12 +86,13 @@ namespace Backend.Tests
 
             Call(session, "mgmt::setResource", "pb://user/Layout/NUp?byPass=true", "4", "");
             Call(session, "mgmt::setResource", "pb://queueProps/Layout/NUp?type=slice", "2", "");
+            Call(session, "mgmt::setResource", "pb://queueProps/Layout/Pages?type=slice", "1", "");
             Assert.Equal("2", (string)Call(session, "mgmt::getResource", "pb://queueProps/Layout/NUp", ""));
 
             // A later window on the printer reads what the bags stored.
             session = Start(printer);
             Assert.Equal("4", (string)Call(session, "mgmt::getResource", "pb://user/Layout/NUp", ""));
-            Assert.Equal("2", (string)Call(session, "mgmt::getResource", "pb://queueProps/Layout/NUp", ""));
+            Assert.Equal("{\"NUp\":\"2\",\"Pages\":\"1\"}", Call(session, "mgmt::getResource", "pb://queueProps/Layout", "").stringify(false));
         }
 
         [Fact]
@@ -168,17 +169,19 @@ namespace Backend.Tests
         public void PrintTicketServiceIsBuiltFromThePrintersOrderData()
         {
             string data = DataFolder("P");
-            File.WriteAllText(Path.Combine(data, "P", "order.json"), "{\"Title\":\"report\"}");
+            File.WriteAllText(Path.Combine(data, "P", "order.json"), "{\"Title\":\"report\",\"ns0000:JobExtra\":\"{\\\"toner\\\":\\\"eco\\\"}\"}");
             string session = Start("P");
 
             Assert.True((bool)Call(session, "DEV_OK::initPTResolver", true));
             Assert.True((bool)Call(session, "d055af17-c08c-493b-bc52-6f1e00dd074d::setParameterValue", "Title", "memo"));
-            Assert.Equal("{\"Title\":\"report\"}", Call(session, "d055af17-c08c-493b-bc52-6f1e00dd074d::getPrintTicketJSON").stringify(false));
+            Assert.Equal("{\"Title\":\"report\",\"ns0000:JobExtra\":\"{\\\"toner\\\":\\\"eco\\\"}\"}", Call(session, "d055af17-c08c-493b-bc52-6f1e00dd074d::getPrintTicketJSON").stringify(false));
             // Without a reset the ticket service that is there stays.
             Assert.True((bool)Call(session, "DEV_OK::initPTResolver", false));
             Assert.Contains("<psf:Value>memo</psf:Value>", (string)Call(session, "d055af17-c08c-493b-bc52-6f1e00dd074d::getPrintTicket"));
             Call(session, "mgmt::setResource", "alvizo://tone", "warm", "");
-            Assert.Equal("warm", (string)Call(session, "mgmt::getResource", "alvizo://tone", ""));
+            Assert.Equal("{\"toner\":\"eco\",\"tone\":\"warm\"}", Call(session, "d055af17-c08c-493b-bc52-6f1e00dd074d::getExtra").stringify(false));
+            Call(session, "d055af17-c08c-493b-bc52-6f1e00dd074d::setExtra", json.parse("{\"toner\":\"draft\"}"));
+            Assert.Equal("draft", (string)Call(session, "mgmt::getResource", "alvizo://toner", ""));
         }
 
         [Fact]

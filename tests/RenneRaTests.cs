@@ -23,6 +23,12 @@ namespace Backend.Tests
         }
 
         [JsonRpcMethod]
+        public int add(int a_left, int a_right)
+        {
+            return a_left + a_right;
+        }
+
+        [JsonRpcMethod]
         public json fail()
         {
             throw new JsonRpcException(-32000, "failed");
@@ -160,6 +166,8 @@ namespace Backend.Tests
             JSON result = new JBusProxy.JBusBridgeProxy("rpc-proxy").JCall("Sample::echo", args);
 
             Assert.Equal("ababab", result.asString());
+            // Parsed, an array of small numbers is Binary.
+            Assert.Equal(5, new JBusProxy.JBusBridgeProxy("rpc-proxy").JCall("Sample::add", JSON.parse("[2,3]")).asNumber());
         }
 
         [Fact]

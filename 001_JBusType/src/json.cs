@@ -221,11 +221,12 @@ namespace JBusType
         }
 
         /// <summary>
-        /// Binary is decoded as UTF-8 (JSON.parse turns arrays of small numbers into Binary).
+        /// Binary is decoded as UTF-8 (JSON.parse turns arrays of small numbers into Binary); any
+        /// other value gives its text as the string conversion does.
         /// </summary>
         public string ToUTF8()
         {
-            return m_node.getType() == json_t.Binary ? Encoding.UTF8.GetString(m_node.asBytes()) : m_node.asString();
+            return m_node.getType() == json_t.Binary ? Encoding.UTF8.GetString(m_node.asBytes()) : (string)this;
         }
 
         /// <summary>
@@ -317,11 +318,11 @@ namespace JBusType
         }
 
         /// <summary>
-        /// null for a value that is not a String, "" for Null (JSON.asString).
+        /// A String as it is, "" for Null (JSON.asString), the JSON text of any other value.
         /// </summary>
         public static implicit operator string(json a_value)
         {
-            return a_value is null ? null : a_value.m_node.asString();
+            return a_value is null ? null : a_value.m_node.getType() == json_t.String || a_value.m_node.getType() == json_t.Null ? a_value.m_node.asString() : a_value.m_node.stringify(false);
         }
 
         public static implicit operator int(json a_value)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 
 namespace JBusProxy
@@ -24,8 +25,9 @@ namespace JBusProxy
                 }
             }
             List<object> l_params = new List<object>();
-            // The argument must be an array; each element is wrapped before forwarding.
-            foreach (JBusType.JSON l_obj in a_param.asArray())
+            // The argument must be an array (Binary when it holds only bytes); each element is
+            // wrapped before forwarding.
+            foreach (JBusType.JSON l_obj in a_param.getType() == JBusType.json_t.Binary ? a_param.asBytes().Select(b => new JBusType.JSON((int)b)) : a_param.asArray())
                 l_params.Add(new JBusType.json(l_obj));
             return (JBusType.JSON)m_JBUS.JCall(a_command, l_params.ToArray());
         }

@@ -63,8 +63,8 @@ namespace FWLogger
 
         public static int GetCurrentLogLevel()
         {
-            // Waits with no timeout, so a thread calling this before any SetConfig waits
-            // indefinitely.
+            // Waits with no timeout, so a thread calling this before any SetConfig waits until one
+            // has run, whether it succeeded or failed.
             if (!initDone)
             {
                 waitSpot.WaitOne();
@@ -202,7 +202,8 @@ namespace FWLogger
                 } catch (Exception ex)
                 {
                     // The native exception is replaced, so its type and message do not reach the
-                    // caller.
+                    // caller. Threads waiting for the level are released all the same.
+                    waitSpot.Set();
                     throw new Exception("Can't create/open logger file");
                 }
             }

@@ -30,20 +30,20 @@ namespace MELLATEC
 		/// </summary>
 		public override async Task<Stream> Resolve(Uri a_uri, LORSAVAN.UrlResolver.ResolveOptions a_opt)
 		{
-            var key = a_uri.AbsoluteUri.Replace("alvizo://", "");
+            var key = a_uri.OriginalString.Replace("alvizo://", "");
             Stream fs = new PrintTicketStream(mPrintTicket, key, a_opt);
             return fs;
 		}
 
 		public override async Task<JsonValue> ResolveGet(Uri a_uri, JsonValue a_opt)
 		{
-            var key = a_uri.AbsoluteUri.Replace("alvizo://", "");
+            var key = a_uri.OriginalString.Replace("alvizo://", "");
             return (JsonValue)mPrintTicket.GetExtraSetting(key);
 		}
 
 		public override async Task<JsonValue> ResolveSet(Uri a_uri, JsonValue a_data, JsonValue a_opt)
 		{
-            var key = a_uri.AbsoluteUri.Replace("alvizo://", "");
+            var key = a_uri.OriginalString.Replace("alvizo://", "");
             // The incoming JSON value is cast to a string before storing.
             mPrintTicket.SetExtraSetting(key, (string)a_data);
 			return (JsonValue)"{}";

@@ -247,7 +247,7 @@ public override async Task<JsonValue> ResolveSet(Uri a_uri, JsonValue a_data, Js
                 mPropertyCache = UrlJsonHelper.SetNestedValue(mPropertyCache, path, a_data);
 
                 // update the PropertyBag too
-                var dataForPBag = default(JsonValue);
+                var dataForPBag = new JsonValue(json_t.Object);
                 lock (mPropertyBag)
                 {
                     try
@@ -267,7 +267,7 @@ public override async Task<JsonValue> ResolveSet(Uri a_uri, JsonValue a_data, Js
                         dataForPBag = new JsonValue(json_t.Object);
                     }
                     dataForPBag = UrlJsonHelper.SetNestedValue(dataForPBag, path, a_data);
-                    mPropertyBag.SetValue(path.First(), dataForPBag[path.First()].getType() == json_t.String ? (string)dataForPBag[path.First()] : dataForPBag[path.First()].stringify(false));
+                    mPropertyBag.SetValue(path.First(), (string)dataForPBag[path.First()]);
                 }
             }
 

@@ -216,7 +216,7 @@ namespace MELLATEC
                         jDataOrig[path.First()] = (JsonValue)jBusBridge.JCall(Constants.Value.Update, origPath.asJSON(), Constants.Value.SJ);
                     }
                     // The store holds the string form of the top-level property.
-                    jobPB.SetValue(path.First(), jDataOrig[path.First()].getType() == json_t.String ? (string)jDataOrig[path.First()] : jDataOrig[path.First()].stringify(false));
+                    jobPB.SetValue(path.First(), (string)jDataOrig[path.First()]);
                 }
             }
 

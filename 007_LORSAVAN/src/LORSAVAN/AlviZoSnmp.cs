@@ -183,8 +183,8 @@ namespace LORSAVAN
 		[JsonRpcMethod("","")]
 		public json getWStrings(string a_oid)
 		{
-			// Walks a table with get-next requests. The walk stops when the returned OID no longer
-			// starts with the starting OID, or when the bridge reports the end. A null reply
+			// Walks a table with get-next requests. The walk stops when the returned OID is no longer
+			// under the starting OID, or when the bridge reports the end. A null reply
 			// counts as a miss, and three misses in a row end the walk. Any successful row resets
 			// the count. An empty, non-null reply throws instead. For example, walking
 			// 1.3.6.1.2.1.2.2 stops at the first OID outside that prefix.
@@ -195,7 +195,7 @@ namespace LORSAVAN
 			snmp3();
 			byte[] r2 = null;
 
-			string preoid = a_oid;
+			string preoid = a_oid + ".";
 			do
 			{
 				byte[] r = (byte[])(json) m_bridge.JCall("snmp_getNextRequestMsg", new List<JSON> { new JSON((object)a_oid) } );
@@ -253,7 +253,7 @@ namespace LORSAVAN
 			snmp3();
 			byte[] r2 = null;
 
-			string preoid = a_oid;
+			string preoid = a_oid + ".";
 			do
 			{
 				byte[] r = (byte[])(json) m_bridge.JCall("snmp_getNextRequestMsg", new List<JSON> { new JSON((object)a_oid) } );

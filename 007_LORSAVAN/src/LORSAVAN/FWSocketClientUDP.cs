@@ -219,7 +219,8 @@ namespace LORSAVAN
             {
                 if(scheme == "udp")
                 {
-                    this.mSocket.BeginConnect(IPAddress.Parse(host), port, new AsyncCallback(this.cb_ConnectHandler), null);
+                    // A datagram connect completes at once; Mono runs no callback for it.
+                    this.cb_ConnectHandler(this.mSocket.BeginConnect(IPAddress.Parse(host), port, null, null));
                     return;
                 }
             }

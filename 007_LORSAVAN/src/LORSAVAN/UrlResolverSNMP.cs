@@ -80,7 +80,7 @@ namespace LORSAVAN
 
             /// <summary>
             /// The address is taken from the URL host again, or from the shared AlviZoSNMP when the
-            /// host is empty. It must match the current shared address, so a change made meanwhile
+            /// host is empty or, for snmp:// URLs, is the OID. It must match the current shared address, so a change made meanwhile
             /// by another stream is reported rather than read from the wrong device.
             /// </summary>
             public string ReadValue(Uri a_uri)
@@ -88,7 +88,7 @@ namespace LORSAVAN
                 string rt = "";
                 try
                 {
-                    string port = a_uri.Host.ToUpper().Replace("ONLINE.", "").Replace("OFFLINE.", "");
+                    string port = a_uri.Scheme == "snmp" ? "" : a_uri.Host.ToUpper().Replace("ONLINE.", "").Replace("OFFLINE.", "");
                     if (port == "")
                         port = m_SNMP.getAddress();
                     int i;
