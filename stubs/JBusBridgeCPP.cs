@@ -84,11 +84,12 @@ namespace JBusCore
             { "H168_GetLocalIp", (e, p) => new JSON(LocalAddress()) },
 
             // Session set-up of the printer services: the printer's files live in its folder under
-            // the program's data folder.
+            // the program's data folder, and a file written by a relative path is kept there under
+            // its name.
             { "key", (e, p) => new JSON(e.Printer()) },
             { "server2Str", (e, p) => Settings().asObject().TryGetValue(p[0].asString(), out JSON value) ? value : p[1] },
             { "getCheckFilePath", (e, p) => new JSON(File.Exists(DataPath(p[0].asString(), p[1].asString())) ? File.ReadAllText(DataPath(p[0].asString(), p[1].asString())) : "") },
-            { "writeFile", (e, p) => WriteFile(new JSON(DataPath(p[0].asString())), p[1], p[2].asString() == "true") },
+            { "writeFile", (e, p) => WriteFile(new JSON(Path.IsPathRooted(p[0].asString()) ? p[0].asString() : DataPath(e.Printer(), Path.GetFileName(p[0].asString()))), p[1], p[2].asString() == "true") },
             { "registerApp", (e, p) => new JSON(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, p[0].asString()))) },
             { "getorderdata", (e, p) => OrderData(p[0].asString()) },
             { "getorderdataSafe", (e, p) => OrderData(p[0].asString()) },
@@ -118,6 +119,10 @@ namespace JBusCore
             { "deletePaperSize", (e, p) => e.Forget("form|" + p[1].asString() + "|" + p[0].asString()) },
             { "EnumForms", (e, p) => new JSON(e.Kept("form|" + p[1].asString() + "|", item => Copy(item.Value))) },
             { "canManagePrinter", (e, p) => new JSON(Environment.UserName == "root") },
+            { "DocumentProperties", (e, p) => new JSON(true) }, // the driver's dialog: no window here
+            { "openedFromCPanel", (e, p) => new JSON(false) }, // the host opens its own sessions
+            { "getUPBProp", (e, p) => UserProperty(p[0].asString(), p[1].asString()) },
+            { "getPrinterWSDIPAddress", (e, p) => e.Kept("port|", item => string.Equals(item.Key.Substring(5), p[0].asString(), StringComparison.OrdinalIgnoreCase) ? item.Value : null).Where(port => port != null && port.getType() == json_t.Object && port.asObject().ContainsKey("Address")).Select(port => port.asObject()["Address"]).FirstOrDefault() ?? new JSON("") },
             { "needsAdmin", (e, p) => new JSON(Environment.UserName != "root") },
             { "getPrinterData", (e, p) => e.PrinterData(p[0].asString(), p[1].asString(), p[2]) },
             { "Appp_ConfO", (e, p) => e.Kept("conf|" + p[0].asString()) ?? new JSON(p[1].asString() == "array" ? json_t.Array : json_t.Object) },
@@ -543,6 +548,21 @@ namespace JBusCore
 
             data = data.getType() == json_t.String ? JSON.parse(data.asString()) : data;
             return data.getType() == json_t.Object && data.asObject().TryGetValue(a_key, out value) ? Copy(value) : a_default;
+        }
+
+        /// <summary>
+        /// The value under a_key in the printer's user property bag, null when there is none.
+        /// </summary>
+        private static JSON UserProperty(string a_printer, string a_key)
+        {
+            try
+            {
+                return new JSON(new Microsoft.Samples.Printing.PrinterExtension.PrinterExtensionEventArgs(a_printer).UserProperties.GetString(a_key));
+            }
+            catch (KeyNotFoundException)
+            {
+                return new JSON();
+            }
         }
 
         private static string DataPath(params string[] a_parts)

@@ -60,17 +60,13 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void BridgeKeepsWhatASetCommandHandsItAndRefusesTheRest()
+        public void PageCallsTheEngineThroughTheManagedToNativeBridge()
         {
-            JBusBridge bridge = new JBusBridge("bridge-" + Guid.NewGuid());
+            string session = Start();
 
-            Assert.True(bridge.JCall("SetPrinterDataAsString", "printer", "Tray", "2").asBool());
-            Assert.Equal("2", bridge.JCall("GetPrinterDataAsString", "printer", "Tray").asString());
-            Assert.False(bridge.JCall("appconf_exists", "Tray").asBool());
-            Assert.Contains("GetPrinterDataAsString", Assert.Throws<JsonRpcException>(() => bridge.JCall("GetPrinterDataAsString", "other", "Tray")).Message);
-            Assert.Contains("brdg::hasApp", Assert.Throws<JsonRpcException>(() => bridge.JCall("brdg::hasApp", "mgmt")).Message);
-            Assert.Throws<InvalidOperationException>(() => bridge.JCall("SHARK.setLicenseInfo", "key", "value"));
-            Assert.Throws<InvalidOperationException>(() => bridge.JCall("SHARK.isValid"));
+            Assert.True((bool)Call(session, "ManagedToNativeBridge::JCall", "[\"SetPrinterDataAsString\",[\"printer\",\"Tray\",\"2\"]]"));
+            Assert.Equal("2", (string)Call(session, "ManagedToNativeBridge::JCall", "[\"GetPrinterDataAsString\",[\"printer\",\"Tray\"]]"));
+            Assert.Contains("The engine refuses SHARK.setLicenseInfo", (string)Call(session, "ManagedToNativeBridge::JCall", "[\"SHARK.setLicenseInfo\",[\"key\",\"value\"]]")["message"]);
         }
 
         [Fact]

@@ -76,6 +76,13 @@ namespace Backend.Tests
             Assert.Equal("A4", (string)Call(session, "mgmt::getResource", "pb://user/Paper/Size", ""));
             Assert.Equal("{\"Size\":\"A4\",\"Tray\":\"2\"}", Call(session, "mgmt::getResource", "pb://user/Paper", "").stringify(false));
             Assert.Equal("", (string)Call(session, "mgmt::getResource", "pb://user/Paper/Colour", ""));
+
+            // The driver's side reads what the bag stored for the printer.
+            Call(session, "mgmt::setResource", "pb://user/Paper/Size?byPass=true", "A4", "");
+            Assert.Equal("{\"Size\":\"A4\"}", (string)Call(session, "pg(551)::getUPBProp", "Printer", "Paper"));
+            Assert.Equal(json_t.Null, Call(session, "pg(551)::getUPBProp", "Printer", "Missing").getType());
+            Assert.Equal("true", (string)Call(session, "pg(551)::DocumentProperties"));
+            Assert.False((bool)Call(session, "pg(551)::openedFromCPanel", "0"));
         }
 
         [Fact]
@@ -161,8 +168,12 @@ namespace Backend.Tests
             File.WriteAllText(Path.Combine(data, "server.json"), "{\"canMenuFwVersionSv\":\"3\"}");
 
             Start("P");
+            string merged = File.ReadAllText(Path.Combine(data, "P", "fw_poargs.json"));
+            // The next start upgrades from the merge, which gives it again.
+            Start("P");
 
-            Assert.Equal("{\"_fwversion\":\"1\",\"paper\":\"{\\\"size\\\":\\\"Letter\\\"}\",\"other\":\"old\",\"upg_pro\":\"[\\\"paper\\\"]\"}", File.ReadAllText(Path.Combine(data, "dependent", "fwInstall", "config.exe", "fw_poargs.json")));
+            Assert.Equal("{\"_fwversion\":\"1\",\"paper\":\"{\\\"size\\\":\\\"Letter\\\"}\",\"other\":\"old\",\"upg_pro\":\"[\\\"paper\\\"]\"}", merged);
+            Assert.Equal(merged, File.ReadAllText(Path.Combine(data, "P", "fw_poargs.json")));
         }
 
         [Fact]
@@ -196,6 +207,9 @@ namespace Backend.Tests
             Assert.Equal("true", (string)Call(session, "pg(551)::createPort", json.parse("{\"name\":\"IP_10.0.0.9\"}")));
             Assert.Equal("false", (string)Call(session, "pg(551)::createPort", json.parse("{\"name\":\"IP_10.0.0.9\"}")));
             Assert.Equal("10.0.0.9", (string)Call(session, "pg(551)::GetPortInfo", "IP_10.0.0.9")["Address"]);
+            Call(session, "pg(551)::createPort", json.parse("{\"name\":\"WSD-4f2a\",\"Address\":\"10.0.0.8\"}"));
+            Assert.Equal("10.0.0.8", (string)Call(session, "pg(551)::getPortIPAddress", "WSD-4f2a"));
+            Assert.Equal("", (string)Call(session, "pg(551)::getPortIPAddress", "WSD-0000"));
         }
 
         [Fact]
