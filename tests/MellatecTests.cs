@@ -19,11 +19,13 @@ namespace Backend.Tests
 
         private const string Cap = "<psf:PrintCapabilities xmlns:psf='" + Psf + "'>"
             + "<psf:Feature name='psk:PageOrientation'><psf:Option name='psk:Portrait' /><psf:Option name='psk:Landscape' /></psf:Feature>"
+            + "<psf:Feature name='ns0000:Staple'><psf:Option name='ns0000:On' selectionType='x'><psf:Property name='ns0000:Angle'><psf:Value>0</psf:Value></psf:Property></psf:Option></psf:Feature>"
             + "<psf:ParameterDef name='ns0000:Copies'><psf:Property name='psk:InitialValue'><psf:Value>xsd:integer</psf:Value></psf:Property></psf:ParameterDef>"
             + "</psf:PrintCapabilities>";
 
         private const string Ticket = "<psf:PrintTicket xmlns:psf='" + Psf + "'>"
             + "<psf:Feature name='psk:PageOrientation'><psf:Option name='psk:Portrait' /></psf:Feature>"
+            + "<psf:Feature name='ns0000:Staple'><psf:Option name='ns0000:Off' /></psf:Feature>"
             + "<psf:ParameterInit name='ns0000:Title'><psf:Value>report</psf:Value></psf:ParameterInit>"
             + "</psf:PrintTicket>";
 
@@ -63,6 +65,8 @@ namespace Backend.Tests
             Assert.Equal("Lab Printer", (string)Call(session, "pg(42)::getPrinterName"));
             Assert.Equal(json_t.Null, Call(session, "DEV_OK::GetPrinters").getType());
             Assert.False((bool)Call(session, "QPB::setPrinterContextById", "id"));
+            // With no id on the server the printer services make one.
+            Assert.True(Guid.TryParse(DSDK.getInstanceId("Office Printer", null, session, "native-" + session), out Guid id));
         }
 
         [Fact]
@@ -139,6 +143,10 @@ namespace Backend.Tests
             Assert.Equal("3", ticket.GetParameterValue("ns0000:Copies"));
             Assert.Throws<PrintTicketHelper.PrintTicketException>(() => ticket.GetParameterValue("ns0000:Missing"));
             Assert.Throws<PrintTicketHelper.PrintTicketException>(() => ticket.GetAllOptions("psk:Missing"));
+            ticket.SetNestedPropertyValue(json.parse("[\"ns0000:Staple\"]"), "ns0000:Angle", "90");
+            XElement staple = ticket.GetPrintTicketAsXNode().Elements(psf + "Feature").Single(f => (string)f.Attribute("name") == "ns0000:Staple").Elements(psf + "Option").Single();
+            Assert.Equal("90", staple.Value);
+            Assert.Null(staple.Attribute("selectionType"));
 
             ticket.SetExtraSetting("tone", "warm");
             ticket.SetExtra(json.parse("{\"tone\":\"cold\",\"gloss\":\"on\"}"));
@@ -210,6 +218,7 @@ namespace Backend.Tests
             Call(session, "pg(551)::createPort", json.parse("{\"name\":\"WSD-4f2a\",\"Address\":\"10.0.0.8\"}"));
             Assert.Equal("10.0.0.8", (string)Call(session, "pg(551)::getPortIPAddress", "WSD-4f2a"));
             Assert.Equal("", (string)Call(session, "pg(551)::getPortIPAddress", "WSD-0000"));
+            Assert.Equal("false", (string)Call(session, "pg(551)::DeleteCustomPaperSize", "Mine", ""));
         }
 
         [Fact]

@@ -73,6 +73,7 @@ namespace MELLATEC
                     var utf8 = new System.Text.UTF8Encoding(false);
                     var b = utf8.GetBytes(value);
                     this.Write(b, 0, b.Length);
+                    this.Position = 0;
                 }
                 catch (Exception) { }
             }

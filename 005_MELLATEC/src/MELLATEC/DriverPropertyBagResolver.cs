@@ -111,7 +111,7 @@ namespace MELLATEC
 
         /// <summary>
         /// Buffers the property value in memory. Flush writes the whole buffer back through the
-        /// proxy once.
+        /// proxy when it was written since the last Flush.
         /// </summary>
         public class DriverPropertyBagStream : MemoryStream
         {
@@ -145,19 +145,24 @@ namespace MELLATEC
 
             }
 
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                base.Write(buffer, offset, count);
+                m_ChangesPending = true;
+            }
+
             [MethodImpl(MethodImplOptions.NoInlining)]
             public override void Flush()
             {
                 try
                 {
-                    // The flag is cleared before writing, so a failed write is not retried by a
-                    // later Flush.
+                    // The flag is cleared after writing, so a failed write is retried by a later
+                    // Flush.
                     if (m_ChangesPending == true)
                     {
-                        this.m_ChangesPending = false;
                         string strData = UrlResolver.FromStream(this);
                         m_ProxyBag.setString(m_Uri.AbsolutePath, strData);
-
+                        this.m_ChangesPending = false;
                     }
                 }
                 catch

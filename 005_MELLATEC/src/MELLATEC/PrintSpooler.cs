@@ -31,7 +31,7 @@ namespace MELLATEC
     public class PrintSpooler : JsonRpcService
     {
         private JBusBridge _bridge;
-        private JsonValue _customPaperSizes;
+        private JsonValue _customPaperSizes = new JsonValue(json_t.Array);
         private PrintTicket _printTicket;
 
         private string _jsonrpcSessionId = null;
@@ -1011,7 +1011,7 @@ namespace MELLATEC
                     // WMI is asked for the HostAddress of the Win32_TCPIPPrinterPort entry whose
                     // Name equals the port name. The host is accepted only when it parses as a URI
                     // whose host is a valid IP address.
-                    PropertyData return_val = getManagementProperty("Select * from Win32_TCPIPPrinterPort", "Win32_TCPIPPrinterPort", "Name", a_portName, "HostAddress");
+                    PropertyData return_val = getManagementProperty("root\\CIMV2", "Win32_TCPIPPrinterPort", "Name", a_portName, "HostAddress");
 
                     if (return_val != null)
                     {
@@ -1249,9 +1249,9 @@ namespace MELLATEC
 
                     string containerId = device.Properties[containerIdField].ToString();
 
-                    // The container ID is wrapped in braces to form the selector for
+                    // The container ID is wrapped in braces to form the ID for
                     // PnpObject.CreateFromIdAsync.
-                    string containerPnpId = "System.Devices.ContainerId:=\"{" + containerId + "}\"";//container device selector for PnpObject.CreateFromId
+                    string containerPnpId = "{" + containerId + "}";
 
                     PnpObject pnpObject = await PnpObject.CreateFromIdAsync(PnpObjectType.DeviceContainer, containerPnpId, requestedProperties);
 

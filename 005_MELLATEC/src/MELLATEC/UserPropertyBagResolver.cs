@@ -65,7 +65,7 @@ namespace MELLATEC
             }
 
             // Support the "device" Print-Com property
-            ResolveGet(new Uri("/ft/device"),null).Wait();
+            ResolveGet(new Uri("pb://" + FeatureTree.UserChannel.Host + "/ft/device"),null).Wait();
         }
         public override string[] Host()
         {

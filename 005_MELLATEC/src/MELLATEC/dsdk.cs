@@ -511,7 +511,7 @@ namespace MELLATEC
             string uidkey = "pguid";
             try
             {
-                m_instanceId = (String)theJSON.JCall("server2Str", uidkey, "false");
+                m_instanceId = (String)theJSON.JCall("server2Str", uidkey, "");
             }catch(Exception e)
             {
                 m_instanceId = "";

@@ -525,10 +525,12 @@ namespace PrintTicketHelper
 						cur = pt_feature;
 					}
 				}
-				// remove property existed
-				cur.Elements(ns + "Property").Remove();
+				// remove option existed
+				cur.Elements(ns + "Option").Remove();
 
-				// add target option
+				// add target option, without the capabilities' selectionType
+				targetPR = new XElement (targetPR);
+				targetPR.SetAttributeValue ("selectionType", null);
 				cur.Add (targetPR);
 			}
 		}

@@ -64,7 +64,8 @@ namespace MELLATEC.GUI
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override async void setVisible(bool a_visible)
 		{
-			// UI changes are marshalled to the dispatcher thread. A false value does nothing.
+			// UI changes are marshalled to the dispatcher thread. A false value hides the grid and
+			// puts back the background saved by initUI.
 			await Dispatcher.InvokeAsync((Action)delegate
 			{
 				if (a_visible)
@@ -72,6 +73,11 @@ namespace MELLATEC.GUI
 					m_window.DeviceSettingsGrid.Visibility = Visibility.Visible;
 					m_window.DeviceSettingsMainGrid.Background = Brushes.White;
 					m_window.onGUIReady();
+				}
+				else
+				{
+					m_window.DeviceSettingsGrid.Visibility = Visibility.Collapsed;
+					m_window.DeviceSettingsMainGrid.Background = m_defaultBackground;
 				}
 			}, DispatcherPriority.Normal);
 		}

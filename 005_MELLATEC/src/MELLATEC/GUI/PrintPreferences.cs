@@ -167,10 +167,10 @@ namespace MELLATEC.GUI
             }
             else
             {
-                MessageBox.Show(this,
+                this.Dispatcher.Invoke(new Action(() => MessageBox.Show(this,
                                     "The session ticket is not valid. Another session with " +
                                     "different printer settings might have committed a change.", 
-                                    "Driver Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                                    "Driver Error", MessageBoxButton.OK, MessageBoxImage.Hand)));
             }
         }
         private void CommitCompleted(object sender, PrintSchemaAsyncOperationEventArgs e)
