@@ -65,6 +65,7 @@ namespace Backend.Tests
             Assert.ThrowsAny<System.Exception>(() => JSON.parse("{\"a\":}"));
             Assert.ThrowsAny<System.Exception>(() => JSON.parse("[1,2"));
             Assert.ThrowsAny<System.Exception>(() => JSON.parse("\"open"));
+            Assert.ThrowsAny<System.Exception>(() => JSON.parse("[1,-"));
         }
 
         [Fact]
