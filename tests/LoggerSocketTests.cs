@@ -91,11 +91,11 @@ namespace Backend.Tests
             };
             server.Listen();
             LORSAVANLogger.FWSocket socket = new LORSAVANLogger.FWSocket();
-            socket.onData = Collect(atClient, clientGot);
             socket.onConnect = client => connected.Set();
             try
             {
                 socket.Connect("tcp://127.0.0.1:" + port);
+                socket.onData = Collect(atClient, clientGot);
                 Assert.True(connected.WaitOne(5000));
                 socket.Write("ping");
 
@@ -103,6 +103,14 @@ namespace Backend.Tests
                 Assert.Equal("ping", atServer.ToString());
                 Assert.Equal("pong", atClient.ToString());
                 Assert.True(socket.Connected);
+
+                // A new connection keeps the data handler that was set after the first.
+                socket.Close();
+                connected.Reset();
+                socket.Connect("tcp://127.0.0.1:" + port);
+                Assert.True(connected.WaitOne(5000));
+                socket.Write("ping");
+                Assert.True(SpinWait.SpinUntil(() => { lock (atClient) { return atClient.ToString() == "pongpong"; } }, 5000));
             }
             finally
             {
@@ -122,7 +130,14 @@ namespace Backend.Tests
             FWSocketServerUDP server = new FWSocketServerUDP("127.0.0.1", port);
             server.onConnect = client =>
             {
-                client.onData = Collect(atServer, serverGot);
+                client.onData = (c, data, size) =>
+                {
+                    Collect(atServer, serverGot)(c, data, size);
+                    if (size == 0)
+                    {
+                        throw new InvalidOperationException("empty");
+                    }
+                };
                 client.Write(Encoding.UTF8.GetBytes("pong"), 0, 4);
             };
             server.Listen(100);
@@ -140,6 +155,8 @@ namespace Backend.Tests
                 Assert.True(clientGot.WaitOne(5000));
                 Assert.Equal("pong", atClient.ToString());
 
+                // An empty datagram whose handler throws does not stop the server receiving.
+                udp.Write(new byte[0], 0, 0);
                 udp.Write(Encoding.UTF8.GetBytes("[ok]"), 1, 2);
                 Assert.True(SpinWait.SpinUntil(() => { lock (atServer) { return atServer.ToString() == "pingok"; } }, 5000));
             }
@@ -161,6 +178,43 @@ namespace Backend.Tests
             closed.Close();
             Assert.ThrowsAny<Exception>(() => closed.Connect("tcp://127.0.0.1:1"));
             Assert.Throws<Exception>(() => new FWSocketClientTCP().Connect("udp://127.0.0.1:1"));
+
+            // A refused connection closes the client; a second bind is refused to the listener.
+            ManualResetEvent gone = new ManualResetEvent(false);
+            FWSocketClientTCP refused = new FWSocketClientTCP();
+            refused.onDisconnect = client => gone.Set();
+            refused.Connect("tcp://127.0.0.1:" + FreePort(SocketType.Stream, ProtocolType.Tcp));
+            Assert.True(gone.WaitOne(5000));
+            using (FWSocketServerUDP bound = new FWSocketServerUDP("127.0.0.1", FreePort(SocketType.Dgram, ProtocolType.Udp)))
+            {
+                bound.Listen(100);
+                Assert.ThrowsAny<Exception>(() => bound.Listen(100));
+            }
+        }
+
+        [Fact]
+        public void TcpServerAcceptsOnAfterAFailedHandler()
+        {
+            int port = FreePort(SocketType.Stream, ProtocolType.Tcp);
+            int accepted = 0;
+            FWSocketServer server = new FWSocketServer("tcp://127.0.0.1:" + port);
+            server.onConnect = client =>
+            {
+                Interlocked.Increment(ref accepted);
+                throw new InvalidOperationException("handler");
+            };
+            server.Listen();
+            try
+            {
+                new FWSocketClientTCP().Connect("tcp://127.0.0.1:" + port);
+                Assert.True(SpinWait.SpinUntil(() => accepted == 1, 5000));
+                new FWSocketClientTCP().Connect("tcp://127.0.0.1:" + port);
+                Assert.True(SpinWait.SpinUntil(() => accepted == 2, 5000));
+            }
+            finally
+            {
+                server.Close();
+            }
         }
     }
 }

@@ -83,11 +83,11 @@ namespace LORSAVANLogger
             }
             set
             {
-                // Once a client exists, the handler is held by the client rather than here.
+                // Kept here for the clients of later Connect calls, and handed to the client that
+                // exists.
+                m_onData = value;
                 if(m_socket != null)
                     m_socket.onData = value;
-                else
-                    m_onData = value;
             }
         }
 

@@ -31,9 +31,8 @@ namespace LORSAVANLogger
         }
 
         /// <summary>
-        /// Keeps one accept pending by posting the next BeginAccept after onConnect returns. Any
-        /// exception, whether from EndAccept after Close or from the handler, ends the loop without
-        /// notice.
+        /// Keeps one accept pending by posting the next BeginAccept after onConnect returns. A
+        /// failed accept or handler is logged and the loop goes on; Close ends it.
         /// </summary>
         private void OnConnect_Internal(System.IAsyncResult ar)
         {
@@ -42,8 +41,10 @@ namespace LORSAVANLogger
                 System.Net.Sockets.Socket sock = this.EndAccept(ar);
                 FWSocketClientTCP wsock = new FWSocketClientTCP(sock);
                 if (m_onConnect != null) { m_onConnect(wsock); }
-                this.BeginAccept(OnConnect_Internal, null);
-            } catch (Exception e){}
+            }
+            catch (ObjectDisposedException) { return; }
+            catch (Exception e) { FWLogger.Logger.Error(new json("TCP:OnConnect_Internal() exception: " + e.Message)); }
+            try { this.BeginAccept(OnConnect_Internal, null); } catch (Exception e) { }
         }
 
         public void Listen(int a_backlog)
@@ -138,14 +139,13 @@ namespace LORSAVANLogger
                     client = m_connectionMap[endPoint];
                 }
                 if (client.onData != null) { client.onData(client, m_data, size); }
-                // A zero-length datagram or any exception stops receiving for all senders. Only
-                // one receive is pending at a time, so map access here is never concurrent.
-                if (size > 0)
-                {
-                    this.BeginReceiveFrom(m_data, 0, m_data.Length, SocketFlags.None, ref endPoint, OnReceive_Internal, endPoint);
-                }
             }
-            catch (Exception e) { }
+            catch (ObjectDisposedException) { return; }
+            catch (Exception e) { FWLogger.Logger.Error(new json("UDP:OnReceive_Internal() exception: " + e.Message)); }
+            // Receiving goes on after a zero-length datagram or a failed receive or handler, until
+            // Close. Only one receive is pending at a time, so map access here is never concurrent.
+            System.Net.EndPoint anySender = new IPEndPoint(IPAddress.Any, 0);
+            try { this.BeginReceiveFrom(m_data, 0, m_data.Length, SocketFlags.None, ref anySender, OnReceive_Internal, anySender); } catch (Exception e) { }
         }
 
         private static long ToInt(string addr)
@@ -166,8 +166,8 @@ namespace LORSAVANLogger
         /// </summary>
         public void Listen(int a_backlog)
         {
-            // Errors from the options, Bind or the group join are caught and dropped, so the
-            // caller gets no exception.
+            // Errors from the options, Bind or the group join are logged and thrown on to the
+            // caller.
             try
             {
                 this.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -199,7 +199,11 @@ namespace LORSAVANLogger
 
                 this.BeginReceiveFrom(m_data, 0, m_data.Length, SocketFlags.None, ref endPoint, OnReceive_Internal, endPoint);
             }
-            catch (Exception e) { }
+            catch (Exception e)
+            {
+                FWLogger.Logger.Error(new json("UDP:Listen() exception: " + e.Message));
+                throw;
+            }
         }
 
         public void Close()
@@ -331,15 +335,19 @@ namespace LORSAVANLogger
         {
             try
             {
-                // A failed connect is caught and dropped: onConnect is not called and no error is
-                // raised.
+                // A failed connect is logged and closes the client, which calls onDisconnect;
+                // onConnect is not called.
                 m_socket.EndConnect(ar);
                 if (m_onConnect != null) { m_onConnect(this); }
                 // Starts receiving even when onData was set before the connection completed; at
                 // that point the setter's BeginReceive did nothing.
                 BeginReceive();
             }
-            catch (Exception e){ }
+            catch (Exception e)
+            {
+                FWLogger.Logger.Error(new json("TCP:OnConnect_Internal() exception: " + e.Message));
+                Close();
+            }
         }
 
         /// <summary>
