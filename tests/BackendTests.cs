@@ -79,6 +79,11 @@ namespace Backend.Tests
             Assert.Equal("No value for feature Size", (string)Call(session, "StateMachine::getValue", "[\"Size\"]")["message"]);
             Assert.Equal("{\"features\":{\"Color\":\"Red\"},\"options\":{}}", Call(session, "StateMachine::getFeatureMap", "[]").stringify(false));
             Assert.Equal("{\"features\":{\"Copies\":\"3\"},\"options\":{}}", Call(session, "StateMachine::setValue", "[{\"Copies\":3}]").stringify(false));
+            Assert.Equal("Red", (string)Call(session, "StateMachine::setInitialValues", "[]")["features"]["Color"]);
+            // Another printer's session has its own initial state.
+            string other = Start();
+            Call(other, "StateMachine::setValue", "[{\"Size\":\"A4\"}]");
+            Assert.Equal("{\"features\":{\"Size\":\"A4\"},\"options\":{}}", Call(other, "StateMachine::setInitialValues", "[]").stringify(false));
 
             Assert.False((bool)Call(session, "JBusAppConfig::exists", "[\"key\"]"));
             Assert.True((bool)Call(session, "JBusAppConfig::set", "[\"key\",{\"a\":[1,\"b\"]}]"));
@@ -157,7 +162,7 @@ namespace Backend.Tests
                 client.GetStream().ReadTimeout = 10000;
                 string reply = new StreamReader(client.GetStream()).ReadToEnd();
 
-                Assert.StartsWith("HTTP/1.1 200 OK\r\n", reply);
+                Assert.StartsWith("HTTP/1.1 200 OK\r\n\r\n{", reply);
                 Assert.Contains("\"result\":\"" + Environment.UserName + "\"", reply);
             }
 
@@ -239,6 +244,34 @@ namespace Backend.Tests
             Assert.Equal(uri + ".none", (string)batch["NotFound"][0]);
             Assert.Equal(-32000, (int)Call(session, "mgmt::getResource", "[\"no uri\",\"\"]")["code"]);
             Assert.Equal(-32000, (int)Call(session, "mgmt::getJStream", "[\"nostream://x/y\"]")["code"]);
+        }
+
+        [Fact]
+        public void RegistryAndPbSchemesReadAndWriteValues()
+        {
+            string session = Start();
+            string key = "Software\\BackendTests" + Guid.NewGuid().ToString("N");
+            string uri = "registry://HKEY_CURRENT_USER/" + key.Replace("\\", "/") + "/";
+            Microsoft.Win32.Registry.SetValue("HKEY_CURRENT_USER\\" + key, "blob", new byte[] { 1, 2, 3 }, Microsoft.Win32.RegistryValueKind.Binary);
+
+            Assert.Equal("", (string)Call(session, "mgmt::setResource", "[\"" + uri + "name\",\"lab\",\"\"]"));
+            Assert.Equal("lab", Call(session, "mgmt::getResource", "[\"" + uri + "name\",\"\"]").ToUTF8());
+            Assert.Equal(new byte[] { 1, 2, 3 }, (byte[])Call(session, "mgmt::getResource", "[\"" + uri + "blob?type=binary\",\"\"]"));
+            Assert.Equal(-32000, (int)Call(session, "mgmt::setResource", "[\"" + uri + "blob?type=binary\",\"x\",\"\"]")["code"]);
+            Assert.Equal(-32000, (int)Call(session, "mgmt::setResource", "[\"" + uri + "count?type=dword\",\"many\",\"\"]")["code"]);
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(key);
+
+            // A stream on a nested pb path writes the host's whole tree back.
+            PBResolver pb = new PBResolver(session);
+            pb.ResolveSet(new Uri("pb://db1/a/b"), "1", null).Wait();
+            pb.ResolveSet(new Uri("pb://db1/c"), "2", null).Wait();
+            using (Stream stream = pb.Resolve(new Uri("pb://db1/a/b"), UrlResolver.ResolveOptions.OpenIfExists).Result)
+            {
+                stream.SetLength(0);
+                stream.Write(new byte[] { 51 }, 0, 1);
+                stream.Flush();
+            }
+            Assert.Equal("{\"a\":{\"b\":\"3\"},\"c\":\"2\"}", (string)new PBResolver(session).ResolveGet(new Uri("pb://db1/"), null).Result);
         }
 
         [Fact]
@@ -346,6 +379,7 @@ namespace Backend.Tests
             string stream = (string)Call(session, "mgmt::getJStream", "[\"" + uri + "\"]");
             Call(session, stream + "::Write", "[\"abcdef\"]");
             Assert.Equal("cd", Call(session, stream + "::Read", "[2,2]").ToUTF8());
+            Assert.Equal("ef", Call(session, stream + "::Read", "[4,5]").ToUTF8());
             Call(session, stream + "::Write", "[\"XY\",2]");
             Assert.Equal("abXY", Call(session, stream + "::Read", "[-1,-1]").ToUTF8());
             Assert.Equal("Open successful.", (string)Call(session, stream + "::Open", "[]"));
@@ -362,17 +396,19 @@ namespace Backend.Tests
             peer.Start();
             int port = ((System.Net.IPEndPoint)peer.LocalEndpoint).Port;
             ManualResetEvent accepted = new ManualResetEvent(false);
+            // The peer greets first, then echoes what it gets and waits for the close.
             System.Threading.Tasks.Task<int> echo = System.Threading.Tasks.Task.Run(() =>
             {
                 using (System.Net.Sockets.TcpClient client = peer.AcceptTcpClient())
                 {
                     accepted.Set();
                     System.Net.Sockets.NetworkStream wire = client.GetStream();
+                    wire.Write(new byte[] { 104, 105 }, 0, 2);
                     byte[] buffer = new byte[16];
                     int read = wire.Read(buffer, 0, buffer.Length);
                     wire.Write(buffer, 0, read);
                     wire.ReadTimeout = 5000;
-                    return wire.Read(buffer, 0, buffer.Length);
+                    return read * 100 + wire.Read(buffer, 0, buffer.Length);
                 }
             });
             try
@@ -380,12 +416,13 @@ namespace Backend.Tests
                 string stream = (string)Call(session, "mgmt::getJStream", "[\"tcp://127.0.0.1:" + port + "\"]");
                 // The stream connects in the background; a write before the connection is up fails.
                 Assert.True(accepted.WaitOne(5000));
-                Thread.Sleep(200);
-                Assert.Equal("true", (string)Call(session, stream + "::Write", "[[104,105],-1]"));
-                Assert.Equal("hi", Call(session, stream + "::Read", "[-1,-1]").ToUTF8());
+                Assert.Equal("h", Call(session, stream + "::Read", "[0,1]").ToUTF8());
+                Assert.Equal("true", (string)Call(session, stream + "::Write", "[[104,105],1]"));
+                // The echo is kept after the greeting, and a long read stops at the end.
+                Assert.Equal("ihi", Call(session, stream + "::Read", "[1,5]").ToUTF8());
                 Assert.Equal("true", (string)Call(session, stream + "::Close", "[]"));
 
-                Assert.Equal(0, echo.Result);
+                Assert.Equal(200, echo.Result);
                 Assert.Equal("NetworkStream has already been closed", (string)Call(session, stream + "::Read", "[-1,-1]")["message"]);
             }
             finally

@@ -139,21 +139,25 @@ namespace Backend.Tests
                     }
                 };
                 client.Write(Encoding.UTF8.GetBytes("pong"), 0, 4);
+                // An empty datagram to the client does not stop it receiving either.
+                client.Write(new byte[0], 0, 0);
+                client.Write(Encoding.UTF8.GetBytes("!"), 0, 1);
             };
             server.Listen(100);
             FWSocketClientUDP udp = new FWSocketClientUDP();
+            ManualResetEvent connected = new ManualResetEvent(false);
             udp.onData = Collect(atClient, clientGot);
+            udp.onConnect = client => connected.Set();
             LORSAVANLogger.FWSocket socket = new LORSAVANLogger.FWSocket(udp);
             try
             {
                 udp.Connect("udp://127.0.0.1:" + port);
-                Assert.True(SpinWait.SpinUntil(() => socket.Connected, 5000));
+                Assert.True(connected.WaitOne(5000) && socket.Connected);
                 socket.Write("ping");
 
                 Assert.True(serverGot.WaitOne(5000));
                 Assert.Equal("ping", atServer.ToString());
-                Assert.True(clientGot.WaitOne(5000));
-                Assert.Equal("pong", atClient.ToString());
+                Assert.True(SpinWait.SpinUntil(() => { lock (atClient) { return atClient.ToString() == "pong!"; } }, 5000));
 
                 // An empty datagram whose handler throws does not stop the server receiving.
                 udp.Write(new byte[0], 0, 0);

@@ -68,8 +68,8 @@ namespace JsonRpcEvents
                         m_JsonRpcHandler.JCallAsync(a_callback, new object[] { "event", a_param, data }); 
                     }
                     else
-                    {
-                        m_JsonRpcHandler.JCallAsync(a_callback, new object[] { a_param, data });
+                    {   // Emit과 같은 형식으로 보냄
+                        m_JsonRpcHandler.JCallAsync(a_callback, new object[] { a_param, data.asJSON() });
                     }
                 }
             }
@@ -218,9 +218,10 @@ namespace JsonRpcEvents
                 // endTime in setEventTimeout.
                 long nowTime = (long)new TimeSpan(DateTime.Now.Ticks).TotalMilliseconds;
                 FWLogger.Logger.Debug("enter a_event=" + a_event + ", endTime=" + endTime, "", "GetEventData()", "JsonRpcEventManager.cs", 251);
+                // "param" is read before an expired entry is removed below.
+                rtv["param"] = m_timeoutEventData[a_event]["param"];
                 if (endTime < nowTime)
                 {   // 이미 event endtime 초과함
-                    // The entry is removed here, before "param" is read from it below.
                     m_timeoutEventData.Remove(a_event);
                     rtv["remain_time"] = endTime - nowTime;
                 }
@@ -228,7 +229,6 @@ namespace JsonRpcEvents
                 {
                     rtv["remain_time"] = 0; 
                 }
-                rtv["param"] = m_timeoutEventData[a_event]["param"];
             }
             return rtv;
         }

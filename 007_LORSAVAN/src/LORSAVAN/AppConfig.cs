@@ -18,7 +18,7 @@ namespace LORSAVAN
         static object s_resLock = new object();
         /// <summary>
         /// This maps each session id to true once its bridge object has been registered. It is
-        /// shared by all sessions and is not locked.
+        /// shared by all sessions; init holds the class lock while it reads and writes it.
         /// </summary>
         static JBusType.json sessionInitJson = new JBusType.json(JBusType.json_t.Object);
 
@@ -26,7 +26,7 @@ namespace LORSAVAN
         /// Application configuration initialization. (internal use only)
         /// </summary>
         /// <returns>returns false if initialized before</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.Synchronized)]
         public static bool init(string sessionid)
         {
             bool ret = false;

@@ -71,7 +71,8 @@ namespace LORSAVAN
                 catch {}
             }
 
-            // The stream is returned without its position being reset.
+            // The stream is returned at its start, so the caller reads what was copied.
+            stream.Seek(0, SeekOrigin.Begin);
             return stream;
         }
 

@@ -63,11 +63,11 @@ namespace LORSAVAN
 		protected int checkLength(int length, int position)
 		{
 			// -1 means up to the end, e.g. length 20 at position 5 gives 15; a larger length is
-			// capped at the whole length, not at what remains after position.
+			// capped at what remains after position.
 			int l_length = ( (length == -1) ? (int)this.Length - position : length );
-			if (l_length > this.Length )
+			if (l_length > this.Length - position )
 			{
-				l_length = (int)this.Length;
+				l_length = (int)this.Length - position;
 			}
 			return l_length;
 		}

@@ -28,13 +28,15 @@ namespace LORSAVAN
         {
 
             // Opening twice is rejected; the socket is created and connected before the base
-            // stream is marked open.
+            // stream is marked open. The data handler is attached once the stream can signal
+            // readers, so bytes that arrive before any WriteStream are buffered.
             if(Closed)
             { 
                 fwSocket = new FWSocket();
 			    fwSocket.Connect(protocol + "://" + host + ":" + port);
 
                 base.OpenStream();
+                fwSocket.onData = onDataSocket;
                 return;
 		    }
 		    else
@@ -53,10 +55,8 @@ namespace LORSAVAN
 			{
 				throw new JsonRpcException(-32000, "NetworkStream has already been closed", null);
 			}
-			// The data handler is only attached on the first write, so bytes arriving before any
-			// WriteStream are not buffered and a read issued before any write can block.
-			fwSocket.onData = onDataSocket;
-			fwSocket.Write(bytes, checkPosition(a_position), bytes.Length);
+			// The whole data is sent; a position has no meaning on the wire.
+			fwSocket.Write(bytes, 0, bytes.Length);
         }
 
         public override json ReadStream(int a_position, int a_length)
@@ -71,16 +71,18 @@ namespace LORSAVAN
             // ever arrives this read waits indefinitely.
             ewh.WaitOne();
 
-            int position = checkPosition(a_position);
-			int length = checkLength(a_length, position);
-			byte[] bytes = new byte[length];
+            // The socket thread appends under the same lock, so a read sees whole writes.
+            lock (this)
+            {
+                int position = checkPosition(a_position);
+                int length = checkLength(a_length, position);
+                byte[] bytes = new byte[length];
 
-			// Seek moves the shared stream position, so a later onDataSocket write lands after the
-			// bytes just read rather than at the end of the buffer.
-			this.Seek(position, SeekOrigin.Begin);
-			this.Read(bytes, 0, length);
-			
-            return new json(bytes);
+                this.Seek(position, SeekOrigin.Begin);
+                this.Read(bytes, 0, length);
+
+                return new json(bytes);
+            }
             
 
 		}
@@ -94,12 +96,16 @@ namespace LORSAVAN
         }
         
         /// <summary>
-        /// Socket data callback: appends the received bytes at the current stream position, then
+        /// Socket data callback: appends the received bytes at the end of the stream, then
         /// releases any ReadStream waiting on ewh.
         /// </summary>
         void onDataSocket(IFWSocketClient a, byte[] b, int o)
         {
-			this.Write(b,0,o);
+			lock (this)
+			{
+				this.Seek(0, SeekOrigin.End);
+				this.Write(b,0,o);
+			}
 
             ewh.Set();
         }
@@ -116,7 +122,7 @@ namespace LORSAVAN
 		}
         #endregion
 
-        public async void GetFolderFromPathAsync (string a_path)
+        public void GetFolderFromPathAsync (string a_path)
 		{
 			// Only records the full path; the folder is not checked for existence.
 			_Path = System.IO.Path.GetFullPath (a_path);
@@ -187,9 +193,9 @@ namespace LORSAVAN
 			    if(a_option==FWCreationCollisionOption.FailIfExists) {
 						throw new Exception ("FailIfExists");
 			    } else if(a_option==FWCreationCollisionOption.ReplaceExisting) {
-						// ReplaceExisting only deletes the file here; the returned FWStorageFile
-						// points to a path that no longer exists on disk.
+						// ReplaceExisting deletes the file and creates it again empty.
 						System.IO.File.Delete (path);
+						System.IO.File.Create (path).Dispose();
 			    }
 			} else {
 					System.IO.File.Create (path).Dispose();

@@ -98,16 +98,12 @@ namespace LORSAVAN
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                // With a client present, the value goes straight to it and the stored copy is left
-                // as it was; a later Connect will copy that older stored value onto the new
-                // client.
+                // Stored for the clients of later Connect calls, and handed to the client that
+                // exists.
+                mDataFnn = value;
                 if(mSocket != null)
                 {
                     mSocket.onData = value;
-                }
-                else
-                {
-                    mDataFnn = value;
                 }
             }
 

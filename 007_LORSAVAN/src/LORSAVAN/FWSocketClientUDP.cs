@@ -55,12 +55,7 @@ namespace LORSAVAN
                     mDataCb(this, mBuffer, size);
                 }
 
-                // A size of zero or less ends the loop; no further receive is posted.
-                if(size <= 0)
-                {
-                    return;
-                }
-
+                // An empty datagram does not end the loop.
                 if(! mSocket.Connected)
                 {
                     return;
@@ -75,8 +70,21 @@ namespace LORSAVAN
                 {
                 }
             }
-            catch(Exception)
+            catch(ObjectDisposedException)
             {
+            }
+            catch(Exception e)
+            {
+                // A failed receive, such as an oversized datagram or a reset report, is logged and
+                // receiving goes on.
+                FWLogger.Logger.Error("UDP:cb_RecvHandler() exception: " + e.Message);
+                try
+                {
+                    mSocket.BeginReceive(mBuffer, 0, mBuffer.Length, SocketFlags.None, new AsyncCallback(cb_RecvHandler), null);
+                }
+                catch(Exception)
+                {
+                }
             }
         }
 
@@ -94,6 +102,11 @@ namespace LORSAVAN
                 }
 
                 mSocket.BeginReceive(mBuffer, 0, mBuffer.Length, SocketFlags.None, new AsyncCallback(cb_RecvHandler), null);
+
+                if (mConnectCb != null)
+                {
+                    mConnectCb(this);
+                }
             }
             catch (Exception)
             {

@@ -95,7 +95,8 @@ namespace LORSAVAN
     {
       // The handle's path changes only after the move succeeds; a throwing move leaves m_path
       // pointing at the source.
-      string Path = System.IO.Path.Combine(a_destinationFolder.Path, a_desiredNewName);
+      // An empty or null name keeps the current file name.
+      string Path = System.IO.Path.Combine(a_destinationFolder.Path, string.IsNullOrEmpty(a_desiredNewName) ? System.IO.Path.GetFileName(this.m_path) : a_desiredNewName);
       this.MoveFile(this.m_path, Path, a_option);
       this.m_path = Path;
       return true;

@@ -1021,9 +1021,9 @@ namespace LORSAVAN
             {
                 if (JBridge.JCall("brdg::hasCachedPage").asBool())
                 {
-                    // A cached page is read as UTF-16. A failed read leaves html empty and falls
-                    // back to building the page.
-                    html = (string)await JSON.JCallAsync("js::readFile", cachedURL, "UTF-16");
+                    // A cached page is read as UTF-8, as it is written. A failed read leaves html
+                    // empty and falls back to building the page.
+                    html = (string)await JSON.JCallAsync("js::readFile", cachedURL, "UTF-8");
                 }
             }
             catch (Exception)

@@ -61,16 +61,16 @@ namespace LORSAVAN
                     mapping.value.TryGetValue(match, out j);
 
                     // An empty or null target does not count as a match, so the search moves on to
-                    // the next mapping.
-                    path = (string)j;
-                    if (string.IsNullOrEmpty(path))
+                    // the next mapping with the request path unchanged.
+                    string target = (string)j;
+                    if (string.IsNullOrEmpty(target))
                         continue;
 
                     // The request is rewritten to the plugin host under the plugin's Id, keeping
                     // the rest of the URI, and resolved again through the shared resolver.
                     UriBuilder builder = new UriBuilder(a_uri);
                     builder.Host = PluginKeys.kTM_PLUGIN_HOST;
-                    builder.Path = plugin.Id + "/" + path;
+                    builder.Path = plugin.Id + "/" + target;
                     return await m_resolver.Resolve(builder.Uri, a_opt);
                 }
             }

@@ -73,7 +73,7 @@ namespace LORSAVAN
                 String json = ((RenneRa.JsonRpcStateAsync)a).Result;
                 String line = "";
 
-                line = "HTTP/1.1 200 OK\r\n";
+                line = "HTTP/1.1 200 OK\r\n\r\n";
                 dw.WriteString(line);
 
                 line = json;
@@ -101,7 +101,7 @@ namespace LORSAVAN
                 if ((int)jobj["id"] == 0)
                 {
                     String line = "";
-                    line = "HTTP/1.1 200 OK\r\n";
+                    line = "HTTP/1.1 200 OK\r\n\r\n";
                     dw.WriteString(line);
 
                     line = "socket is opened";

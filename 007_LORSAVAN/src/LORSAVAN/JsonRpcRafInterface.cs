@@ -232,10 +232,8 @@ public class JsonRpcRafInterface : JsonRpcService
 			// for a reply and always return an empty string.
 			if (a_method != oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(4322))
 			{
-				// The post-increment is not synchronized, so concurrent calls can race on the id;
-				// a duplicate id makes the Add below throw, and that surfaces as the returned
-				// exception message.
-				num = nextRequestId++;
+				// Each concurrent call takes its own id.
+				num = Interlocked.Increment(ref nextRequestId) - 1;
 				// The entry must be queued before the script runs, otherwise a fast reply could
 				// reach Complete while no entry exists yet and be dropped.
 				entry = responseQ.Add(num.ToString());

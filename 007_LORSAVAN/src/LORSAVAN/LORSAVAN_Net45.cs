@@ -69,11 +69,12 @@ namespace LORSAVAN
             {
                 num = (int)this.stream.Length;
             }
-            // -1 means read to the end, for example 6 - 2 = 4 bytes from position 2.
+            // -1 means read to the end, for example 6 - 2 = 4 bytes from position 2. A longer
+            // length is capped at what remains after the position.
             int num2 = (a_length != -1) ? a_length : ((int)this.stream.Length - num);
-            if ((long)num2 > this.stream.Length)
+            if ((long)num2 > this.stream.Length - num)
             {
-                num2 = (int)this.stream.Length;
+                num2 = (int)this.stream.Length - num;
             }
             this.stream.Seek((long)num, SeekOrigin.Begin);
             byte[] array = new byte[num2];

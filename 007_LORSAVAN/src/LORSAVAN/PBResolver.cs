@@ -68,19 +68,18 @@ namespace LORSAVAN
 			{
 				lock( m_lock )
 				{
-					// This file path should match that requested for the URI
+					// This file path should match that requested for the URI. The walk starts at the
+					// host root each time and leaves pbValue, which set() writes back, as it is.
+					var node = pbValue;
 					foreach (var p in uri.AbsolutePath.Split('/'))
 					{
 						// Split on '/' yields empty entries for the leading slash and for doubled
 						// slashes; these are skipped.
 						if (p != "")
 						{
-							if (pbValue.ContainsKey(p))
+							if (node.ContainsKey(p))
 							{
-								// Walking the path replaces pbValue with each child, so a second
-								// get() on the same stream starts from the already resolved node
-								// rather than the host root.
-								pbValue = pbValue[p];
+								node = node[p];
 							}
 							else
 							{
@@ -92,7 +91,7 @@ namespace LORSAVAN
 
 					// The result is the node's serialized text wrapped as json, which Resolve then
 					// casts to a string.
-					return (JBusType.json) pbValue.stringify(false);
+					return (JBusType.json) node.stringify(false);
 				}
 			}
 			
@@ -141,14 +140,24 @@ namespace LORSAVAN
 						return (json) "ok";
 					}
 
-					// The cache is updated before the remote call, so if JCall throws, the cached
-					// value already holds the new data.
+					// The cache is updated before the remote call; if JCall throws, the old value is
+					// put back, so a retry writes again.
+					bool had = cur.ContainsKey(key);
+					var old = cur[key];
 					cur[key] = (json) v;
 
 					// Now write the whole value of the host
-					return alvizo.JCall("/pb/set.v1", new object[] {"db://" + uri.Host + "/",
-						                                          pbValue.stringify(false)
-					});
+					try
+					{
+						return alvizo.JCall("/pb/set.v1", new object[] {"db://" + uri.Host + "/",
+							                                          pbValue.stringify(false)
+						});
+					}
+					catch
+					{
+						if (had) cur[key] = old; else cur.Remove(key);
+						throw;
+					}
 				}
 			}
 			
@@ -221,15 +230,11 @@ namespace LORSAVAN
 			if( !m_hostValues.ContainsKey(a.Host) )
 			{
 				json host = new json(json_t.Object);
-				// If the read fails, an empty object is cached for the host and is never fetched
-				// again for the life of this resolver.
-				try
-				{
-					RenneRa.Handler alvizo = RenneRa.Handler.GetSessionHandler(m_sessionId);
-					host = alvizo.JCall("/pb/get.v1", new object[] { "db://" + a.Host + "/",
-					                                               "*" } );
-				}
-				catch {}
+				// A failed read throws to the caller and caches nothing, so the next request reads
+				// the host again.
+				RenneRa.Handler alvizo = RenneRa.Handler.GetSessionHandler(m_sessionId);
+				host = alvizo.JCall("/pb/get.v1", new object[] { "db://" + a.Host + "/",
+				                                               "*" } );
 				m_hostValues[a.Host] = host;
 			}
 		}

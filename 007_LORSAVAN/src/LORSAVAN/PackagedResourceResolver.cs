@@ -119,7 +119,7 @@ namespace LORSAVAN
 					Scheme = "file"
 				};
 
-				if (a_uri.Host == "/native")
+				if (a_uri.Host == "native")
 				{
 					UriBuilder URIreplaced = new UriBuilder(a_uri)
 					{
@@ -206,7 +206,7 @@ namespace LORSAVAN
 
 						var segs = a_uri.Segments;	//this object is expensive.
 						//Reconstruct the URI by inserting the platform and locale between the inner package and the resource
-						if (a_uri.Host == "/native")
+						if (a_uri.Host == "native")
 						{
 							//e.g. 'native/native/app.htm'
 							var innerPackage = string.Join(string.Empty, a_uri.Segments.Skip(1).Take(1));
@@ -221,11 +221,11 @@ namespace LORSAVAN
 						else  //This is an external application
 						{
 							modifiedURI.Host = "/platform";
-							string innerPackage = string.Join(string.Empty, a_uri.Segments.Take(1).Skip(1));
+							string innerPackage = string.Join(string.Empty, a_uri.Segments.Skip(1).Take(1));
 							//e.g. exampleApp/platform/...
 							innerPackage += "platform/" + platform + "/" + locale + "/";
 
-							foreach (var segment in segs.Skip(1))
+							foreach (var segment in segs.Skip(2))
 							{
 								innerPackage += segment;
 							}

@@ -62,8 +62,8 @@ namespace LORSAVAN
       
       string path = (string)(a_data["Path"]);
 
-      // extract a relative path e.g. system/xml/file.ext => system/xml
-      RelPath = path.Substring(0, path.LastIndexOf('/'));
+      // extract a relative path e.g. system/xml/file.ext => system/xml; file.ext => ""
+      RelPath = path.Substring(0, Math.Max(0, path.LastIndexOf('/')));
 
       if (a_data.ContainsKey("Container") && a_data.ContainsKey("Path"))
       {

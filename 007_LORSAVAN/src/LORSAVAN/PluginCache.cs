@@ -688,7 +688,10 @@ namespace LORSAVAN
                 loaded_list = new JBusType.json(JBusType.json_t.Object);
 
             JBusType.json plugins = new JBusType.json(JBusType.json_t.Array);
-            foreach (var plugin in Plugins)
+            // A copy taken under the list's lock, which the background update takes to change it.
+            List<Plugin> current;
+            lock (Plugins) { current = new List<Plugin>(Plugins); }
+            foreach (var plugin in current)
             {
                 if (plugin.Types == this.m_target_pkg_type)
                 {
@@ -752,7 +755,9 @@ namespace LORSAVAN
         public JBusType.json getPluginNameInfo()
         {
             JBusType.json info = new JBusType.json(JBusType.json_t.Array);
-            foreach (var plugin in Plugins)
+            List<Plugin> current;
+            lock (Plugins) { current = new List<Plugin>(Plugins); }
+            foreach (var plugin in current)
             {
                 if (plugin.Types == this.m_target_pkg_type)
                 {
@@ -772,7 +777,9 @@ namespace LORSAVAN
         public JBusType.json listAllPlugins()
         {
             JBusType.json plugins = new JBusType.json(JBusType.json_t.Array);
-            foreach (var plugin in Plugins)
+            List<Plugin> current;
+            lock (Plugins) { current = new List<Plugin>(Plugins); }
+            foreach (var plugin in current)
             {
                 plugins.push_back((JBusType.json)plugin);
             }
@@ -1209,11 +1216,11 @@ namespace LORSAVAN
                     int index = this.Plugins.FindIndex((Plugin x) => x.Name == serverPlugin.Name && x.Types == serverPlugin.Types);
                     if (index > -1)
                     {
-                        this.Plugins[index] = serverPlugin;
+                        lock (this.Plugins) { this.Plugins[index] = serverPlugin; }
                     }
                     else
                     {
-                        this.Plugins.Add(serverPlugin);
+                        lock (this.Plugins) { this.Plugins.Add(serverPlugin); }
                     }
                     await serverPlugin.Uninstall(StringDecoder.rvipBkvhAT(22676));
                     if (serverPlugin.Id == StringDecoder.rvipBkvhAT(23088))
@@ -1223,20 +1230,22 @@ namespace LORSAVAN
                     continue;
                 }
 
+                Plugin replaced = null;
                 if (serverPlugin.Status == StringDecoder.rvipBkvhAT(5750))
                 {
-                    this.Plugins.Add(serverPlugin);
+                    lock (this.Plugins) { this.Plugins.Add(serverPlugin); }
                 }
                 else
                 {
                     int index = this.Plugins.FindIndex((Plugin x) => x.Name == serverPlugin.Name && x.Types == serverPlugin.Types);
                     if (index > -1)
                     {
-                        this.Plugins[index] = serverPlugin;
+                        replaced = this.Plugins[index];
+                        lock (this.Plugins) { this.Plugins[index] = serverPlugin; }
                     }
                     else
                     {
-                        this.Plugins.Add(serverPlugin);
+                        lock (this.Plugins) { this.Plugins.Add(serverPlugin); }
                     }
                 }
 
@@ -1253,7 +1262,15 @@ namespace LORSAVAN
                     bool ok = await serverPlugin.Install(StringDecoder.rvipBkvhAT(3988), a_isRunning, true).ConfigureAwait(false);
                     if (!ok)
                     {
-                        this.Plugins.Remove(serverPlugin);
+                        // A failed upgrade puts back the plugin it replaced.
+                        lock (this.Plugins)
+                        {
+                            int at = this.Plugins.IndexOf(serverPlugin);
+                            if (at > -1 && replaced != null)
+                                this.Plugins[at] = replaced;
+                            else
+                                this.Plugins.Remove(serverPlugin);
+                        }
                     }
                     this.m_fw4_mustUpdate = true;
                     if (a_isRunning && isTarget)
@@ -1312,7 +1329,7 @@ namespace LORSAVAN
         [JsonRpcMethod(JsonRpcMethod.ALLOW, JsonRpcMethod.ALLOW)]
         public bool reset()
         {
-            Plugins.Clear();
+            lock (Plugins) { Plugins.Clear(); }
 
             var jsonBridge = new JBusCore.JBusBridge(StringDecoder.rvipBkvhAT(1676));
             jsonBridge.JCall(StringDecoder.rvipBkvhAT(6006), new List<JBusType.JSON> { new JBusType.JSON("") });

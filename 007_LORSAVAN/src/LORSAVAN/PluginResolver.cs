@@ -145,7 +145,7 @@ namespace LORSAVAN
 
 					if (l_bIsValid == false)
 					{
-						await resolveFolder(l_plugin_folder, "fw_private", a_opt);
+						l_plugin_folder = await resolveFolder(l_plugin_folder, "fw_private", a_opt);
 					}
                 }
 				

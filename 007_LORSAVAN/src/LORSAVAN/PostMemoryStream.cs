@@ -58,11 +58,10 @@ namespace LORSAVAN
 				{
 					using (var outputStream = responseStream.GetResponseStream())
 					{
-						// Copy response into our object, from the beginning.
+						// Copy response into our object, from the beginning; the request body is
+						// dropped first, so no old bytes stay past the end of a shorter reply.
 						this.Seek(0, SeekOrigin.Begin);
-						// Copying from position zero overwrites the request body in place; if the
-						// reply is shorter than the request, the old bytes past its end stay in
-						// the stream.
+						this.SetLength(0);
 						outputStream.CopyTo(this);
 					}
 				}

@@ -57,8 +57,11 @@ namespace LORSAVAN
           if (value != null) 
           {
             UTF8Encoding enc = new UTF8Encoding();
-            byte[] buff = enc.GetBytes(value.ToString());
+            // A binary value is its bytes and a multi-string value its lines; others are text.
+            byte[] buff = value is byte[] ? (byte[])value
+              : enc.GetBytes(value is string[] ? string.Join("\n", (string[])value) : value.ToString());
             Write(buff, 0, buff.Length);
+            Position = 0;
           }
         }
         catch{}
@@ -67,34 +70,32 @@ namespace LORSAVAN
       public override void Flush()
       {
         if (!m_dirty) return;
-        try
+        // A value that cannot be written, or number text that does not parse, throws to the
+        // caller.
+        byte[] buff = ToArray();
+        var enc = new UTF8Encoding();
+        string s = enc.GetString(buff, 0, buff.Length);
+        object value = null;
+        switch(m_type)
         {
-          byte[] buff = ToArray();
-          var enc = new UTF8Encoding();
-          string s = enc.GetString(buff, 0, buff.Length);
-          object value = null;
-          switch(m_type)
-          {
-            case RegistryValueKind.Binary:
-            case RegistryValueKind.MultiString:
-              throw new JsonRpcException(-32000, "Unable to write value of type " + m_type + ".", null);
-            case RegistryValueKind.DWord:
-              value = Int32.Parse(s);
-              break;
-            case RegistryValueKind.QWord:
-              value = Int64.Parse(s);
-              break;
-            case RegistryValueKind.ExpandString:
-            case RegistryValueKind.String:
-              value = s;
-              break;
-            case RegistryValueKind.None:
-            case RegistryValueKind.Unknown:
-              break;
-          }
-          Registry.SetValue(m_path, m_key, value, m_type);
+          case RegistryValueKind.Binary:
+          case RegistryValueKind.MultiString:
+            throw new JsonRpcException(-32000, "Unable to write value of type " + m_type + ".", null);
+          case RegistryValueKind.DWord:
+            value = Int32.Parse(s);
+            break;
+          case RegistryValueKind.QWord:
+            value = Int64.Parse(s);
+            break;
+          case RegistryValueKind.ExpandString:
+          case RegistryValueKind.String:
+            value = s;
+            break;
+          case RegistryValueKind.None:
+          case RegistryValueKind.Unknown:
+            break;
         }
-        catch{}
+        Registry.SetValue(m_path, m_key, value, m_type);
       }
 
       bool m_dirty;

@@ -17,10 +17,10 @@ namespace LORSAVAN
         private string m_nativeSessionID;
 
         /// <summary>
-        /// Static, so the cached initial transition is shared by every instance in the process, and
-        /// a reset or reload on any one clears it for all.
+        /// The cached initial transition of this instance's native session; a reset or reload
+        /// clears it.
         /// </summary>
-        private static JsonTransition m_fmJsonTransition;
+        private JsonTransition m_fmJsonTransition;
 
         public StateMachine(string a_jsonrpcSessionId, string a_nativeSessionID, string a_ns = "SM")
             : base(a_jsonrpcSessionId, a_ns, true, false)

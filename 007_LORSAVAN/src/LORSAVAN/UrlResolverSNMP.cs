@@ -216,7 +216,7 @@ namespace LORSAVAN
                 if (i == 0)
                 {
                     FWLogger.Logger.Info("AlviZoSNMPResolver set timeout " + m_path);
-                    throw new JsonRpcException((int)error_response.INTERNAL, "AlviZoSNMPResolver get timeout", null);
+                    throw new JsonRpcException((int)error_response.INTERNAL, "AlviZoSNMPResolver set timeout", null);
                 }
                 // setString reports success as 0. Any other result is treated as an error
                 // response.

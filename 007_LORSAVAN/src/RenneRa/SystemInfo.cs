@@ -109,8 +109,12 @@ namespace RenneRa
         m_info["cpu"]["l2cachesize"] = cpu["L2CacheSize"];
 
         string queryString2 = "Win32_PhysicalMemory";
-        JBusType.json mem = ConvertAttrToJson(queryString2);
-        double memory = double.Parse((string)mem["Capacity"]);
+        // Every installed module counts toward the total.
+        double memory = 0;
+        foreach (ManagementObject module in new ManagementClass(queryString2).GetInstances())
+        {
+          memory += Convert.ToDouble(module["Capacity"]);
+        }
         string memoryGb = (memory / 1073741824.0).ToString();
         m_info["cpu"]["memory"] = memoryGb.Substring(0, Math.Min(5, memoryGb.Length)) + " Gb";
 

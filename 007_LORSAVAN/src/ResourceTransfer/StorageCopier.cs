@@ -181,11 +181,13 @@ namespace ResourceTransfer
 
             if (isDirInput)
             {
+                // A folder given without a trailing '/' gets one, so names resolve inside it.
+                if (!dest.AbsoluteUri.EndsWith("/"))
+                    dest = new System.Uri(dest.AbsoluteUri + "/");
                 if (!isSrcFolder)
                 {
                     // A file copied into a folder keeps its own name. src ".../a/b.txt" and dest
-                    // ".../out/" give ".../out/b.txt". Under Uri rules, a dest without a trailing
-                    // '/' would have its last segment replaced instead.
+                    // ".../out" give ".../out/b.txt".
                     dest = new System.Uri(dest, System.Linq.Enumerable.Last(src.Segments));
                     isDirInput = false;
                 }
@@ -249,10 +251,13 @@ namespace ResourceTransfer
 
             if (temp.Contains(srcUri.Scheme) && temp.Contains(dstUri.Scheme))
             {
-                // The copy and delete both run as long as neither throws. The copy's result stream
-                // is not inspected, so the source is deleted even if the copy reported a failure
-                // in its message.
-                await StorageCopier.CopyUriAsync(src, dst, resolver);
+                // The source is deleted only when the copy did not report a failure; a failure
+                // message is returned as the move's result.
+                string copied = LORSAVAN.UrlResolver.FromStream(await StorageCopier.CopyUriAsync(src, dst, resolver));
+                if (copied.StartsWith(StringTable.StringDecoder.rvipBkvhAT(24498)))
+                {
+                    return LORSAVAN.UrlResolver.FromString(copied);
+                }
                 await StorageCopier.DeleteResourceAsync(src, "", resolver);
             }
             else
@@ -287,14 +292,14 @@ namespace ResourceTransfer
                         // to land.
                         await LORSAVAN.FWStorageFolder.CreateFolderFromPathAsync(temp_dst);
 
-                        var fileName = System.IO.Path.GetFileName(srcUri.LocalPath);
+                        var fileName = System.IO.Path.GetFileName(srcStr);
 
                         var folder = await LORSAVAN.FWStorageFolder.GetFolderFromPathAsync(temp_src);
                         var file = await folder.GetFileAsync(fileName);
 
-                        // The rename target is the local path of the original dst URI, not the
-                        // resolved destStr.
-                        await file.RenameAsync(dstUri.LocalPath);
+                        // The rename target is the resolved destStr; a rooted name moves the file
+                        // there.
+                        await file.RenameAsync(destStr);
                     }
                     else
                     {
