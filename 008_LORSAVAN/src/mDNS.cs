@@ -20,13 +20,20 @@ namespace LORSAVAN
         [JsonRpcMethodAttribute("","")]
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool StartBrowse(String a_serviceType) {
-            IPEndPoint l_lep = new IPEndPoint(IPAddress.Parse("239.255.255.251"), 5353);
+            IPEndPoint l_lep = new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353);
             FWSocketServerUDP l_mDNS = new FWSocketServerUDP(l_lep.Address.ToString(), l_lep.Port);
             // The connect callback is set before Listen so that replies arriving right after the
             // query are still routed to OnRecv.
             l_mDNS.onConnect = OnConnect;
             l_mDNS.Listen(100);
-            byte[] l_data = new byte[] { 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 5, 95, 104, 116, 116, 112, 4, 95, 116, 99, 112, 5, 108, 111, 99, 97, 108, 0, 0, 12, 0, 1 };
+            // One PTR question (type 12, class 1) for the requested service type, one label a part.
+            System.Collections.Generic.List<byte> l_query = new System.Collections.Generic.List<byte> { 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0 };
+            foreach (String l_label in a_serviceType.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries)) {
+                l_query.Add((byte)l_label.Length);
+                l_query.AddRange(System.Text.Encoding.ASCII.GetBytes(l_label));
+            }
+            l_query.AddRange(new byte[] { 0, 0, 12, 0, 1 });
+            byte[] l_data = l_query.ToArray();
             l_mDNS.SendTo(l_data, l_lep);            
             return true;
         }
