@@ -60,31 +60,25 @@ namespace LORSAVAN
                 {
                     return;
                 }
-
-                // Failures to re-arm are swallowed, so the loop can stop without any callback.
-                try
-                {
-                    mSocket.BeginReceive(mBuffer, 0, mBuffer.Length, SocketFlags.None, new AsyncCallback(cb_RecvHandler), null);
-                }
-                catch(Exception)
-                {
-                }
             }
             catch(ObjectDisposedException)
             {
+                return;
             }
             catch(Exception e)
             {
                 // A failed receive, such as an oversized datagram or a reset report, is logged and
                 // receiving goes on.
                 FWLogger.Logger.Error("UDP:cb_RecvHandler() exception: " + e.Message);
-                try
-                {
-                    mSocket.BeginReceive(mBuffer, 0, mBuffer.Length, SocketFlags.None, new AsyncCallback(cb_RecvHandler), null);
-                }
-                catch(Exception)
-                {
-                }
+            }
+
+            // Failures to re-arm are swallowed, so the loop can stop without any callback.
+            try
+            {
+                mSocket.BeginReceive(mBuffer, 0, mBuffer.Length, SocketFlags.None, new AsyncCallback(cb_RecvHandler), null);
+            }
+            catch(Exception)
+            {
             }
         }
 

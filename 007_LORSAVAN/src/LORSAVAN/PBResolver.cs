@@ -229,11 +229,10 @@ namespace LORSAVAN
 			// made elsewhere on the host are not seen.
 			if( !m_hostValues.ContainsKey(a.Host) )
 			{
-				json host = new json(json_t.Object);
 				// A failed read throws to the caller and caches nothing, so the next request reads
 				// the host again.
 				RenneRa.Handler alvizo = RenneRa.Handler.GetSessionHandler(m_sessionId);
-				host = alvizo.JCall("/pb/get.v1", new object[] { "db://" + a.Host + "/",
+				json host = alvizo.JCall("/pb/get.v1", new object[] { "db://" + a.Host + "/",
 				                                               "*" } );
 				m_hostValues[a.Host] = host;
 			}
