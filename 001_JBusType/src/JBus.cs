@@ -2,15 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Text;
 
 namespace JBusType
 {
-    /// <summary>
-    /// Numeric order matters: the codes in JSON.m_jsonTypes are cast straight to this enum, for
-    /// example 5 to Number and 7 to Binary.
-    /// </summary>
     public enum json_t {
         Array,
         Object,
@@ -38,63 +33,63 @@ namespace JBusType
         /// Exact runtime type to json_t code. The lookup uses GetType(), so derived or other
         /// collection types fall through to the interface checks in setValue.
         /// </summary>
-        private static readonly Dictionary<Type, int> m_jsonTypes = new Dictionary<Type, int>
+        private static readonly Dictionary<Type, json_t> m_jsonTypes = new Dictionary<Type, json_t>
         {
             {
                 typeof(List<JSON>),
-                0
+                json_t.Array
             },
             {
                 typeof(IList<JSON>),
-                0
+                json_t.Array
             },
             {
                 typeof(Dictionary<string, JSON>),
-                1
+                json_t.Object
             },
             {
                 typeof(IDictionary<string, JSON>),
-                1
+                json_t.Object
             },
             {
                 typeof(JSON),
-                1
+                json_t.Object
             },
             {
                 typeof(string),
-                3
+                json_t.String
             },
             {
                 typeof(bool),
-                4
+                json_t.Boolean
             },
             {
                 typeof(long),
-                5
+                json_t.Number
             },
             {
                 typeof(ulong),
-                5
+                json_t.Number
             },
             {
                 typeof(int),
-                5
+                json_t.Number
             },
             {
                 typeof(uint),
-                5
+                json_t.Number
             },
             {
                 typeof(double),
-                6
+                json_t.NumberFloat
             },
             {
                 typeof(byte[]),
-                7
+                json_t.Binary
             },
             {
                 typeof(byte),
-                5
+                json_t.Number
             }
         };
 
@@ -145,20 +140,20 @@ namespace JBusType
                 return;
             }
 
-            JSON jSON = a_val as JSON;
-            if (jSON != null)
+            JSON other = a_val as JSON;
+            if (other != null)
             {
                 // Shallow: both instances now refer to the same list or dictionary.
-                m_value = jSON.m_value;
-                m_type = jSON.m_type;
+                m_value = other.m_value;
+                m_type = other.m_type;
                 return;
             }
 
-            int value;
-            if (m_jsonTypes.TryGetValue(a_val.GetType(), out value))
+            json_t type;
+            if (m_jsonTypes.TryGetValue(a_val.GetType(), out type))
             {
                 m_value = a_val;
-                m_type = (json_t)value;
+                m_type = type;
                 return;
             }
 
@@ -188,13 +183,13 @@ namespace JBusType
 
             if (a_val is IDictionary<string, bool>)
             {
-                Dictionary<string, JSON> dictionary2 = new Dictionary<string, JSON>();
-                foreach (KeyValuePair<string, bool> item2 in (IDictionary<string, bool>)a_val)
+                Dictionary<string, JSON> dictionary = new Dictionary<string, JSON>();
+                foreach (KeyValuePair<string, bool> item in (IDictionary<string, bool>)a_val)
                 {
-                    dictionary2[item2.Key] = new JSON(item2.Value);
+                    dictionary[item.Key] = new JSON(item.Value);
                 }
 
-                m_value = dictionary2;
+                m_value = dictionary;
                 m_type = json_t.Object;
                 return;
             }
@@ -364,8 +359,8 @@ namespace JBusType
                     default:
                         if (c < ' ')
                         {
-                            string s2 = "000" + ((int)c).ToString("X");
-                            stringBuilder.Append("\\u" + s2.Substring(s2.Length - 4));
+                            string hex = "000" + ((int)c).ToString("X");
+                            stringBuilder.Append("\\u" + hex.Substring(hex.Length - 4));
                         }
                         else
                         {
@@ -385,7 +380,7 @@ namespace JBusType
         /// </summary>
         public bool stringify(JSON a_JSON, bool a_pretty, int a_curIndent)
         {
-            Action<int> action = delegate(int curIndent)
+            Action<int> indent = delegate(int curIndent)
             {
                 if (a_pretty)
                 {
@@ -443,7 +438,7 @@ namespace JBusType
                                 }
 
                                 first = false;
-                                action(a_curIndent + 1);
+                                indent(a_curIndent + 1);
                                 string text = item.Key;
                                 if (!string.IsNullOrEmpty(text))
                                 {
@@ -462,7 +457,7 @@ namespace JBusType
                                 m_sb.Append("\n");
                             }
 
-                            action(a_curIndent);
+                            indent(a_curIndent);
                             m_sb.Append("}");
                         }
 
@@ -485,14 +480,13 @@ namespace JBusType
 
                             for (int i = 0; i < list.Count; i++)
                             {
-                                JSON item2 = list[i];
                                 if (i > 0)
                                 {
                                     m_sb.Append(a_pretty ? ",\n" : ",");
                                 }
 
-                                action(a_curIndent + 1);
-                                stringify(item2, a_pretty, a_curIndent + 1);
+                                indent(a_curIndent + 1);
+                                stringify(list[i], a_pretty, a_curIndent + 1);
                             }
 
                             if (a_pretty)
@@ -500,7 +494,7 @@ namespace JBusType
                                 m_sb.Append("\n");
                             }
 
-                            action(a_curIndent);
+                            indent(a_curIndent);
                             m_sb.Append("]");
                         }
 
@@ -511,7 +505,7 @@ namespace JBusType
                 case json_t.Binary:
                     {
                         byte[] array = a_JSON.asBytes();
-                        if (array.Count() == 0)
+                        if (array.Length == 0)
                         {
                             m_sb.Append("[]");
                         }
@@ -523,17 +517,16 @@ namespace JBusType
                                 m_sb.Append("\n");
                             }
 
-                            bool flag = false;
-                            byte[] array2 = array;
-                            foreach (byte value in array2)
+                            bool first = true;
+                            foreach (byte value in array)
                             {
-                                if (flag)
+                                if (!first)
                                 {
                                     m_sb.Append(a_pretty ? ",\n" : ",");
                                 }
 
-                                flag = true;
-                                action(a_curIndent + 1);
+                                first = false;
+                                indent(a_curIndent + 1);
                                 m_sb.Append(value);
                             }
 
@@ -542,7 +535,7 @@ namespace JBusType
                                 m_sb.Append("\n");
                             }
 
-                            action(a_curIndent);
+                            indent(a_curIndent);
                             m_sb.Append("]");
                         }
 
@@ -564,8 +557,7 @@ namespace JBusType
             lock (this)
             {
                 m_sb = new StringBuilder(1024);
-                bool flag = stringify(this, a_pretty, 0);
-                if (!flag)
+                if (!stringify(this, a_pretty, 0))
                 {
                     return "fail";
                 }
@@ -580,9 +572,7 @@ namespace JBusType
         /// </summary>
         public static JSON parse(string a_jsonStr)
         {
-            Parser parser = new Parser(a_jsonStr);
-            JSON jSON = parser.parse();
-            return jSON;
+            return new Parser(a_jsonStr).parse();
         }
 
         /// <summary>
@@ -618,9 +608,9 @@ namespace JBusType
                             return false;
                         }
 
-                        foreach (JSON item2 in list)
+                        foreach (JSON item in list)
                         {
-                            if (item2.hasBinary())
+                            if (item.hasBinary())
                             {
                                 return true;
                             }
@@ -684,97 +674,96 @@ namespace JBusType
             {
                 case '{':
                     {
-                        JSON jSON = new JSON(json_t.Object);
+                        JSON obj = new JSON(json_t.Object);
                         next();
                         if (m_current != '}')
                         {
                             do
                             {
-                                string text = parseString();
+                                string key = parseString();
                                 expect(':');
                                 // A repeated key overwrites the earlier value, so the last
                                 // occurrence wins.
-                                jSON.asObject()[text] = parse();
+                                obj.asObject()[key] = parse();
                             } while (m_current == ',' && next());
                         }
 
                         expect('}');
-                        return jSON;
+                        return obj;
                     }
                 // An array whose elements are all integers from 0 to 255, or null (stored as 0), is
                 // collected into a MemoryStream and returned as Binary. Example: [1,2,300] gives 1
                 // and 2 as Number elements, then 300.
                 case '[':
                     {
-                        JSON jSON2 = new JSON(json_t.Array);
-                        bool flag2 = true;
+                        JSON array = new JSON(json_t.Array);
+                        bool bytesOnly = true;
                         MemoryStream memoryStream = new MemoryStream();
                         next();
                         if (m_current != ']')
                         {
                             do
                             {
-                                JSON jSON = parse();
+                                JSON element = parse();
                                 // The first element that is not a Number, or is outside 0 to
                                 // 255, ends byte mode. Bytes collected so far are replayed as Number values
                                 // so the element order is kept.
-                                if (flag2 && (jSON.getType() != json_t.Number || jSON.asNumber() > 255 || jSON.asNumber() < 0))
+                                if (bytesOnly && (element.getType() != json_t.Number || element.asNumber() > 255 || element.asNumber() < 0))
                                 {
-                                    flag2 = false;
+                                    bytesOnly = false;
                                     if (memoryStream.Length > 0L)
                                     {
                                         // GetBuffer can be longer than the data, so the loop runs
                                         // to Length, not to the buffer size.
-                                        byte[] array = memoryStream.GetBuffer();
-                                        for (int num = 0; num < memoryStream.Length; ++num)
+                                        byte[] buffer = memoryStream.GetBuffer();
+                                        for (int i = 0; i < memoryStream.Length; ++i)
                                         {
-                                            jSON2.asArray().Add(new JSON(array[num]));
+                                            array.asArray().Add(new JSON(buffer[i]));
                                         }
                                     }
 
                                     memoryStream.Dispose();
-                                    jSON2.asArray().Add(jSON);
+                                    array.asArray().Add(element);
                                     continue;
                                 }
 
-                                if (flag2)
+                                if (bytesOnly)
                                 {
                                     byte b = 0;
                                     // Null can never reach here, because the check above already
                                     // left byte mode for any type other than Number.
-                                    if (jSON.getType() == json_t.Null)
+                                    if (element.getType() == json_t.Null)
                                     {
                                         b = 0;
                                     }
                                     else
                                     {
-                                        if (jSON.getType() != json_t.Number)
+                                        if (element.getType() != json_t.Number)
                                         {
                                             throw new InvalidCastException();
                                         }
 
-                                        b = (byte)jSON.asNumber();
+                                        b = (byte)element.asNumber();
                                     }
 
-                                    byte[] buffer = new byte[1] { b };
-                                    memoryStream.Write(buffer, 0, buffer.Length);
+                                    memoryStream.WriteByte(b);
                                 }
                                 else
                                 {
-                                    jSON2.asArray().Add(jSON);
+                                    array.asArray().Add(element);
                                 }
                             } while (m_current == ',' && next());
                         }
 
-                        if (flag2)
+                        if (bytesOnly)
                         {
                             // An array that held only bytes becomes Binary; an empty [] stays an
                             // empty Array.
-                            jSON2 = ((memoryStream.Length <= 0) ? new JSON(json_t.Array) : new JSON(memoryStream.ToArray()));
+                            array = ((memoryStream.Length <= 0) ? new JSON(json_t.Array) : new JSON(memoryStream.ToArray()));
                         }
 
                         expect(']');
-                        return jSON2;
+                        return array;
                     }
                 case '"':
                     return new JSON(parseString());
@@ -800,7 +789,7 @@ namespace JBusType
                 case '9':
                     {
                         // m_pos is one past the first digit, so the start index points back at it.
-                        int num5 = m_pos - 1;
+                        int start = m_pos - 1;
                         bool more;
                         while (true)
                         {
@@ -823,18 +812,18 @@ namespace JBusType
                             // The length leaves out the character that ended the scan, unless
                             // the number ends the text. A whole value that fits in int is stored
                             // as int, so 3.0 becomes Number 3 and 2.5 stays NumberFloat.
-                            double num6 = double.Parse(m_buffer.Substring(num5, m_pos - num5 - (more ? 1 : 0)), NumberFormatInfo.InvariantInfo);
-                            int num7 = (int)num6;
-                            if (num6 == (double)num7)
+                            double number = double.Parse(m_buffer.Substring(start, m_pos - start - (more ? 1 : 0)), NumberFormatInfo.InvariantInfo);
+                            int whole = (int)number;
+                            if (number == whole)
                             {
-                                return new JSON(num7);
+                                return new JSON(whole);
                             }
 
-                            return new JSON(num6);
+                            return new JSON(number);
                         }
                         catch (Exception)
                         {
-                            throw new Exception("error translating " + m_buffer.Substring(num5, m_pos - num5) + " to number");
+                            throw new Exception("error translating " + m_buffer.Substring(start, m_pos - start) + " to number");
                         }
                     }
                 default:
@@ -878,17 +867,17 @@ namespace JBusType
         }
 
         /// <summary>
-        /// Entered with m_current on the opening quote and m_pos just past it. flag is false only
+        /// Entered with m_current on the opening quote and m_pos just past it. unescaped is false only
         /// for the character right after a backslash.
         /// </summary>
         private string parseString()
         {
-            bool flag = true;
+            bool unescaped = true;
             StringBuilder stringBuilder = new StringBuilder();
             while (m_pos < m_buffer.Length)
             {
                 char c = m_buffer[m_pos];
-                if (!flag)
+                if (!unescaped)
                 {
                     switch (c)
                     {
@@ -936,7 +925,7 @@ namespace JBusType
 
                 // Two backslashes in a row cancel, so "\\\\" yields one literal backslash and no
                 // escape.
-                flag = (c == '\\') ? !flag : true;
+                unescaped = (c == '\\') ? !unescaped : true;
                 m_pos++;
             }
 
@@ -964,7 +953,6 @@ namespace JBusType
 
         private char parse4HexCodePoint()
         {
-            int num2 = m_pos;
             // Needs four characters from m_pos, the last at m_pos+3.
             if (m_pos + 3 >= m_buffer.Length)
             {
@@ -972,8 +960,8 @@ namespace JBusType
             }
 
             StringBuilder stringBuilder = new StringBuilder(4);
-            int num4 = num2 + 4;
-            while (m_pos < num4)
+            int end = m_pos + 4;
+            while (m_pos < end)
             {
                 char c = m_buffer[m_pos];
                 if ((c >= '0' && c <= '9') || (c >= 'a' && c <= 'f') || (c >= 'A' && c <= 'F'))

@@ -36,9 +36,8 @@ namespace JBusType
                 m_jsonLists = new Dictionary<uint, JSON>();
             }
 
-            JSON item = new JSON();
             uint result = idx_j;
-            m_jsonLists.Add(idx_j, item);
+            m_jsonLists.Add(idx_j, new JSON());
             idx_j += 1u;
             return result;
         }
@@ -75,20 +74,19 @@ namespace JBusType
         /// </summary>
         public JSON createJSONValue(object a_val, bool stringType)
         {
-            JSON jSON = new JSON();
+            JSON value = new JSON();
             if (stringType && a_val == null)
             {
                 a_val = "";
             }
 
-            jSON.setValue(a_val);
-            return jSON;
+            value.setValue(a_val);
+            return value;
         }
 
         public void setJSONValue(uint a_idx, object a_val)
         {
-            JSON jSON = m_jsonLists[a_idx];
-            jSON.setValue(a_val);
+            m_jsonLists[a_idx].setValue(a_val);
         }
 
         /// <summary>
@@ -97,13 +95,12 @@ namespace JBusType
         /// </summary>
         public void setJSONString(uint a_idx, object a_val)
         {
-            JSON jSON = m_jsonLists[a_idx];
             if (a_val == null)
             {
                 a_val = "";
             }
 
-            jSON.setValue(a_val);
+            m_jsonLists[a_idx].setValue(a_val);
         }
 
         public uint getJSONArray()
@@ -113,9 +110,8 @@ namespace JBusType
                 m_jsonArrayList = new Dictionary<uint, List<JSON>>();
             }
 
-            List<JSON> value = new List<JSON>();
             uint result = idx_array;
-            m_jsonArrayList.Add(idx_array, value);
+            m_jsonArrayList.Add(idx_array, new List<JSON>());
             idx_array += 1u;
             return result;
         }
@@ -126,8 +122,7 @@ namespace JBusType
         /// </summary>
         public void appendJSONArray(uint a_arrayIdx, uint a_jIdx)
         {
-            List<JSON> list = m_jsonArrayList[a_arrayIdx];
-            list.Add(m_jsonLists[a_jIdx]);
+            m_jsonArrayList[a_arrayIdx].Add(m_jsonLists[a_jIdx]);
         }
 
         /// <summary>
@@ -146,9 +141,8 @@ namespace JBusType
                 m_jsonObjectList = new Dictionary<uint, Dictionary<string, JSON>>();
             }
 
-            Dictionary<string, JSON> value = new Dictionary<string, JSON>();
             uint result = idx_object;
-            m_jsonObjectList.Add(idx_object, value);
+            m_jsonObjectList.Add(idx_object, new Dictionary<string, JSON>());
             idx_object += 1u;
             return result;
         }
@@ -158,8 +152,7 @@ namespace JBusType
         /// </summary>
         public void appendJSONObject(uint a_objIdx, string key, uint a_jIdx)
         {
-            Dictionary<string, JSON> dictionary = m_jsonObjectList[a_objIdx];
-            dictionary.Add(key, m_jsonLists[a_jIdx]);
+            m_jsonObjectList[a_objIdx].Add(key, m_jsonLists[a_jIdx]);
         }
 
         /// <summary>
