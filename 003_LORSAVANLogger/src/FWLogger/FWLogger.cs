@@ -129,15 +129,10 @@ namespace FWLogger
                     switch (type)
                     {
                         case "file":
-                            
-                            Guid g = Guid.NewGuid();
-                            string guidString = g.ToString("B");
-                            guidString = config.ContainsKey("AppId") ? (string)config["AppId"] + "_" : "";
                             if (logger.ContainsKey("params"))
                             {
                                 json parms = logger["params"];
-                                json original = logger["params"];
-                                if (original.ContainsKey("filename"))
+                                if (parms.ContainsKey("filename"))
                                 {
                                     // Expands variables such as %APPDATA% so the native side gets
                                     // a concrete path. File outputs without params pass through
@@ -161,8 +156,7 @@ namespace FWLogger
                 odef["type"] = "file";
                 odef["params"] = new json(JBusType.json_t.Object);
                 json pdef = odef["params"];
-                Guid g = Guid.NewGuid();
-                string guidString = g.ToString("B");
+                string guidString = Guid.NewGuid().ToString("B");
                 string appPrefix = "";
                 if (config.ContainsKey("AppId"))
                 {

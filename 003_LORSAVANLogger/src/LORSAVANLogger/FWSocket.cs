@@ -117,8 +117,7 @@ namespace LORSAVANLogger
         {
             try
             {
-                System.Net.IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-                System.Net.EndPoint endPoint = (EndPoint)sender;
+                System.Net.EndPoint endPoint = new IPEndPoint(IPAddress.Any, 0);
 
                 int size = this.EndReceiveFrom(ar, ref endPoint);
                 FWSocketClientUDP client = null;
@@ -152,10 +151,10 @@ namespace LORSAVANLogger
         {
             byte[] bytes = IPAddress.Parse(addr).GetAddressBytes();
             return (uint)IPAddress.NetworkToHostOrder(
-              (int)BitConverter.ToInt32(bytes, 0));
+              BitConverter.ToInt32(bytes, 0));
         }
 
-        private static bool isV4Mulicast(string a_addr)
+        private static bool isV4Multicast(string a_addr)
         {
             var ln = ToInt(a_addr);
             return (ln >= 0xE0000000 && ln <= 0xefffffff);
@@ -173,7 +172,7 @@ namespace LORSAVANLogger
                 this.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 IPAddress mult = null;
                 if ((m_endPoint.Address.AddressFamily == AddressFamily.InterNetwork
-                        && isV4Mulicast(m_endPoint.Address.ToString())) 
+                        && isV4Multicast(m_endPoint.Address.ToString())) 
                         || (m_endPoint.Address.AddressFamily == AddressFamily.InterNetworkV6 && m_endPoint.Address.IsIPv6Multicast))
                 {
                     mult = m_endPoint.Address;
@@ -184,8 +183,7 @@ namespace LORSAVANLogger
 
                 this.Bind(m_endPoint);
 
-                System.Net.IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-                System.Net.EndPoint endPoint = (EndPoint)sender;
+                System.Net.EndPoint endPoint = new IPEndPoint(IPAddress.Any, 0);
 
                 if (mult != null)
                 {
@@ -428,8 +426,7 @@ namespace LORSAVANLogger
             }
             catch (Exception e)
             {
-                String errstr = e.Message;
-                FWLogger.Logger.Error(new json("socket error: " + errstr), "", "Write");
+                FWLogger.Logger.Error(new json("socket error: " + e.Message), "", "Write");
                 Close();
                 // Released here because OnSend_Internal never runs when BeginSend throws.
                 m_sendSem.Release();
