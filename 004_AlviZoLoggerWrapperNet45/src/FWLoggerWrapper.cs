@@ -72,17 +72,17 @@ namespace AlviZo.LoggerWrapper.Net45
             Module1.logger_startTimer(this.m_fwlogger);
         }
 
-        protected void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             // Only a true argument releases the native logger; false does nothing.
-            if(A_0 == true)
+            if(disposing)
                 Close();
         }
 
         public void Dispose()
         {
             Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
     }
 }
