@@ -141,13 +141,13 @@ namespace MELLATEC
         {
             // startApp returning false means the app is not running, so it is launched hidden with
             // runApp.
-            bool result = (bool)(JsonValue)_bridge.JCall("startApp", "UPCPSpooler");
+            bool result = (bool)_bridge.JCall("startApp", "UPCPSpooler");
             if (!result)
             {
                 _bridge.JCall("runApp", "UPCPSpooler", new Dictionary<string, string>() { { "hide", "true" } });
             }
 
-            result = (bool)(JsonValue)_bridge.JCall("startApp", "PCLSpooler");
+            result = (bool)_bridge.JCall("startApp", "PCLSpooler");
             if (!result)
             {
                 _bridge.JCall("runApp", "PCLSpooler", new Dictionary<string, string>() { { "hide", "true" } });
@@ -610,7 +610,7 @@ namespace MELLATEC
             try
             {
                 // Any bridge failure is reported as "not valid" instead of an error.
-                result = (bool)(JsonValue)_bridge.JCall("isValidIPv4Address", new List<JSON>() { new JSON(a_address) });
+                result = (bool)_bridge.JCall("isValidIPv4Address", new List<JSON>() { new JSON(a_address) });
             }
             catch (Exception e)
             {
@@ -628,7 +628,7 @@ namespace MELLATEC
 
             try
             {
-                result = (bool)(JsonValue)_bridge.JCall("isValidIPv6Address", new List<JSON>() { new JSON(a_address) });
+                result = (bool)_bridge.JCall("isValidIPv6Address", new List<JSON>() { new JSON(a_address) });
             }
             catch (Exception e)
             {
@@ -1201,7 +1201,7 @@ namespace MELLATEC
         public bool openedFromCPanel(string handle)
         {
             bool result = false;
-            result = (bool)(JsonValue)_bridge.JCall("openedFromCPanel", new List<JSON>() { new JSON(handle)});
+            result = (bool)_bridge.JCall("openedFromCPanel", new List<JSON>() { new JSON(handle)});
             return result;
         }
 		
@@ -1210,7 +1210,7 @@ namespace MELLATEC
         public bool canManagePrinter()
         {
             bool result = false;
-            result = (bool)(JsonValue)_bridge.JCall("canManagePrinter", new List<JSON>() { new JSON(_printerName)});
+            result = (bool)_bridge.JCall("canManagePrinter", new List<JSON>() { new JSON(_printerName)});
             return result;
         }
 

@@ -51,12 +51,12 @@ namespace MELLATEC
         /// </summary>
         static public void tipsDownload(String sessionID, String nativeSessionID,LORSAVAN.FWWindow fwwnd)
         {
-            RenneRa.Handler a_JSON = RenneRa.Handler.GetSessionHandler(sessionID);
-            String server = (String)a_JSON.JCall("server2Str", new object[] { "tipsServer", "" });
+            RenneRa.Handler theJSON = RenneRa.Handler.GetSessionHandler(sessionID);
+            String server = (String)theJSON.JCall("server2Str", new object[] { "tipsServer", "" });
             bool localtips = false;
             if (!String.IsNullOrEmpty(server))
             {
-                String tipsmode = (String)a_JSON.JCall("server2Str", new object[] { "tipsMode", "" });
+                String tipsmode = (String)theJSON.JCall("server2Str", new object[] { "tipsMode", "" });
                 if (tipsmode == "http://127.0.0.1:9288/fW6~tips")
                 {
                     localtips = true;
@@ -71,7 +71,7 @@ namespace MELLATEC
                 System.Threading.Tasks.Task.Run(async () =>
                 {
                     JBusCore.JBusBridge _spooler = new JBusCore.JBusBridge(nativeSessionID);
-                    String tipsserver = (String)a_JSON.JCall("server2Str", new object[] { "tipsServer", "" });
+                    String tipsserver = (String)theJSON.JCall("server2Str", new object[] { "tipsServer", "" });
                     bool reqloadtips = true;
                     bool marktips = false;
                     // For a remote tips server, the feed is downloaded only when the spooler state
@@ -110,10 +110,10 @@ namespace MELLATEC
                     }
 
                     JBusType.json request = new JBusType.json(JBusType.json_t.Object);
-                    request["url"] = (JBusType.json)server;
+                    request["url"] = server;
                     // Timeout is 3000, presumably milliseconds, so a slow server delays tipsReady
                     // only briefly.
-                    request["timeout"] = (JBusType.json)3000;
+                    request["timeout"] = 3000;
                     var read_result = (JBusType.json)_spooler.JCall("downloadfile", new object[] { request.asJSON(), httpdata.asJSON() });
                     if ((bool)read_result["ret"])
                     {
@@ -153,9 +153,9 @@ namespace MELLATEC
                                 _spooler.JCall("setTipsState", "overdue");
                             } 
                             JBusType.json Res = new JBusType.json(JBusType.json_t.Object);
-                            Res["loadUpdate"] = (JBusType.json)0;
-                            Res["data"] = (JBusType.json)false; 
-                            _spooler.JCall("logger", new List<JBusType.JSON> { new JBusType.JSON((object)"loadUpdate"), Res.asJSON() }); 
+                            Res["loadUpdate"] = 0;
+                            Res["data"] = false; 
+                            _spooler.JCall("logger", new List<JBusType.JSON> { new JBusType.JSON("loadUpdate"), Res.asJSON() }); 
                         }
                     }
                     fwwnd.tipsReady();
@@ -273,22 +273,22 @@ namespace MELLATEC
                             if (upnew.getType() == JBusType.json_t.Object && uporig.getType() == JBusType.json_t.Object)
                             {
                                 JBusType.json jneworig = new JBusType.json(JBusType.json_t.Object);
-                                foreach (JBusType.jsonPair item3 in upnew)
+                                foreach (JBusType.jsonPair pair in upnew)
                                 {
-                                    string str = item3.key;
+                                    string subkey = pair.key;
                                     // A sub-key listed in the upgrade list is always overwritten.
                                     // For example, with up = ["a","x"], stored {"x":1,"y":2} and
                                     // new {"x":5,"y":9,"z":0}, the result is {"x":5,"y":2,"z":0}.
-                                    if (uporig.ContainsKey(str) && up.Exists(str)==false)
+                                    if (uporig.ContainsKey(subkey) && up.Exists(subkey)==false)
                                     {
-                                        jneworig[str] = uporig[str];
+                                        jneworig[subkey] = uporig[subkey];
                                     }
                                     else
                                     {
-                                        jneworig[str] = item3.value;
+                                        jneworig[subkey] = pair.value;
                                     }
                                 }
-                                fw_poarg[upkey] = (JBusType.json)jneworig.stringify(false);
+                                fw_poarg[upkey] = jneworig.stringify(false);
                             }
                             else
                             {
@@ -422,8 +422,6 @@ namespace MELLATEC
                 }
                 catch(Exception e)
                 {
-                    String scriptError = e.Message;
-                    scriptError = scriptError + ' ';
                 }              
             }
             else
@@ -440,8 +438,7 @@ namespace MELLATEC
         [RenneRa.JsonRpcMethod("", "")]
         public JBusType.json GetPrinters()
         {
-            JBusType.json js = default(JBusType.json);  
-            return js;
+            return default(JBusType.json);
         }
 
         /// <summary>
