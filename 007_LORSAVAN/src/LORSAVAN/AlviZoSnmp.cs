@@ -82,7 +82,7 @@ namespace LORSAVAN
 				if (r2!=null && r2.Length>0)
 				{
 						m_cvSnmpV3KeyExtract = true;
-						m_bridge.JCall("snmp3_processFirstResponseMsg", new List<JSON> { new JSON((object)r2) } );
+						m_bridge.JCall("snmp3_processFirstResponseMsg", new List<JSON> { new JSON(r2) } );
 				}
 				else
 				{
@@ -105,7 +105,7 @@ namespace LORSAVAN
 			// exchange. A different address resets both.
 			if (m_address != a_address)
 			{					
-				m_bridge.JCall("cvm_setIP", new List<JSON> { new JSON((object)a_address) });
+				m_bridge.JCall("cvm_setIP", new List<JSON> { new JSON(a_address) });
 				m_cvSnmpV3KeyExtract = false;
 				m_address = a_address;
 				m_connProtocol = "";
@@ -164,11 +164,11 @@ namespace LORSAVAN
 			snmp3 ();
 			do
 			{
-				byte[] r = (byte[])(json) m_bridge.JCall("snmp_getRequestMsg", new List<JSON> { new JSON((object)a_oid) } );
+				byte[] r = (byte[])(json) m_bridge.JCall("snmp_getRequestMsg", new List<JSON> { new JSON(a_oid) } );
 				byte[] r2 = snmpplus (r);
 				if (r2!=null && r2.Length>0)
 				{
-					s = (string)(json)m_bridge.JCall("snmp_processResponseMsg", new List<JSON> { new JSON((object)r2) } );
+					s = (string)(json)m_bridge.JCall("snmp_processResponseMsg", new List<JSON> { new JSON(r2) } );
 				}
 				else
 				{
@@ -198,20 +198,20 @@ namespace LORSAVAN
 			string preoid = a_oid + ".";
 			do
 			{
-				byte[] r = (byte[])(json) m_bridge.JCall("snmp_getNextRequestMsg", new List<JSON> { new JSON((object)a_oid) } );
+				byte[] r = (byte[])(json) m_bridge.JCall("snmp_getNextRequestMsg", new List<JSON> { new JSON(a_oid) } );
 				r2 = snmpplus (r);
 				if (r2!=null)
 				{
 					if (r2.Length>0)
 					{
-						string newoid = (string)(json)m_bridge.JCall("snmp_getNextOIDStr", new List<JSON> { new JSON((object)r2) } );
+						string newoid = (string)(json)m_bridge.JCall("snmp_getNextOIDStr", new List<JSON> { new JSON(r2) } );
 						if ( newoid.IndexOf(preoid) != 0 ) 
 						{
 							break;
 						}
 						else
 						{
-							int endreach = (int)(json)m_bridge.JCall ("snmp_endReach", new List<JSON> { new JSON((object)r2) } );
+							int endreach = (int)(json)m_bridge.JCall ("snmp_endReach", new List<JSON> { new JSON(r2) } );
 							if (endreach!=0)
 							{
 								break;
@@ -220,7 +220,7 @@ namespace LORSAVAN
 							{
 								// This differs from getStrings only in how each value is extracted
 								// from the reply.
-								s = (string)(json)m_bridge.JCall("snmp_getValueStr", new List<JSON> { new JSON((object)r2) } );
+								s = (string)(json)m_bridge.JCall("snmp_getValueStr", new List<JSON> { new JSON(r2) } );
 								rets.push_back((json)s);
 								a_oid = newoid;
 								tmcnt = 0;
@@ -256,27 +256,27 @@ namespace LORSAVAN
 			string preoid = a_oid + ".";
 			do
 			{
-				byte[] r = (byte[])(json) m_bridge.JCall("snmp_getNextRequestMsg", new List<JSON> { new JSON((object)a_oid) } );
+				byte[] r = (byte[])(json) m_bridge.JCall("snmp_getNextRequestMsg", new List<JSON> { new JSON(a_oid) } );
 				r2 = snmpplus (r);
 				if (r2!=null)
 				{
 					if (r2.Length>0)
 					{
-						string newoid = (string)(json)m_bridge.JCall("snmp_getNextOIDStr", new List<JSON> { new JSON((object)r2) } );
+						string newoid = (string)(json)m_bridge.JCall("snmp_getNextOIDStr", new List<JSON> { new JSON(r2) } );
 						if ( newoid.IndexOf(preoid) != 0 ) 
 						{
 							break;
 						}
 						else
 						{
-							int endreach = (int)(json)m_bridge.JCall ("snmp_endReach", new List<JSON> { new JSON((object)r2) } );
+							int endreach = (int)(json)m_bridge.JCall ("snmp_endReach", new List<JSON> { new JSON(r2) } );
 							if (endreach!=0)
 							{
 								break;
 							}
 							else
 							{
-								s = (string)(json)m_bridge.JCall("snmp_processResponseMsg", new List<JSON> { new JSON((object)r2) } );
+								s = (string)(json)m_bridge.JCall("snmp_processResponseMsg", new List<JSON> { new JSON(r2) } );
 								rets.push_back((json)s);
 								a_oid = newoid;
 								tmcnt = 0;
@@ -309,11 +309,11 @@ namespace LORSAVAN
 			snmp3 ();
 			do
 			{
-				byte[] r = (byte[])(json) m_bridge.JCall("snmp_getRequestMsg", new List<JSON> { new JSON((object)a_oid) } );
+				byte[] r = (byte[])(json) m_bridge.JCall("snmp_getRequestMsg", new List<JSON> { new JSON(a_oid) } );
 				byte[] r2 = snmpplus (r);
 				if (r2!=null && r2.Length>0)
 				{
-					i = (int)(json)m_bridge.JCall("snmp_getValueInt", new List<JSON> { new JSON((object)r2) } );
+					i = (int)(json)m_bridge.JCall("snmp_getValueInt", new List<JSON> { new JSON(r2) } );
 				}
 				else
 				{
@@ -337,11 +337,11 @@ namespace LORSAVAN
 			snmp3 ();
 			do
 			{
-				byte[] r = (byte[])(json) m_bridge.JCall("snmp_getRequestMsg", new List<JSON> { new JSON((object)a_oid) } );
+				byte[] r = (byte[])(json) m_bridge.JCall("snmp_getRequestMsg", new List<JSON> { new JSON(a_oid) } );
 				byte[] r2 = snmpplus (r);
 				if (r2!=null && r2.Length>0)
 				{
-					jso = (json)m_bridge.JCall("snmp_getValueBytes", new List<JSON> { new JSON((object)r2) } );
+					jso = (json)m_bridge.JCall("snmp_getValueBytes", new List<JSON> { new JSON(r2) } );
 				}
 				else
 				{
@@ -375,11 +375,11 @@ namespace LORSAVAN
 			snmp3 ();
 			do
 			{
-				byte[] r1 = (byte[])(json) m_bridge.JCall("snmp_setStringRequestMsg", new List<JSON> { new JSON((object)a_oid), new JSON((object)a_value) } );
+				byte[] r1 = (byte[])(json) m_bridge.JCall("snmp_setStringRequestMsg", new List<JSON> { new JSON(a_oid), new JSON(a_value) } );
 				byte[] r2 = snmpplus (r1);
 				if (r2!=null && r2.Length>0)
 				{
-					r = (int)(json)m_bridge.JCall ("snmp_endReach", new List<JSON> { new JSON((object)r2) } );
+					r = (int)(json)m_bridge.JCall ("snmp_endReach", new List<JSON> { new JSON(r2) } );
 				}
 				else
 				{	
@@ -398,7 +398,7 @@ namespace LORSAVAN
 				// Convert.ToInt32 throws FormatException on non-numeric text, and a null string
 				// yields 0.
 				int v = Convert.ToInt32(a_version);
-				m_bridge.JCall("cv_setSNMPVer", new List<JSON> { new JSON((object)v) } );
+				m_bridge.JCall("cv_setSNMPVer", new List<JSON> { new JSON(v) } );
 				return true;
 		}
 
@@ -413,12 +413,12 @@ namespace LORSAVAN
 			)
 		{
 			m_bridge.JCall("cv_setV3Parameters", new List<JSON> {
-				new JSON((object)a_userName),
-				new JSON((object)a_contextName),
-				new JSON((object)a_authProtocol),
-				new JSON((object)a_authPassword),
-				new JSON((object)a_privProtocol),
-				new JSON((object)a_privPassword)
+				new JSON(a_userName),
+				new JSON(a_contextName),
+				new JSON(a_authProtocol),
+				new JSON(a_authPassword),
+				new JSON(a_privProtocol),
+				new JSON(a_privPassword)
 			});
 			return true;
 		}
@@ -432,10 +432,10 @@ namespace LORSAVAN
 			)
 		{
 			json r = (json)m_bridge.JCall("cv_localDiscovery",new List<JSON> {
-                new JSON((object)a_snmpVersion),
-                new JSON((object)a_communityName),
-                new JSON((object)a_timeout_sec),
-                new JSON((object)a_ipv6)
+                new JSON(a_snmpVersion),
+                new JSON(a_communityName),
+                new JSON(a_timeout_sec),
+                new JSON(a_ipv6)
             });
 			return r;
 		}
@@ -444,7 +444,7 @@ namespace LORSAVAN
 		public bool setCommunityName(string a_communityName)
 		{
 			m_bridge.JCall("cv_setCommunityName",new List<JSON> {
-                new JSON((object)a_communityName)
+                new JSON(a_communityName)
             });
 			return true;
 		}

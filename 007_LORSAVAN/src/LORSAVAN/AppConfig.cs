@@ -60,7 +60,7 @@ namespace LORSAVAN
             init(sessionid);
 
             JBusBridge jbridge = new JBusBridge(sessionid);
-            return (JBusType.json)jbridge.JCall(LORSAVAN.C.get, new List<JBusType.JSON>(){new JBusType.JSON((object)a_key)});
+            return (JBusType.json)jbridge.JCall(LORSAVAN.C.get, new List<JBusType.JSON>(){new JBusType.JSON(a_key)});
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace LORSAVAN
             init(sessionid);
 
             JBusBridge jbridge = new JBusBridge(sessionid);
-            jbridge.JCall(LORSAVAN.C.set, new List<JBusType.JSON>(){new JBusType.JSON((object)a_key ), a_val.asJSON()});
+            jbridge.JCall(LORSAVAN.C.set, new List<JBusType.JSON>(){new JBusType.JSON(a_key ), a_val.asJSON()});
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace LORSAVAN
         {
             init(sessionid);
             JBusBridge jbridge = new JBusBridge(sessionid);
-            return jbridge.JCall(LORSAVAN.C.exists, new List<JBusType.JSON>(){new JBusType.JSON((object)a_key)}).asBool();
+            return jbridge.JCall(LORSAVAN.C.exists, new List<JBusType.JSON>(){new JBusType.JSON(a_key)}).asBool();
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace LORSAVAN
             string modeJsonStr = "";
             string modeFileUri = getModeFileURI(sessionid);
             JBusBridge jbridge = new JBusBridge(sessionid);
-            bool existsMode = (bool)(JBusType.json)jbridge.JCall(LORSAVAN.C.appconf_urlExists, modeFileUri);
+            bool existsMode = (bool)jbridge.JCall(LORSAVAN.C.appconf_urlExists, modeFileUri);
             if (existsMode)
             {
                 modeJsonStr = (string)(JBusType.json)jbridge.JCall(LORSAVAN.C.appconf_readURI, modeFileUri, C.appconf_urlUtf8);

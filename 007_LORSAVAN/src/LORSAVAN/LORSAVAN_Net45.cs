@@ -64,22 +64,22 @@ namespace LORSAVAN
             }
             // -1 means read from the start. A position past the end is clamped to Length, so
             // position 10 on a 6-byte stream reads from 6.
-            int num = (a_position != -1) ? a_position : 0;
-            if ((long)num > this.stream.Length)
+            int position = (a_position != -1) ? a_position : 0;
+            if (position > this.stream.Length)
             {
-                num = (int)this.stream.Length;
+                position = (int)this.stream.Length;
             }
             // -1 means read to the end, for example 6 - 2 = 4 bytes from position 2. A longer
             // length is capped at what remains after the position.
-            int num2 = (a_length != -1) ? a_length : ((int)this.stream.Length - num);
-            if ((long)num2 > this.stream.Length - num)
+            int length = (a_length != -1) ? a_length : ((int)this.stream.Length - position);
+            if (length > this.stream.Length - position)
             {
-                num2 = (int)this.stream.Length - num;
+                length = (int)this.stream.Length - position;
             }
-            this.stream.Seek((long)num, SeekOrigin.Begin);
-            byte[] array = new byte[num2];
-            this.stream.Read(array, 0, num2);
-            return new json(array);
+            this.stream.Seek(position, SeekOrigin.Begin);
+            byte[] data = new byte[length];
+            this.stream.Read(data, 0, length);
+            return new json(data);
         }
 
         [JsonRpcMethod("", "")]
@@ -102,8 +102,8 @@ namespace LORSAVAN
                 // with a position, the written data becomes the new end of the stream.
                 this.stream.SetLength(this.stream.Position);
                 this.stream.Flush();
-                await this.stream.FlushAsync(default(CancellationToken));
-                return string.Concat(new object[] { "Write successful. ", stream.Length, " written." });
+                await this.stream.FlushAsync();
+                return "Write successful. " + stream.Length + " written.";
             });
             string result;
             try
@@ -229,9 +229,9 @@ namespace LORSAVAN.GUI
                 SplashWindow.SetWindowLongPtr(hWnd, SplashWindow.GWL_STYLE, windowLongPtr);
             }
             uint windowThreadProcessId = SplashWindow.GetWindowThreadProcessId(SplashWindow.GetForegroundWindow(), IntPtr.Zero);
-            uint num = SplashWindow.GetCurrentThreadId();
+            uint currentThreadId = SplashWindow.GetCurrentThreadId();
             // When this thread already owns the foreground window, no forcing is needed.
-            if (windowThreadProcessId != num)
+            if (windowThreadProcessId != currentThreadId)
             {
                 IntPtr handle = windowInteropHelper.Handle;
                 // 5 is SW_SHOW.
@@ -242,12 +242,12 @@ namespace LORSAVAN.GUI
                     // current foreground window. Sharing input state with that window's thread for
                     // the next few calls lets SetForegroundWindow and SetFocus take effect; the
                     // attachment is undone at the end of the block.
-                    SplashWindow.AttachThreadInput(windowThreadProcessId, num, true);
+                    SplashWindow.AttachThreadInput(windowThreadProcessId, currentThreadId, true);
                     SplashWindow.SetForegroundWindow(handle);
                     SplashWindow.SetFocus(handle);
                     window.Topmost = true;
                     WindowHelper.SetWindowTop(handle);
-                    SplashWindow.AttachThreadInput(windowThreadProcessId, num, false);
+                    SplashWindow.AttachThreadInput(windowThreadProcessId, currentThreadId, false);
                 }
                 window.Activate();
             }
@@ -289,7 +289,7 @@ namespace LORSAVAN.GUI
 
         public static int GWL_STYLE = -16;
 
-        public static int WS_BORDER = 8388608;
+        public static int WS_BORDER = 0x00800000;
 
         private string m_NativeSessionID;
     }

@@ -455,7 +455,7 @@ namespace LORSAVAN
                 }
 
                 var jsonBridge = new JBusCore.JBusBridge(StringDecoder.rvipBkvhAT(1676));
-                bool cacheFileExists = (bool)(json)jsonBridge.JCall(StringDecoder.rvipBkvhAT(6006), new List<JBusType.JSON> { new JBusType.JSON(getMemCacheFilePath()) });
+                bool cacheFileExists = (bool)jsonBridge.JCall(StringDecoder.rvipBkvhAT(6006), new List<JBusType.JSON> { new JBusType.JSON(getMemCacheFilePath()) });
 
                 if (!cacheFileExists)
                 {
@@ -578,7 +578,7 @@ namespace LORSAVAN
 
                 try
                 {
-                    var is_save_cache = (bool)(json)jsonBridge.JCall(StringDecoder.rvipBkvhAT(3762), new List<JBusType.JSON> { new JBusType.JSON(getMemCacheFilePath()) });
+                    var is_save_cache = (bool)jsonBridge.JCall(StringDecoder.rvipBkvhAT(3762), new List<JBusType.JSON> { new JBusType.JSON(getMemCacheFilePath()) });
                 }
                 catch (Exception ex)
                 {
