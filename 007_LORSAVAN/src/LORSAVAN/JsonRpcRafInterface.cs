@@ -227,16 +227,16 @@ public class JsonRpcRafInterface : JsonRpcService
 		Task<string> task = Task.Run(async delegate
 		{
 			RAFResponseQEntry entry = null;
-			int num = 0;
+			int requestId = 0;
 			// Calls to this one method name get no queue entry and keep id 0, so they never wait
 			// for a reply and always return an empty string.
 			if (a_method != oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(4322))
 			{
 				// Each concurrent call takes its own id.
-				num = Interlocked.Increment(ref nextRequestId) - 1;
+				requestId = Interlocked.Increment(ref nextRequestId) - 1;
 				// The entry must be queued before the script runs, otherwise a fast reply could
 				// reach Complete while no entry exists yet and be dropped.
-				entry = responseQ.Add(num.ToString());
+				entry = responseQ.Add(requestId.ToString());
 			}
 			json request = new json(json_t.Object);
 			request[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(15912)] = oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(15930);
@@ -245,7 +245,7 @@ public class JsonRpcRafInterface : JsonRpcService
 			parameters.push_back(a_param1);
 			parameters.push_back(a_param2);
 			request[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(6328)] = parameters;
-			request[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(1622)] = num;
+			request[oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(1622)] = requestId;
 			string eval = request.stringify(false);
 			await window.runScript(oPycpW91y0ZSMPMyTO.A1BWZ4C3Gt(6290), eval);
 			// In async mode the entry stays queued until the page replies, and Complete then

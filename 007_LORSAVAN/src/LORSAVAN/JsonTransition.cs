@@ -39,9 +39,9 @@ namespace LORSAVAN
             {
                 Dictionary<string, bool> op = new Dictionary<string, bool>();
                 json m = item.value;
-                foreach (jsonPair item2 in m)
+                foreach (jsonPair option in m)
                 {
-                    op.Add(item2.key, (bool)item2.value);
+                    op.Add(option.key, (bool)option.value);
                 }
                 Options.Add(item.key, op);
             }

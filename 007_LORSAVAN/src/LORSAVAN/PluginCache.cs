@@ -1106,9 +1106,8 @@ namespace LORSAVAN
                 }
                 return item1;
             }
-            catch (Exception exception)
+            catch (Exception ex)
             {
-                Exception ex = exception;
                 FWLogger.Logger.Warning(ex.Message, "", StringDecoder.rvipBkvhAT(5692), StringDecoder.rvipBkvhAT(3224), 1077);
             }
             return new JBusType.json(JBusType.json_t.Array);
