@@ -1,4 +1,4 @@
-// Stand-in for the native logger that the logger wrapper (004) is linked with: Module1.logger_* on
+// Stand-in for the native logger that the logger wrapper (src/AlviZo/LoggerWrapper/Net45) is linked with: Module1.logger_* on
 // a Logger::LoggerImpl handle. It keeps the configuration it is given and appends each entry, one
 // JSON text a line, to every file output of that configuration.
 using System;
