@@ -61,9 +61,7 @@ namespace LORSAVAN
         /// </summary>
         public async Task<System.IO.Stream> OpenStreamForReadAsync()
         {
-            System.IO.Stream strm = await this.IFWStorageFileImpl.OpenStreamForReadAsync();
-
-            return strm;
+            return await this.IFWStorageFileImpl.OpenStreamForReadAsync();
         }
         /// <summary>
         /// Asynchronously opens the file for writing as a stream.
@@ -80,24 +78,21 @@ namespace LORSAVAN
         /// </summary>
         public async Task<bool> MoveAsync(FWStorageFolder a_destinationFolder, string a_desiredNewName, FWCreationCollisionOption a_option = FWCreationCollisionOption.FailIfExists)
         {
-            bool ret = await this.IFWStorageFileImpl.MoveAsync(a_destinationFolder, a_desiredNewName, a_option);
-            return ret;
+            return await this.IFWStorageFileImpl.MoveAsync(a_destinationFolder, a_desiredNewName, a_option);
         }
         /// <summary>
         /// Asynchronously renames the file.
         /// </summary>
         public async Task<bool> RenameAsync(string a_desiredName)
         {
-            bool ret = await this.IFWStorageFileImpl.RenameAsync(a_desiredName);
-            return ret;
+            return await this.IFWStorageFileImpl.RenameAsync(a_desiredName);
         }
         /// <summary>
         /// Asynchronously deletes the current file.
         /// </summary>
         public async Task<bool> DeleteAsync(FWStorageDeleteOption a_option = FWStorageDeleteOption.Default)
         {
-            bool ret = await this.IFWStorageFileImpl.DeleteAsync(a_option);
-            return ret;
+            return await this.IFWStorageFileImpl.DeleteAsync(a_option);
         }
     }
 }

@@ -40,8 +40,8 @@ namespace LORSAVAN
       // Windows 8 reports version 6.2; anything older lacks the Windows.Storage API, so those
       // systems open the file directly.
       if (Environment.OSVersion.Version < new System.Version(6, 2))
-        return (Stream) File.OpenRead(this.m_path);
-      return (Stream) await this.OpenStorageFileStreamAsync("read");
+        return File.OpenRead(this.m_path);
+      return await this.OpenStorageFileStreamAsync("read");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -52,8 +52,8 @@ namespace LORSAVAN
       if (!File.Exists(this.m_path))
         File.Create(this.m_path).Dispose();
       if (Environment.OSVersion.Version < new System.Version(6, 2))
-        return (Stream) File.OpenWrite(this.m_path);
-      return (Stream) await this.OpenStorageFileStreamAsync("write");
+        return File.OpenWrite(this.m_path);
+      return await this.OpenStorageFileStreamAsync("write");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -61,8 +61,7 @@ namespace LORSAVAN
     {
       try
       {
-        StorageFile file = await StorageFile.GetFileFromPathAsync(this.m_path);
-        StorageFile storageFile = file;
+        StorageFile storageFile = await StorageFile.GetFileFromPathAsync(this.m_path);
         if (a_access == "read")
           return await storageFile.OpenStreamForReadAsync();
         return (await storageFile.OpenAsync(FileAccessMode.ReadWrite)).AsStream();
@@ -71,7 +70,7 @@ namespace LORSAVAN
       {
         // Any failure in the Windows.Storage path falls back to plain file access; the write
         // fallback opens with ReadWrite sharing to match the ReadWrite mode used above.
-        return a_access == "read" ? (Stream) System.IO.File.OpenRead(this.m_path) : (Stream) System.IO.File.Open(this.m_path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+        return a_access == "read" ? System.IO.File.OpenRead(this.m_path) : System.IO.File.Open(this.m_path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
       }
     }
 
@@ -96,9 +95,9 @@ namespace LORSAVAN
       // The handle's path changes only after the move succeeds; a throwing move leaves m_path
       // pointing at the source.
       // An empty or null name keeps the current file name.
-      string Path = System.IO.Path.Combine(a_destinationFolder.Path, string.IsNullOrEmpty(a_desiredNewName) ? System.IO.Path.GetFileName(this.m_path) : a_desiredNewName);
-      this.MoveFile(this.m_path, Path, a_option);
-      this.m_path = Path;
+      string newPath = System.IO.Path.Combine(a_destinationFolder.Path, string.IsNullOrEmpty(a_desiredNewName) ? System.IO.Path.GetFileName(this.m_path) : a_desiredNewName);
+      this.MoveFile(this.m_path, newPath, a_option);
+      this.m_path = newPath;
       return true;
     }
 
@@ -106,13 +105,13 @@ namespace LORSAVAN
     public async Task<bool> RenameAsync(string a_desiredName)
     {
       string directoryName = System.IO.Path.GetDirectoryName(this.m_path);
-      string b = directoryName;
-      // With no directory part, b stays equal to the directory name, so the move targets that
+      string newPath = directoryName;
+      // With no directory part, newPath stays equal to the directory name, so the move targets that
       // value rather than the desired name.
       if (!string.IsNullOrEmpty(directoryName))
-        b = System.IO.Path.Combine(directoryName, a_desiredName);
-      this.MoveFile(this.m_path, b, FWCreationCollisionOption.FailIfExists);
-      this.m_path = b;
+        newPath = System.IO.Path.Combine(directoryName, a_desiredName);
+      this.MoveFile(this.m_path, newPath, FWCreationCollisionOption.FailIfExists);
+      this.m_path = newPath;
       return true;
     }
 

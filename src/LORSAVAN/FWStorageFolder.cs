@@ -29,8 +29,7 @@ namespace LORSAVAN
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static async Task<FWStorageFolder> GetFolderFromPathAsync(string a_path)
 		{
-			FWStorageFolder storageFolder = new FWStorageFolder(a_path);
-			return storageFolder;
+			return new FWStorageFolder(a_path);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -38,15 +37,13 @@ namespace LORSAVAN
 		{
 			// Creation goes through a static member of the backend type, which itself returns the
 			// wrapper, so no constructor runs here.
-			FWStorageFolder storageFolder = await PlatformEngine.CreateFolderFromPathAsync(a_path);
-			return storageFolder;
+			return await PlatformEngine.CreateFolderFromPathAsync(a_path);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public async Task<FWStorageFolder> GetFolderAsync(string a_folderName)
 		{
-			FWStorageFolder storageFolder = await _storageFolder.GetFolderAsync(a_folderName);
-			return storageFolder;
+			return await _storageFolder.GetFolderAsync(a_folderName);
 		}
 
 		/// <summary>
@@ -60,22 +57,19 @@ namespace LORSAVAN
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public async Task<FWStorageFolder> CreateFolderAsync(string a_folderName, FWCreationCollisionOption a_option)
 		{
-			FWStorageFolder storageFolder = await _storageFolder.CreateFolderAsync(a_folderName, a_option);
-			return storageFolder;
+			return await _storageFolder.CreateFolderAsync(a_folderName, a_option);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public async Task<FWStorageFile> CreateFileAsync(string a_fileName, FWCreationCollisionOption a_option)
 		{
-			FWStorageFile storageFile = await _storageFolder.CreateFileAsync(a_fileName, a_option);
-			return storageFile;
+			return await _storageFolder.CreateFileAsync(a_fileName, a_option);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public async Task<FWStorageFile> GetFileAsync(string a_name)
 		{
-			FWStorageFile storageFile = await _storageFolder.GetFileAsync(a_name);
-			return storageFile;
+			return await _storageFolder.GetFileAsync(a_name);
 		}
 
 		/// <summary>
