@@ -40,7 +40,7 @@ namespace LORSAVAN
 		/// The connection is opened, used for a single push and pop, then closed, so no connection
 		/// is kept between requests.
 		/// </summary>
-		byte[] snmpplus(byte[] a)
+		byte[] snmpplus(byte[] a_message)
 		{
 			string base_;
 			// Throws through isAddressIPv4 when the address is neither IPv4 nor IPv6, before any
@@ -61,7 +61,7 @@ namespace LORSAVAN
 					",file="		});
 			}
 
-			m_handler.JCall(base_ + "::push", new object[] { a, -1 } );	// timeout infinite
+			m_handler.JCall(base_ + "::push", new object[] { a_message, -1 } );	// timeout infinite
 			json buf = m_handler.JCall(base_ + "::pop", new object[] { -1, -1 } );
 			m_handler.JCall(base_ + "::close", new object[0] );
 

@@ -99,12 +99,12 @@ namespace LORSAVAN
         /// Socket data callback: appends the received bytes at the end of the stream, then
         /// releases any ReadStream waiting on ewh.
         /// </summary>
-        void onDataSocket(IFWSocketClient a, byte[] b, int o)
+        void onDataSocket(IFWSocketClient a_client, byte[] a_data, int a_size)
         {
 			lock (this)
 			{
 				this.Seek(0, SeekOrigin.End);
-				this.Write(b,0,o);
+				this.Write(a_data,0,a_size);
 			}
 
             ewh.Set();

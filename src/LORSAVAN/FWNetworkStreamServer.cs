@@ -86,12 +86,12 @@ namespace LORSAVAN
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void OnClientConnect(IFWSocketClient a)
+		private void OnClientConnect(IFWSocketClient a_client)
 		{
 			json response = new json(json_t.Object);
 			int id = nextId++;
-			clients.Add(id, a);
-			a.onData = delegate (IFWSocketClient b_client, byte[] bytes, int size)
+			clients.Add(id, a_client);
+			a_client.onData = delegate (IFWSocketClient b_client, byte[] bytes, int size)
 			{
 				// windows-1252 round-trips the raw bytes one char per byte, so size chars give
 				// size bytes back.

@@ -278,14 +278,14 @@ namespace LORSAVAN
         /// and LocalListen registrations. Returns true when the message was consumed.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool LocalUIEvent(string a)
+        private bool LocalUIEvent(string a_message)
         {
-            int idx = a.IndexOf("@content");
+            int idx = a_message.IndexOf("@content");
             // The tag must appear before "@content" in the raw text. This is a cheap text check
             // that avoids parsing every message as JSON.
-            if (idx != -1 && a.Substring(0, idx).IndexOf("FWUIEvent") != -1)
+            if (idx != -1 && a_message.Substring(0, idx).IndexOf("FWUIEvent") != -1)
             {
-                JBusType.json jsonReq = JBusType.json.parse(a);
+                JBusType.json jsonReq = JBusType.json.parse(a_message);
                 JBusType.json jsonContent = new JBusType.json(JBusType.json_t.Object);
                 jsonContent["jsonrpc"] = (JBusType.json)"2.0";
                 JBusType.json content = jsonReq["@content"];
@@ -354,7 +354,7 @@ namespace LORSAVAN
                         break;
                     default:
                         JBusType.json jsonErr = new JBusType.json(JBusType.json_t.Object);
-                        jsonErr["method"] = (JBusType.json)("FWUIEvent::Args: " + a);
+                        jsonErr["method"] = (JBusType.json)("FWUIEvent::Args: " + a_message);
                         jsonErr["jsonrpc"] = (JBusType.json)"2.0";
                         FWLogger.Logger.Info(jsonErr.asJSON(), "", LORSAVANLoggerConfig.loggerName, "FWWindow", 426);
                         break;
@@ -364,9 +364,9 @@ namespace LORSAVAN
                 return true;
             }
 
-            if (idx != -1 && a.Substring(0, idx).IndexOf("LocalListen") != -1)
+            if (idx != -1 && a_message.Substring(0, idx).IndexOf("LocalListen") != -1)
             {
-                JBusType.json jsonReq = JBusType.json.parse(a);
+                JBusType.json jsonReq = JBusType.json.parse(a_message);
                 if ((string)jsonReq["@method"] == "LocalListen")
                 {
                     LocalListen((string)jsonReq["@content"][0]);
@@ -388,9 +388,9 @@ namespace LORSAVAN
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void sendRPC(string a)
+        private void sendRPC(string a_message)
         {
-            string jsonReq = a;
+            string jsonReq = a_message;
             // LocalUIEvent runs first and calls IndexOf on the string, so a null message fails
             // there before the emptiness check below.
             if (LocalUIEvent(jsonReq)) return;

@@ -41,23 +41,23 @@ namespace LORSAVAN
 		/// Replaces the path segment 'mpackage' in the uriBuilder with the assets keyword,
 		/// optionally followed by the resource locale.
 		/// </summary>
-		/// <param name="a"></param>
-		/// <param name="b"></param>
+		/// <param name="a_uri"></param>
+		/// <param name="a_localized">whether the assets folder is followed by the locale</param>
 		/// <returns></returns>
-		private UriBuilder modifyUri(Uri a, bool b)
+		private UriBuilder modifyUri(Uri a_uri, bool a_localized)
 		{
-			UriBuilder URIreplaced = new UriBuilder(a)
+			UriBuilder URIreplaced = new UriBuilder(a_uri)
 			{
 				Scheme = "file",
 				Path = ""
 			};
 			// Segments[0] is the root "/" and is skipped. Each later segment keeps its trailing
 			// '/', so concatenating them rebuilds the path.
-			foreach (var segment in a.Segments.Skip(1))	//The first segment contains the platform
+			foreach (var segment in a_uri.Segments.Skip(1))	//The first segment contains the platform
 			{
 				if (segment == "mpackage/")
 						{
-						if (b)
+						if (a_localized)
 							URIreplaced.Path += "assets/" + m_resolver.Locale + "/";
 						else
 							URIreplaced.Path += "assets/";

@@ -266,15 +266,15 @@ namespace LORSAVAN
             return result;
         }
 
-        private json ApplyFilter(json a, string b)
+        private json ApplyFilter(json a_data, string a_filter)
         {
             try
             {
-                return (json)m_JBusBridge.JCall("data_filter", a.asJSON(), b);
+                return (json)m_JBusBridge.JCall("data_filter", a_data.asJSON(), a_filter);
             }
             catch (Exception)
             {
-                throw new JsonRpcException(-32000, "data_filter:Error filtering data with filter:" + b);
+                throw new JsonRpcException(-32000, "data_filter:Error filtering data with filter:" + a_filter);
             }
         }
 
