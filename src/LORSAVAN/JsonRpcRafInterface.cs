@@ -471,7 +471,7 @@ public class JsonRpcRafInterface : JsonRpcService
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	private bool OnDialogReady(string a, json b)
+	private bool OnDialogReady(string a_event, json a_param)
 	{
 		dialogReadySignal.ready();
 		return true;
